@@ -1,0 +1,75 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Windows.Forms.VisualStyles;
+
+using Dravonor.Synapse.Agent.Interfaces;
+using Dravonor.Synapse.Agent.PlugIn.Interfaces;
+using Dravonor.Synapse.XAML.Interfaces;
+using Dravonor.Synapse.XAML.MessageBox;
+
+using MessageBox = Dravonor.Synapse.XAML.MessageBox.MessageBox;
+
+namespace Dravonor.Synapse.Agent.Helper
+
+{
+	internal class ManagedMessageBox : IMessageBoxInternal
+    {
+        private IAgent agent; 
+
+        public ManagedMessageBox(IAgent agent)
+        {
+            this.agent = agent;
+        }
+
+        Boolean IMessageBox.CanDisplay
+        {
+            get
+            {
+                return MessageBox.CanDisplay();
+            }
+        }
+        Boolean IMessageBox.IsVisible
+        {
+            get
+            {
+                return MessageBox.IsVisible();
+            }
+        }
+        void IMessageBoxInternal.CloseAndBlock()
+        {
+            MessageBox.CloseAndBlock();
+        }
+
+        String ITranslator.Translate(String key, String defMessage)
+        {
+            return this.agent.I18N.Translate(key, defMessage, false);
+        }
+
+        /// <summary>
+        /// System-modal by default; this instance supplies the translation for the button and
+        /// caption texts.
+        /// </summary>
+        public DialogResult Show(String text, Buttons buttons = Buttons.OK, Icons icon = Icons.NONE, Styles styles = Styles.SYSTEM_MODAL)
+        {
+            return MessageBox.Show(text, null, this, buttons, icon, styles);
+        }
+
+        public DialogResult Show(String text, String caption, Buttons buttons = Buttons.OK, Icons icon = Icons.NONE, Styles styles = Styles.SYSTEM_MODAL)
+        {
+            return MessageBox.Show(text, caption, this, buttons, icon, styles);
+        }
+
+        public Task<DialogResult> ShowAsync(String text, Buttons buttons = Buttons.OK, Icons icon = Icons.NONE, Styles styles = Styles.SYSTEM_MODAL)
+        {
+            // Runs Show on a pool thread so the caller does not block; the returned task completes
+            // when the user closes the box.
+            return Task.Run<DialogResult>(()=>  MessageBox.Show(text, null, this, buttons, icon, styles));
+        }
+
+        public Task<DialogResult> ShowAsync(String text, String caption, Buttons buttons = Buttons.OK, Icons icon = Icons.NONE, Styles styles = Styles.SYSTEM_MODAL)
+        {
+            return Task.Run<DialogResult>(() => MessageBox.Show(text, caption, this, buttons, icon, styles));
+        }
+    }
+}

@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Dravonor.Synapse.Shared.Stream
+{
+    /// <summary>
+    /// Stream that cancels its own token when no Read happens within Timeout milliseconds, and
+    /// tracks how many bytes have been requested for progress reporting.
+    /// </summary>
+    public class CancellableMemoryStream : MemoryStream, ICancellableStream
+    {
+        private long filesize = 1;
+        private object lockObject = new object();
+        private Timer timer;
+
+        public CancellableMemoryStream(byte[] buffer, long timeout = 120000) : base(buffer)
+        {
+            // A zero-length buffer makes the divisor zero, so Progress becomes NaN or infinity.
+            filesize = buffer.Length;
+            Timeout = timeout;
+            CancellationToken = new CancellationTokenSource();
+
+            // Start countdown
+            timer = new Timer(TimesOut, null, Timeout, Timeout);
+        }
+
+        public long Uploaded { get; private set; }
+
+        /// <summary>
+        /// Uploaded counts the requested count, not the bytes actually read, so the last chunk can
+        /// push this above 1.0.
+        /// </summary>
+        public double Progress => (double)Uploaded / filesize;
+
+        public CancellationTokenSource CancellationToken { get; private set; }
+
+        public long Timeout { get; } = 60000;
+
+        public override int Read(byte[] array, int offset, int count)
+        {
+            // Once the timer has fired, every later Read reports end of stream, so the consumer
+            // stops as if the data had run out.
+            if (CancellationToken.IsCancellationRequested)
+            {
+                return 0;
+            }
+
+            Uploaded += count;
+
+            // Start or reset countdown
+            lock (lockObject)
+            {
+                // Each Read pushes the deadline back by a full Timeout, so the timeout measures
+                // idle time between reads.
+                timer?.Change(Timeout, Timeout);
+            }
+
+            Console.WriteLine($"Progress: {(Progress * 100).ToString("N")}%");
+
+            return base.Read(array, offset, count);
+        }
+
+        /// <summary>
+        /// Timer callback, run on a thread-pool thread. It drops the timer under the lock before
+        /// cancelling, so a concurrent Read cannot reset it.
+        /// </summary>
+        public void TimesOut(object state)
+        {
+            lock (lockObject)
+            {
+                timer?.Dispose();
+                timer = null;
+            }
+
+            CancellationToken?.Cancel();
+        }
+
+        /// <summary>
+        /// This hides Stream.Dispose rather than overriding it, so a using block or a call through
+        /// Stream skips this cleanup.
+        /// </summary>
+        public new void Dispose()
+        {
+            lock (lockObject)
+            {
+                timer?.Dispose();
+                timer = null;
+
+                CancellationToken?.Dispose();
+                CancellationToken = null;
+            }
+
+            base.Dispose();
+        }
+    }
+}
