@@ -495,7 +495,7 @@ namespace Dravonor.Synapse.Helper
                 }
 
                 // Any IO failure is swallowed and the content is discarded.
-                File.AppendAllText(FilePath, content, Encoding.UTF8);
+                File.AppendAllText(FilePath, content, System.Text.Encoding.UTF8);
             }
             catch (Exception)
             {

@@ -21,7 +21,7 @@ namespace Dravonor.Synapse.Helper
         /// </summary>
         public static string Encrypt(string dataString, RSACryptoServiceProvider publicKey)
         {
-            byte[] dataBytes = Encoding.UTF8.GetBytes(dataString);
+            byte[] dataBytes = System.Text.Encoding.UTF8.GetBytes(dataString);
             byte[] encryptedBytes = publicKey.Encrypt(dataBytes, true);
             string encryptedBase64Str = Convert.ToBase64String(encryptedBytes);
             return encryptedBase64Str;
@@ -48,7 +48,7 @@ namespace Dravonor.Synapse.Helper
             }
 
             byte[] decryptedBytes = privatekey.Decrypt(encryptedBase64B, fOAEP);
-            return Encoding.UTF8.GetString(decryptedBytes);
+            return System.Text.Encoding.UTF8.GetString(decryptedBytes);
         }
 
         /// <summary>

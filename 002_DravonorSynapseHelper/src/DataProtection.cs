@@ -1,5 +1,6 @@
 using System;
 using System.Security.Cryptography;
+using Dravonor.Synapse.Shared.Extensions;
 
 namespace Dravonor.Synapse.Helper
 {

@@ -9,11 +9,11 @@ namespace Dravonor.Synapse.Helper
     /// </summary>
     public class UTF8StringWriter : StringWriter
     {
-        public override Encoding Encoding
+        public override System.Text.Encoding Encoding
         {
             get
             {
-                return Encoding.UTF8;
+                return System.Text.Encoding.UTF8;
             }
         }
     }

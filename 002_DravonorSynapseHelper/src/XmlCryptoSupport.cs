@@ -134,7 +134,7 @@ namespace Dravonor.Synapse.Helper
                 // it changes the digest.
                 xmlDoc.PreserveWhitespace = true;
                 // Load the passed XML file into the document. 
-                using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlStr)))
+                using (MemoryStream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xmlStr)))
                 {
                     xmlDoc.Load(stream);
                 }
@@ -163,7 +163,7 @@ namespace Dravonor.Synapse.Helper
                 // Must match the whitespace setting used when signing, or a valid signature fails.
                 xmlDoc.PreserveWhitespace = true;
                 // Load the passed XML file into the document. 
-                using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlStr)))
+                using (MemoryStream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xmlStr)))
                 {
                     xmlDoc.Load(stream);
                 }

@@ -15,7 +15,7 @@ namespace Dravonor.Synapse.Helper
             xmlSettings.OmitXmlDeclaration = false;
             xmlSettings.NewLineChars = string.Empty;
             xmlSettings.NewLineHandling = NewLineHandling.None;
-            xmlSettings.Encoding = Encoding.UTF8;
+            xmlSettings.Encoding = System.Text.Encoding.UTF8;
             return xmlSettings;
         }
 
@@ -35,7 +35,7 @@ namespace Dravonor.Synapse.Helper
             xmlSettings.OmitXmlDeclaration = false;
             xmlSettings.NewLineChars = "\r\n";
             xmlSettings.NewLineHandling = NewLineHandling.Replace;
-            xmlSettings.Encoding = Encoding.UTF8;
+            xmlSettings.Encoding = System.Text.Encoding.UTF8;
 
             return xmlSettings;
         }
@@ -159,12 +159,12 @@ namespace Dravonor.Synapse.Helper
             string xmlStr = WriteToXmlString(theObject);
 
             // encode to base64string and return
-            var plainTextBytes = Encoding.UTF8.GetBytes(xmlStr);
+            var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(xmlStr);
             string encodedXmlStr = Convert.ToBase64String(plainTextBytes);
 
             if (useDoubleEncoding)
             {
-                var encodedBytes = Encoding.UTF8.GetBytes(encodedXmlStr);
+                var encodedBytes = System.Text.Encoding.UTF8.GetBytes(encodedXmlStr);
                 encodedXmlStr = Convert.ToBase64String(encodedBytes);
             }
 
@@ -175,13 +175,13 @@ namespace Dravonor.Synapse.Helper
         {
             // decode base64 string
             var encodedBytes = Convert.FromBase64String(encodedXmlStr);
-            string xmlStr = Encoding.UTF8.GetString(encodedBytes);
+            string xmlStr = System.Text.Encoding.UTF8.GetString(encodedBytes);
 
             // double encode, if necessary
             if (doubleEncoded)
             {
                 encodedBytes = Convert.FromBase64String(xmlStr);
-                xmlStr = Encoding.UTF8.GetString(encodedBytes);
+                xmlStr = System.Text.Encoding.UTF8.GetString(encodedBytes);
             }
 
             T theObject = ReadFromXMLString<T>(xmlStr);
@@ -210,7 +210,7 @@ namespace Dravonor.Synapse.Helper
             string xmlStr = WriteToXmlString(theObject);
 
             // encode to base64string and return
-            var xmlStrBytes = Encoding.UTF8.GetBytes(xmlStr);
+            var xmlStrBytes = System.Text.Encoding.UTF8.GetBytes(xmlStr);
             string encodedXmlStr = Convert.ToBase64String(xmlStrBytes);
 
             // Width must be at least 1 or BlockFormat throws; the default of 64 matches PEM lines.
@@ -222,7 +222,7 @@ namespace Dravonor.Synapse.Helper
         public static T ReadFromPEMEncodedXMLString<T>(string pemEncodedXmlStr)
         {
             string encodedXmlStr = TextSupport.RemovePemFormat(pemEncodedXmlStr);
-            string xmlStr = Encoding.UTF8.GetString(Convert.FromBase64String(encodedXmlStr));
+            string xmlStr = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encodedXmlStr));
             T theObject = ReadFromXMLString<T>(xmlStr);
 
             return theObject;

@@ -161,7 +161,7 @@ namespace Dravonor.Synapse.SocketIoClient
             }
 
             var ioPacket = new SocketIoPacket(
-                SocketIoPacket.PacketId.Event, 0, _namespace, null, payload
+                SocketIoPacket.TypeId.Event, 0, _namespace, null, payload
             );
 
             byte[] encodedIoPacket = ioPacket.encode();
@@ -660,7 +660,7 @@ namespace Dravonor.Synapse.SocketIoClient
         {
             foreach (var ns in Namespaces.Keys)
             {
-                var ioPacket = new SocketIoPacket(SocketIoPacket.PacketId.Connect, 0, ns, null, null);
+                var ioPacket = new SocketIoPacket(SocketIoPacket.TypeId.Connect, 0, ns, null, null);
                 byte[] encodedIoPacket = ioPacket.encode();
                 SendTransportData(PacketId.Message, encodedIoPacket);
             }
@@ -683,7 +683,7 @@ namespace Dravonor.Synapse.SocketIoClient
 
             switch (ioPacket.Type)
             {
-                case SocketIoPacket.PacketId.Connect:
+                case SocketIoPacket.TypeId.Connect:
                     // only process if we are currently connected or connecting and want to stay connected and haven't
                     // already seen this connect packet
                     if (
@@ -695,29 +695,29 @@ namespace Dravonor.Synapse.SocketIoClient
                         EmitConnect();
                     }
                     break;
-                case SocketIoPacket.PacketId.Disconnect:
+                case SocketIoPacket.TypeId.Disconnect:
                     // A server disconnect turns off automatic reconnect until Connect() is called
                     // again.
                     wantsConnection = false;
                     TriggerDisconnect("io server disconnect", null);
                     break;
-                case SocketIoPacket.PacketId.Event:
+                case SocketIoPacket.TypeId.Event:
                     OnSocketIoEventReceived(ioPacket.Namespace, ioPacket.Payload);
                     break;
-                case SocketIoPacket.PacketId.Error:
+                case SocketIoPacket.TypeId.ConnectError:
                     if (state == ConnectionState.Connected || state == ConnectionState.Connecting)
                     {
                         EmitConnectError(null);
                     }
                     TriggerDisconnect("io server disconnect", null);
                     break;
-                case SocketIoPacket.PacketId.BinaryEvent:
+                case SocketIoPacket.TypeId.BinaryEvent:
                     EmitTransportDebugMessage(LoggingId + " received unsupported packet type BinaryEvent");
                     break;
-                case SocketIoPacket.PacketId.BinaryAck:
+                case SocketIoPacket.TypeId.BinaryAck:
                     EmitTransportDebugMessage(LoggingId + " received unsupported packet type BinaryAck");
                     break;
-                case SocketIoPacket.PacketId.Ack:
+                case SocketIoPacket.TypeId.Ack:
                     // this client does not request acknowledgement -
                     // it is ok to receive unrequested acks from a server
                     break;

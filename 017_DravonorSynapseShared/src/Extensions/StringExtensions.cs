@@ -100,6 +100,16 @@ namespace Dravonor.Synapse.Shared.Extensions
         }
 
         /// <summary>
+        /// Converts the raw bytes that <see cref="ToBytes"/> makes back to the string
+        /// </summary>
+        public static string ToCustomString(this byte[] bytes)
+        {
+            var chars = new char[bytes.Length / sizeof(char)];
+            System.Buffer.BlockCopy(bytes, 0, chars, 0, chars.Length * sizeof(char));
+            return new string(chars);
+        }
+
+        /// <summary>
         /// Trims .dll extension from the end of the string if it exists, otherwise returns string unchanged.
         /// </summary>
         /// <param name="value">string value</param>

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using System.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens;
 
 namespace Dravonor.Synapse.Shared.Security
 {

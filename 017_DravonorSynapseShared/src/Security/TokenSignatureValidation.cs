@@ -3,7 +3,8 @@ using Dravonor.Synapse.Shared.Static;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens;
+using System.IdentityModel.Tokens.Jwt;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.Caching;
@@ -353,12 +354,12 @@ namespace Dravonor.Synapse.Shared.Security
                       Modulus = Base64Url.Decode(jwk.n)
                   });
 
-                tvp.IssuerSigningToken = new RsaSecurityToken(crypto_provider);
+                tvp.IssuerSigningKey = new RsaSecurityKey(crypto_provider);
 
                 tvp.IssuerSigningKeyResolver = (tokenString, token, skiKey, p) =>
                 {
                     var key = new RsaSecurityKey(crypto_provider);
-                    return key;
+                    return new[] { key };
                 };
 
                 return true;
