@@ -12,6 +12,7 @@ namespace Dravonor.Synapse.XAML.Interfaces
         Error = 1, //<An error icon
         Warning = 2, //<A warning icon
         Information = 3, //<An information icon
+        Normal = None,
     }
 
     public interface ITrayNotification : IToolTip

@@ -342,7 +342,7 @@ namespace Dravonor.Synapse.XAML.MessageBox
             if (moving && e.LeftButton == MouseButtonState.Pressed)
             {
                 POINT newCursorPosition = new POINT();
-                Cursor.GetCursorPos(ref newCursorPosition);
+                Win32.Cursor.GetCursorPos(ref newCursorPosition);
 
                 Point cursorPosition = new Point(newCursorPosition.x, newCursorPosition.y);
 

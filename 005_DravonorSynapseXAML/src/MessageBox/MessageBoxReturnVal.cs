@@ -12,6 +12,8 @@ namespace Dravonor.Synapse.XAML.MessageBox
         /// MB_OK -> 0x00000000L
         Ok = 0,
 
+        OK = Ok,
+
         /// MB_OKCANCEL -> 0x00000001L
         OkCancel = 1,
 
@@ -44,6 +46,14 @@ namespace Dravonor.Synapse.XAML.MessageBox
     }
 
     /// <summary>
+    /// Named by 024 (TomTecPage, as an alias) but no member is used; Show returns a
+    /// System.Windows.Forms.DialogResult.
+    /// </summary>
+    public enum Results
+    {
+    }
+
+    /// <summary>
     /// These are not independent flags. Warning (48) equals Error (16) OR'ed with Question (32), so
     /// icons have to be compared by equality, as MessageBoxDisplay does.
     /// </summary>
@@ -54,7 +64,16 @@ namespace Dravonor.Synapse.XAML.MessageBox
         Error = 16,
         Question = 32,
         Warning = 48,
-        Information = 64
+        Information = 64,
+
+        NONE = None,
+        NoIconAscii = None,
+        Critical = Error,
+        QuestionInfo = Question,
+        WarningSquare = Warning,
+
+        /// MB_USERICON -> 0x00000080L
+        ProductSynapse = 128
     }
 
     /// <summary>
@@ -76,6 +95,29 @@ namespace Dravonor.Synapse.XAML.MessageBox
         SetForeground = 65536,
 
         /// MB_TOPMOST -> 0x00040000L
-        TopMost = 262144
+        TopMost = 262144,
+
+        /// MB_APPLMODAL -> 0x00000000L
+        ApplicationModal = 0,
+
+        /// MB_SYSTEMMODAL -> 0x00001000L
+        SystemModal = 4096,
+
+        SYSTEM_MODAL = SystemModal,
+
+        /// MB_DEFAULT_DESKTOP_ONLY -> 0x00020000L
+        DefaultDesktopOnly = 131072,
+
+        /// MB_SERVICE_NOTIFICATION -> 0x00200000L
+        ServiceNotification = 2097152,
+
+        Plain = None,
+
+        // The looks below have no MB_* constant; each takes a bit that no MB_* value uses.
+        Centered = 0x00400000,
+        GrayScale = 0x00800000,
+        NativeOsStyle = 0x01000000,
+        NoAutoClose = 0x02000000,
+        Rectangular = 0x04000000
     }
 }
