@@ -37,7 +37,7 @@ namespace Dravonor.Synapse.Print
 
         private static int GetSuffixNumber(string fileName)
         {
-            Regex regex = new Regex(@"(?<Num>[0-9]+)\.png");            //Group pattern 
+            Regex regex = new Regex(@"(?<Num>[0-9]+)\.png", RegexOptions.IgnoreCase);            //Group pattern 
 
             return int.Parse(regex.Match(fileName).Groups["Num"].Value);
         }

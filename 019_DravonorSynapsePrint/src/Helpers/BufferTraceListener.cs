@@ -26,7 +26,7 @@ namespace Dravonor.Synapse.Print.Helpers
             }
 
             Threshold = TraceEventType.Critical;
-            maxFileSizeBytes = maxFileSize * 10455040;
+            maxFileSizeBytes = maxFileSize * 1024 * 1024;
             FilePath = filePath;
 
             if (!string.IsNullOrEmpty(mutexName))
@@ -68,7 +68,7 @@ namespace Dravonor.Synapse.Print.Helpers
             set
             {
                 maxFileSize = value;
-                maxFileSizeBytes = maxFileSize * 1045504;
+                maxFileSizeBytes = maxFileSize * 1024 * 1024;
             }
         }
 
