@@ -304,7 +304,7 @@ namespace Dravonor.Synapse.VxAgent.Agent {
                         latestCrashDump = new UploadFileSpec(filePath, Path.Combine(windowsUserUploadDir, Path.GetFileName(filePath)), modificationTime);
                     }
                 } catch (Exception e) {
-                    Log.Debug(LoggingId + " exception calling GetLastWriteTime on $" + filePath + ": $" + e.DeepMessage());
+                    Log.Debug(LoggingId + " exception calling GetLastWriteTime on " + filePath + ": " + e.DeepMessage());
                     // if maxAge is infinite, the caller wants the latest crash dump, period. upload w/o a known mod time in that case.
                     if (maxAge == Timeout.InfiniteTimeSpan && latestCrashDump == null) {
                         latestCrashDump = new UploadFileSpec(filePath, Path.Combine(windowsUserUploadDir, Path.GetFileName(filePath)), null);
@@ -377,7 +377,7 @@ namespace Dravonor.Synapse.VxAgent.Agent {
                 try {
                     modificationTime = File.GetLastWriteTime(filePath);
                 } catch (Exception e) {
-                    Log.Debug(LoggingId + " exception calling GetLastWriteTime on $" + filePath + ": $" + e.DeepMessage());
+                    Log.Debug(LoggingId + " exception calling GetLastWriteTime on " + filePath + ": " + e.DeepMessage());
                     modificationTime = null;
                 }
                 var logUploadFile = new UploadFileSpec(filePath, Path.Combine(uploadDirPath, Path.GetFileName(filePath)), modificationTime);

@@ -81,12 +81,12 @@ namespace Dravonor.Synapse.VxAgent.Agent
               if (CommandsBeingProcessed.TryAdd(command.Id, command))
               {
                 Log.Info($"{LoggingId} processing pending {command}");
-                ProcessingQueue.Add(command);
 
-                // The "processing" update is emitted after the command is queued, so a worker may
-                // finish the command before this update goes out.
+                // The "processing" update goes out before the command is queued, so a quick
+                // completion can't be followed, and overwritten, by it.
                 var commandUpdate = new JObject(new JProperty("status", "processing"));
                 EmitCommandUpdate(command.Id, commandUpdate);
+                ProcessingQueue.Add(command);
               }
             }
           }

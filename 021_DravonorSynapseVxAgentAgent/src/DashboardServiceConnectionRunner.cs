@@ -209,7 +209,9 @@ namespace Dravonor.Synapse.VxAgent.Agent
 						if (messges is JArray array && array.Count >=1 && array[0] is JToken messageData) {
 							Log.Debug($"{LoggingId} Received message: {JsonUtil.AsCompactJsonString(messageData)}");
 
-							string vxClientSelectorExpression = $"$.data[?(@.metric=='com.dravonor.synapse.systemModel')].value.system.vxclients.{vxClientId}";
+							// The id goes in brackets so that characters such as '(' in it (Mono reports the host
+							// as "name.(none)") are read as part of the member name.
+							string vxClientSelectorExpression = $"$.data[?(@.metric=='com.dravonor.synapse.systemModel')].value.system.vxclients['{vxClientId}']";
 
 							// ToArray takes the matches up front, so the processor never works
 							// through a live query over the message.

@@ -50,7 +50,7 @@ namespace Dravonor.Synapse.VxAgent.Agent {
 		};
 		private static JsonSerializer CamelCaseCompactSerializer = JsonSerializer.CreateDefault(CamelCaseCompactSerializerSettings);
 
-		public static string AsIndentedJsonString<T>(T obj) {
+		public static string AsIndentedJsonString<T>(this T obj) {
 			return JsonConvert.SerializeObject(obj, CamelCaseIndentedSerializerSettings);
 		}
 
@@ -58,23 +58,23 @@ namespace Dravonor.Synapse.VxAgent.Agent {
 		/// JToken overloads skip the camel-case settings, so the token's existing property names
 		/// are written unchanged.
 		/// </summary>
-		public static string AsIndentedJsonString(JToken jtok) {
+		public static string AsIndentedJsonString(this JToken jtok) {
 			return JsonConvert.SerializeObject(jtok, Formatting.Indented);
 		}
 
-		public static string AsIndentedJsonString(JObject jobj) {
+		public static string AsIndentedJsonString(this JObject jobj) {
 			return JsonConvert.SerializeObject(jobj, Formatting.Indented);
 		}
 
-		public static string AsCompactJsonString<T>(T obj) {
+		public static string AsCompactJsonString<T>(this T obj) {
 			return JsonConvert.SerializeObject(obj, CamelCaseCompactSerializerSettings);
 		}
 
-		public static string AsCompactJsonString(JObject jobj) {
+		public static string AsCompactJsonString(this JObject jobj) {
 			return JsonConvert.SerializeObject(jobj, Formatting.None);
 		}
 
-		public static string AsCompactJsonString(JToken jtok) {
+		public static string AsCompactJsonString(this JToken jtok) {
 			return JsonConvert.SerializeObject(jtok, Formatting.None);
 		}
 
@@ -232,9 +232,9 @@ namespace Dravonor.Synapse.VxAgent.Agent {
 
 		public static string ServiceAssemblyDirectory {
 			get {
-				// CodeBase is a file URI; UriBuilder extracts its path part.
+				// CodeBase is a file URI; UriBuilder extracts its path part, still %-escaped (a space is %20).
 				var uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-				return Path.GetDirectoryName(uri.Path);
+				return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
 			}
 		}
 

@@ -39,7 +39,7 @@ namespace Dravonor.Synapse.VxAgent.Agent
 				}
 				catch (Exception ex)
 				{
-					Log.Debug($"[program] EXCEPTION WAITING FOR AGENT TO FINISH: ${ex.DeepMessage()}");
+					Log.Debug($"[program] EXCEPTION WAITING FOR AGENT TO FINISH: {ex.DeepMessage()}");
 				}
 			}
 			catch (Exception ex)

@@ -227,10 +227,12 @@ namespace Dravonor.Synapse.VxAgent.Agent
 			{
 				foreach (var conn in GetClientConnectionRunners())
 				{
-					// Closing pipes lets each client task finish so WaitAll can return.
+					// Closing pipes lets each client task finish so WhenAll can complete.
 					conn.ClosePipe();
 				}
-				Task.WaitAll(
+				// Awaited, not waited on: this code can run inline in the token's Cancel, and a
+				// blocking wait there would keep the helpers' own cancellation from ever running.
+				await Task.WhenAll(
 						new List<Task>(GetClientConnectionTasks()) { clientConnectionCleanupTask, periodicRecentSessionsUpdatesTask }.ToArray());
 			}
 			catch { }

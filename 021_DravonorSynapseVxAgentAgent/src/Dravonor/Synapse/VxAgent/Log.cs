@@ -295,7 +295,7 @@ namespace Dravonor.Synapse.VxAgent
 		private static string GetAssemblyConfigFilePath(Assembly assembly)
 		{
 			var uriBuilder = new UriBuilder(assembly.CodeBase);
-			return uriBuilder.Path + ".config";
+			return Uri.UnescapeDataString(uriBuilder.Path) + ".config";
 		}
 
 		private static string GetLog4NetConfigFilePath()
