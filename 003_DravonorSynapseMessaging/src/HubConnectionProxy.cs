@@ -94,7 +94,7 @@ namespace Dravonor.Synapse.Messaging
             var handler = this.ConnectionStateChanged;
             if (handler != null)
             {
-                handler(this, new ConnectionStateChangedEventArgs(obj.OldState, obj.NewState));
+                handler(this, new ConnectionStateChangedEventArgs((Agent.PlugIn.Models.ConnectionState)obj.OldState, (Agent.PlugIn.Models.ConnectionState)obj.NewState));
             }
         }
 

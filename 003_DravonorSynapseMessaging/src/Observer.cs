@@ -163,9 +163,10 @@ namespace Dravonor.Synapse.Messaging
             }
         };
         /// <summary>
-        /// Milliseconds.
+        /// Milliseconds. A constant, so the entries above start one threshold in the past and the
+        /// first message of each key passes.
         /// </summary>
-        static double repeatingThreshold = 10000;
+        const double repeatingThreshold = 10000;
 
         static bool IsUndesirableDuplicateMessage(MessageReceivedEventArgs msg, DateTime messageTime)
         {

@@ -81,7 +81,7 @@ namespace Dravonor.Synapse.Messaging
         public Task StartHub()
         {
             //Firstly, invoke connecting event
-            ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs(ConnectionState.Faulted, ConnectionState.Connecting));
+            ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs(ConnectionState.Disconnected, ConnectionState.Connecting));
             string url = string.Format("{0}://{1}:{2}/", (UseHttps ? "https" : "http"), ServerName, PortNumber);
             try
             {
@@ -94,7 +94,7 @@ namespace Dravonor.Synapse.Messaging
             catch (Exception e)
             {
                 eventLogger.WriteEntry(string.Format("Failed to start local SignalR with \"{0}\".\n{1}", url, e), EventLogEntryType.Error);
-                ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs(ConnectionState.Connecting, ConnectionState.Faulted));
+                ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs(ConnectionState.Connecting, ConnectionState.Disconnected));
                 throw;
             }
         }

@@ -389,8 +389,8 @@ namespace Dravonor.Synapse.Messaging
                 {
                     _hubConnectionProxy.On("OnJoin", RaiseOnJoin);
                     _hubConnectionProxy.On("OnUnJoin", RaiseOnUnJoin);
-                    _hubConnectionProxy.On("OnNotify", RaiseReceiveMessage);
-                    _hubConnectionProxy.On("OnNotifyModality", RaiseReceiveMessage);
+                    _hubConnectionProxy.On("OnNotify", (Action<string, string>)RaiseReceiveMessage);
+                    _hubConnectionProxy.On("OnNotifyModality", (Action<string, string, string>)RaiseReceiveMessage);
                 }
             }
             catch (Exception ex)

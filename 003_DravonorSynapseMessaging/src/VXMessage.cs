@@ -22,6 +22,11 @@ namespace Dravonor.Synapse.Messaging
         public event EventHandler<MessageReceivedEventArgs> MessageReceived;
         public event EventHandler<ConnectionStateChangedEventArgs> ConnectionStateChanged;
 
+        public VXMessage()
+        {
+            messaging = (DACMessaging)Microsoft.VisualBasic.Interaction.CreateObject("GarroZo.DACMessaging");
+            messaging.Receive += Messaging_Receive;
+        }
 
 
         // ***** event methods *****

@@ -3,6 +3,7 @@ using System.Runtime.Remoting;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Dravonor.Synapse.XAML;
+using MessageBox = Dravonor.Synapse.XAML.MessageBox;
 using System.Threading.Tasks;
 
 namespace Dravonor.Synapse.Agent.PlugIn.Interfaces

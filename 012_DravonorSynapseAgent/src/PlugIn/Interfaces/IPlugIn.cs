@@ -42,7 +42,18 @@ namespace Dravonor.Synapse.Agent.PlugIn.Interfaces
         /// <summary>
         /// All instances for the same contract type
         /// </summary>
-        All = 2
+        All = 2,
+        /// <summary>
+        /// System-wide (used by MediaManagement)
+        /// </summary>
+        System = 3,
+        /// <summary>
+        /// The agent's names: a plug-in's own status to pass on (All), a status update (Update),
+        /// and the answer to the viewer's status request.
+        /// </summary>
+        AllStatusUpdates = All,
+        StatusUpdate = Update,
+        AvailableStatusRequest = 4
     }
 
     /// <summary>

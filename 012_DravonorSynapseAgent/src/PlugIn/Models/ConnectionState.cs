@@ -12,6 +12,11 @@ namespace Dravonor.Synapse.Agent.PlugIn.Models
         Connecting = 0,
         Connected,
         Reconnecting,
-        Disconnected
+        Disconnected,
+        /// <summary>
+        /// The agent's names for Connecting and Disconnected.
+        /// </summary>
+        AttemptConnecting = Connecting,
+        ConnectionFailed = Disconnected
     }
 }

@@ -34,5 +34,15 @@ namespace Dravonor.Synapse.Agent.PlugIn.Models
 		/// The report was discarded
 		/// </summary>
 		Discard		= 4,
+
+		/// <summary>
+		/// The attending has reviewed the report
+		/// </summary>
+		ReviewComplete = 5,
+
+		/// <summary>
+		/// The user logged out of the dictation system while the report was open
+		/// </summary>
+		RadPortalLogOut = 6,
 	}
 }

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Dravonor.Zaldatra.Agent.PlugIn.Helper;
-using Dravonor.Zaldatra.Agent.PlugIn.Interfaces;
+using Dravonor.Synapse.Agent.PlugIn.Helper;
+using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using RazorEngine;
 using RazorEngine.Configuration;
 using RazorEngine.Templating;
 using RazorEngine.Text;
 
-namespace Dravonor.Zaldatra.Agent.PlugIn
+namespace Dravonor.Synapse.Agent.PlugIn
 {
     /// <summary>
     /// Base for plug-ins that render output from Razor templates; templates must be added with

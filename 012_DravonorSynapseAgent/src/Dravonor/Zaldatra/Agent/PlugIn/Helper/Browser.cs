@@ -1,9 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Dravonor.Zaldatra.Helper.Model;
+using Dravonor.Synapse.Helper.Model;
 
-namespace Dravonor.Zaldatra.Agent.PlugIn.Helper
+namespace Dravonor.Synapse.Agent.PlugIn.Helper
 {
     public class Browser
     {
@@ -46,7 +46,7 @@ namespace Dravonor.Zaldatra.Agent.PlugIn.Helper
         public static TimeSpan ResendFilesInterval = TimeSpan.FromMinutes(5);
     }
 
-    public class EventLogger : Dravonor.Zaldatra.Agent.PlugIn.Interfaces.IEventLogger
+    public class EventLogger : Dravonor.Synapse.Agent.PlugIn.Interfaces.IEventLogger
     {
         private string eventLogSource;
         private bool initialized;

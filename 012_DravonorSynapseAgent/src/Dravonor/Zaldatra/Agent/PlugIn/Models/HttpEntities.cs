@@ -1,10 +1,10 @@
-using Dravonor.Zaldatra.Agent.PlugIn.Interfaces;
-using Dravonor.Zaldatra.Helper.Model;
+using Dravonor.Synapse.Agent.PlugIn.Interfaces;
+using Dravonor.Synapse.Helper.Model;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 
-namespace Dravonor.Zaldatra.Agent.PlugIn.Models
+namespace Dravonor.Synapse.Agent.PlugIn.Models
 {
     /// <summary>
     /// A single key/value pair of clinical context; both parts may be null when the parameterless

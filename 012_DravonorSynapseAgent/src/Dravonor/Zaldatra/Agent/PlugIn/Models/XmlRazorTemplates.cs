@@ -1,4 +1,4 @@
-namespace Dravonor.Zaldatra.Agent.PlugIn.Models
+namespace Dravonor.Synapse.Agent.PlugIn.Models
 {
     /// <summary>
     /// The full keys take two format arguments, {0} and {1}. For example, String.Format(OpenStudy,

@@ -1,4 +1,4 @@
-namespace Dravonor.Zaldatra.Agent.PlugIn.Properties
+namespace Dravonor.Synapse.Agent.PlugIn.Properties
 {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
@@ -27,7 +27,7 @@ namespace Dravonor.Zaldatra.Agent.PlugIn.Properties
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Dravonor.Zaldatra.Agent.PlugIn.Properties.Resources", typeof(Resources).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Dravonor.Synapse.Agent.PlugIn.Properties.Resources", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
