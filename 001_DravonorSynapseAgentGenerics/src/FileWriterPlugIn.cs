@@ -2,7 +2,6 @@ using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Helper;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
-using Dravonor.Synapse.Agent.PlugIn.Models.Entities;
 using Dravonor.Synapse.Helper.Model;
 using System;
 using System.Collections.Generic;
@@ -12,7 +11,6 @@ using RazorEngine;
 using RazorEngine.Configuration;
 using RazorEngine.Templating;
 using System.IO;
-using Dravonor.Synapse.Agent.PlugIn.Models.Connectivity;
 using System.Net.Http;
 using RazorEngine.Text;
 using System.Security;
@@ -206,7 +204,7 @@ namespace Dravonor.Synapse.Agent.Generics
 
             if (healthIssues > 0)
             {
-                Status = templateInfoList.Count > 0 ? PlugInStatus.StatusWarning : PlugInStatus.StatusNotInitialized;
+                Status = templateInfoList.Count > 0 ? PlugInStatus.ReadyWithSomeErrors : PlugInStatus.NotReady;
             }
         }
 

@@ -39,7 +39,7 @@ namespace Dravonor.Synapse.Agent.Generics
         #endregion
 
         /// <summary>
-        /// A missing host or port marks the instance Impaired and returns before GetUserSettings,
+        /// A missing host or port marks the instance Error and returns before GetUserSettings,
         /// so Host and Ports stay unset.
         /// </summary>
         protected override void SetDistinctInstanceConfig(object settings)
@@ -49,16 +49,16 @@ namespace Dravonor.Synapse.Agent.Generics
             if(string.IsNullOrEmpty(this.settings.Host))
             {
                 this.AddStatusDetail(Agent.I18N.Translate("MissingHost", "Host is empty"));
-                this.Status = PlugInStatus.Impaired;
+                this.Status = PlugInStatus.Error;
             }
 
             if(string.IsNullOrEmpty(this.settings.Port))
             {
                 this.AddStatusDetail(Agent.I18N.Translate("MissingPort", "Port is empty"));
-                this.Status = PlugInStatus.Impaired;
+                this.Status = PlugInStatus.Error;
             }
 
-            if(this.Status == PlugInStatus.Impaired)
+            if(this.Status == PlugInStatus.Error)
                 return;
 
             GetUserSettings();

@@ -1,7 +1,6 @@
 using Dravonor.Synapse.Agent.Generics.Properties;
 using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Extensions;
-using Dravonor.Synapse.Agent.PlugIn.Handlers;
 using Dravonor.Synapse.Agent.PlugIn.Helper;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
@@ -236,24 +235,24 @@ namespace Dravonor.Synapse.Agent.Generics
             {
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.OpenStudy) && t.IsValid))
                 {
-                    Agent.MessageHandler.Listen<string, string, string>(OnDictateStudy, "Dcm.ExternalIntegration.DictateStudies", _settings.Modality, _settings.ProcedureCodes);
+                    Agent.MessageHandler.Listen(OnDictateStudy, "Dcm.ExternalIntegration.DictateStudies", _settings.Modality, _settings.ProcedureCodes);
                 }
                 // The open-study topic also carries switch requests, so it is needed when only a
                 // valid switch template exists.
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.OpenStudy) && t.IsValid) || supportSwitch)
                 {
-                    Agent.MessageHandler.Listen<string, string, string>(OnOpenStudy, "Dcm.ExternalIntegration.OpenStudies", _settings.Modality, _settings.ProcedureCodes);
+                    Agent.MessageHandler.Listen(OnOpenStudy, "Dcm.ExternalIntegration.OpenStudies", _settings.Modality, _settings.ProcedureCodes);
                 }
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.CloseStudy) && t.IsValid))
                 {
-                    Agent.MessageHandler.Listen<string, string, string>(OnCloseStudy, "Dcm.ExternalIntegration.CloseStudies", _settings.Modality, _settings.ProcedureCodes);
+                    Agent.MessageHandler.Listen(OnCloseStudy, "Dcm.ExternalIntegration.CloseStudies", _settings.Modality, _settings.ProcedureCodes);
                 }
                 // Comparison, login, logout and study-active listeners check only that the
                 // template type exists, not IsValid, so they also register for templates that
                 // failed to compile.
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.ComparisonsChanged)))
                 {
-                    Agent.MessageHandler.Listen<string, string, string>(OnSetComparisons, "Dcm.ExternalIntegration.SetComparisons", _settings.Modality, _settings.ProcedureCodes);
+                    Agent.MessageHandler.Listen(OnSetComparisons, "Dcm.ExternalIntegration.SetComparisons", _settings.Modality, _settings.ProcedureCodes);
                 }
             }
             else
@@ -262,44 +261,44 @@ namespace Dravonor.Synapse.Agent.Generics
                 {
                     if (templateInfoList.Any(t => (t.Type.Equals(TemplateType.OpenStudy) || t.Type.Equals(TemplateType.CloseStudy)) && t.IsValid))
                     {
-                        Agent.MessageHandler.Listen<string>(OnInvokePlugInNoModality, "Dcm.ExternalIntegration.InvokePlugIn");
+                        Agent.MessageHandler.Listen(OnInvokePlugInNoModality, "Dcm.ExternalIntegration.InvokePlugIn");
                     }
                 }
                 else
                 {
                     if (templateInfoList.Any(t => t.Type.Equals(TemplateType.OpenStudy) && t.IsValid) || supportSwitch)
                     {
-                        Agent.MessageHandler.Listen<string>(OnOpenStudyNoModality, "Dcm.ExternalIntegration.OpenStudies");
+                        Agent.MessageHandler.Listen(OnOpenStudyNoModality, "Dcm.ExternalIntegration.OpenStudies");
                     }
                     if (templateInfoList.Any(t => t.Type.Equals(TemplateType.CloseStudy) && t.IsValid))
                     {
-                        Agent.MessageHandler.Listen<string>(OnCloseStudyNoModality, "Dcm.ExternalIntegration.CloseStudies");
+                        Agent.MessageHandler.Listen(OnCloseStudyNoModality, "Dcm.ExternalIntegration.CloseStudies");
                     }
                 }
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.ComparisonsChanged)))
                 {
-                    Agent.MessageHandler.Listen<string>(OnSetComparisonsNoModality, "Dcm.ExternalIntegration.SetComparisons");
+                    Agent.MessageHandler.Listen(OnSetComparisonsNoModality, "Dcm.ExternalIntegration.SetComparisons");
                 }
             }
 
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.LoggedIn)))
             {
-                Agent.MessageHandler.Listen<string>(OnUserLoggedIn, "sso.user.loggedin");
+                Agent.MessageHandler.Listen(OnUserLoggedIn, "sso.user.loggedin");
             }
 
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.LoggedOut)))
             {
-                Agent.MessageHandler.Listen<string>(OnUserLoggedOut, "sso.user.loggedout");
+                Agent.MessageHandler.Listen(OnUserLoggedOut, "sso.user.loggedout");
             }
 
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.StudyActive)))
             {
-                Agent.MessageHandler.Listen<string>(OnStudyActive, "Dcm.ExternalIntegration.StudyActive");
+                Agent.MessageHandler.Listen(OnStudyActive, "Dcm.ExternalIntegration.StudyActive");
             }
 
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.KeyImage) && t.IsValid))
             {
-                Agent.MessageHandler.Listen<string>(OnImageTransfer, "Dcm.ExternalIntegration.ImageTransfer");
+                Agent.MessageHandler.Listen(OnImageTransfer, "Dcm.ExternalIntegration.ImageTransfer");
             }
 
             // Compile errors leave the plug-in running but Disabled, with one generic status line
@@ -343,19 +342,19 @@ namespace Dravonor.Synapse.Agent.Generics
             {
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.OpenStudy) && t.IsValid))
                 {
-                    Agent.MessageHandler.UnListen<string, string, string>(OnDictateStudy, "Dcm.ExternalIntegration.DictateStudies");
+                    Agent.MessageHandler.UnListen(OnDictateStudy, "Dcm.ExternalIntegration.DictateStudies");
                 }
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.OpenStudy) && t.IsValid) || supportSwitch)
                 {
-                    Agent.MessageHandler.UnListen<string, string, string>(OnOpenStudy, "Dcm.ExternalIntegration.OpenStudies");
+                    Agent.MessageHandler.UnListen(OnOpenStudy, "Dcm.ExternalIntegration.OpenStudies");
                 }
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.CloseStudy) && t.IsValid))
                 {
-                    Agent.MessageHandler.UnListen<string, string, string>(OnCloseStudy, "Dcm.ExternalIntegration.CloseStudies");
+                    Agent.MessageHandler.UnListen(OnCloseStudy, "Dcm.ExternalIntegration.CloseStudies");
                 }
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.ComparisonsChanged)))
                 {
-                    Agent.MessageHandler.UnListen<string, string, string>(OnSetComparisons, "Dcm.ExternalIntegration.SetComparisons");
+                    Agent.MessageHandler.UnListen(OnSetComparisons, "Dcm.ExternalIntegration.SetComparisons");
                 }
             }
             else
@@ -364,43 +363,43 @@ namespace Dravonor.Synapse.Agent.Generics
                 {
                     if (templateInfoList.Any(t => (t.Type.Equals(TemplateType.OpenStudy) || t.Type.Equals(TemplateType.CloseStudy)) && t.IsValid))
                     {
-                        Agent.MessageHandler.UnListen<string>(OnInvokePlugInNoModality, "Dcm.ExternalIntegration.InvokePlugIn");
+                        Agent.MessageHandler.UnListen(OnInvokePlugInNoModality, "Dcm.ExternalIntegration.InvokePlugIn");
                     }
                 }
                 else
                 {
                     if (templateInfoList.Any(t => t.Type.Equals(TemplateType.OpenStudy) && t.IsValid) || supportSwitch)
                     {
-                        Agent.MessageHandler.UnListen<string>(OnOpenStudyNoModality, "Dcm.ExternalIntegration.OpenStudies");
+                        Agent.MessageHandler.UnListen(OnOpenStudyNoModality, "Dcm.ExternalIntegration.OpenStudies");
                     }
                     if (templateInfoList.Any(t => t.Type.Equals(TemplateType.CloseStudy) && t.IsValid))
                     {
-                        Agent.MessageHandler.UnListen<string>(OnCloseStudyNoModality, "Dcm.ExternalIntegration.CloseStudies");
+                        Agent.MessageHandler.UnListen(OnCloseStudyNoModality, "Dcm.ExternalIntegration.CloseStudies");
                     }
                 }
                 if (templateInfoList.Any(t => t.Type.Equals(TemplateType.ComparisonsChanged)))
                 {
-                    Agent.MessageHandler.UnListen<string>(OnSetComparisonsNoModality, "Dcm.ExternalIntegration.SetComparisons");
+                    Agent.MessageHandler.UnListen(OnSetComparisonsNoModality, "Dcm.ExternalIntegration.SetComparisons");
                 }
             }
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.LoggedIn)))
             {
-                Agent.MessageHandler.UnListen<string>(OnUserLoggedIn, "sso.user.loggedin");
+                Agent.MessageHandler.UnListen(OnUserLoggedIn, "sso.user.loggedin");
             }
 
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.LoggedOut)))
             {
-                Agent.MessageHandler.UnListen<string>(OnUserLoggedOut, "sso.user.loggedout");
+                Agent.MessageHandler.UnListen(OnUserLoggedOut, "sso.user.loggedout");
             }
 
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.StudyActive)))
             {
-                Agent.MessageHandler.UnListen<string>(OnStudyActive, "Dcm.ExternalIntegration.StudyActive");
+                Agent.MessageHandler.UnListen(OnStudyActive, "Dcm.ExternalIntegration.StudyActive");
             }
 
             if (templateInfoList.Any(t => t.Type.Equals(TemplateType.KeyImage) && t.IsValid))
             {
-                Agent.MessageHandler.UnListen<string>(OnImageTransfer, "Dcm.ExternalIntegration.ImageTransfer");
+                Agent.MessageHandler.UnListen(OnImageTransfer, "Dcm.ExternalIntegration.ImageTransfer");
             }
         }
 
@@ -432,7 +431,7 @@ namespace Dravonor.Synapse.Agent.Generics
         {
             // A Disabled plug-in is still reported as online, because its listeners stay
             // registered after template errors.
-            return FormatStatus(Status == PlugInStatus.Activated || Status == PlugInStatus.Disabled);
+            return FormatStatus(Status == PlugInStatus.Ready || Status == PlugInStatus.Disabled);
         }
 
         private dynamic FormatStatus(bool online)
@@ -501,7 +500,7 @@ namespace Dravonor.Synapse.Agent.Generics
             // deserializing or rendering then fails.
             Agent.MessageHandler.SendMessageAsync(json, "sso.user.loggedin_ack");
             // Falls back to an empty template name when no login template is configured.
-            var templateName = templateInfoList.Where(t => t.Type == TemplateType.LoggedIn).FirstOr(new TemplateInfo
+            var templateName = templateInfoList.FirstOr(t => t.Type == TemplateType.LoggedIn, new TemplateInfo
             {
                 IsValid = true,
                 Name = "",
@@ -519,7 +518,7 @@ namespace Dravonor.Synapse.Agent.Generics
 
             string json = JsonConvert.SerializeObject(status);
             Agent.MessageHandler.SendMessageAsync(json, "sso.user.loggedout_ack");
-            var templateName = templateInfoList.Where(t => t.Type == TemplateType.LoggedOut).FirstOr(new TemplateInfo
+            var templateName = templateInfoList.FirstOr(t => t.Type == TemplateType.LoggedOut, new TemplateInfo
             {
                 IsValid = true,
                 Name = "",
@@ -537,7 +536,7 @@ namespace Dravonor.Synapse.Agent.Generics
 
             string json = JsonConvert.SerializeObject(status);
             Agent.MessageHandler.SendMessageAsync(json, "Dcm.ExternalIntegration.StudyActive_ACK");
-            var templateName = templateInfoList.Where(t => t.Type == TemplateType.StudyActive).FirstOr(new TemplateInfo
+            var templateName = templateInfoList.FirstOr(t => t.Type == TemplateType.StudyActive, new TemplateInfo
             {
                 IsValid = true,
                 Name = "",
@@ -555,7 +554,7 @@ namespace Dravonor.Synapse.Agent.Generics
 
             string json = JsonConvert.SerializeObject(status);
             Agent.MessageHandler.SendMessageAsync(json, "Dcm.ExternalIntegration.ImageTransferAck");
-            var templateName = templateInfoList.Where(t => t.Type == TemplateType.KeyImage).FirstOr(new TemplateInfo
+            var templateName = templateInfoList.FirstOr(t => t.Type == TemplateType.KeyImage, new TemplateInfo
             {
                 IsValid = true,
                 Name = "",
@@ -583,7 +582,7 @@ namespace Dravonor.Synapse.Agent.Generics
 
             string json = JsonConvert.SerializeObject(status);
             Agent.MessageHandler.SendMessageAsync(json, "Dcm.ExternalIntegration.SetComparisons_ACK");
-            var templateName = templateInfoList.Where(t => t.Type == TemplateType.ComparisonsChanged).FirstOr(new TemplateInfo
+            var templateName = templateInfoList.FirstOr(t => t.Type == TemplateType.ComparisonsChanged, new TemplateInfo
             {
                 IsValid = true,
                 Name = "",
@@ -692,7 +691,7 @@ namespace Dravonor.Synapse.Agent.Generics
             Agent.MessageHandler.SendMessageAsync(json, ack);
             // Falls back to an empty template name when the open template is absent, as happens
             // when only the switch template enabled this topic.
-            PersistData(studyData, templateInfoList.Where(t => t.Type == TemplateType.OpenStudy).FirstOr(new TemplateInfo
+            PersistData(studyData, templateInfoList.FirstOr(t => t.Type == TemplateType.OpenStudy, new TemplateInfo
             {
                 IsValid = true,
                 Name = "",

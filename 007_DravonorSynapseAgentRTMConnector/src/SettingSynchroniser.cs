@@ -1,7 +1,7 @@
 namespace Dravonor.Synapse.Agent.RTMConnector
 {
     using System.Collections.Generic;
-    using Helper.Model;
+    using Dravonor.Synapse.Helper.Model;
     using Dravonor.Synapse.Agent.PlugIn.Models;
     using Dravonor.Synapse.Agent.PlugIn.Interfaces;
     using Dravonor.Synapse.Agent.RTMConnector.Configuration;

@@ -110,7 +110,7 @@ namespace Dravonor.Synapse.Agent.WindowsManager
 		{
 			
 			WindowInfo window = windows.Find(item => item.Id == id);
-			if (window == null)
+			if (window.Id == null)
 				return;
 			
 			desktop.MoveWindow(hWnd, window.Position.Monitor, (uint)window.Position.ShowCmd, new Point(window.Position.Rect.Left, window.Position.Rect.Top),
@@ -276,7 +276,7 @@ namespace Dravonor.Synapse.Agent.WindowsManager
 			if (string.IsNullOrEmpty(windowTitle.Title))
 				return;
 			var handler = IntPtr.Zero;
-			if (windowTitle.TitleType == WindowTitleType.FullTitle)
+			if (windowTitle.TitleType == WindowTitleType.Literal)
 
             {
 	            List<IntPtr>

@@ -12,6 +12,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Cursor = System.Windows.Forms.Cursor;
 
 namespace Dravonor.Synapse.Agent.Desktop
 {

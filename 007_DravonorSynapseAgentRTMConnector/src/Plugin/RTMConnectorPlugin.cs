@@ -3,7 +3,6 @@ using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
 using Dravonor.Synapse.Agent.RTMConnector.Configuration;
 using Dravonor.Synapse.Agent.RTMConnector.WebSockets;
-using Dravonor.Synapse.Helper.Logger;
 using Dravonor.Synapse.Helper.Model;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -11,7 +10,6 @@ using System.ComponentModel.Composition;
 using System.Dynamic;
 using System.Linq;
 using System.Threading.Tasks;
-using Dravonor.Synapse.XAML.Tools;
 
 namespace Dravonor.Synapse.Agent.RTMConnector.Plugin
 {
@@ -25,7 +23,7 @@ namespace Dravonor.Synapse.Agent.RTMConnector.Plugin
         public RTMConnectorPlugin(IAgent agent, string instanceName, ISet<string> namespaces = null) : base(agent, instanceName, namespaces)
         {
             Logger.LogInformation("Initializing RealtimeMedicalPlugin...");
-            Status = PlugInStatus.Configured;
+            Status = PlugInStatus.NotReady;
         }
 
         public void OnOpenStudies(string jsonObj)
@@ -143,12 +141,12 @@ namespace Dravonor.Synapse.Agent.RTMConnector.Plugin
                     "Dcm.ExternalIntegration.CloseStudies");
                 SettingSynchroniser.Register(this, ContractName, InstanceName);
                 // Online status is only announced once initialization succeeds. A failed start
-                // leaves the plug-in in ConnectError with no listeners.
+                // leaves the plug-in in Error with no listeners.
                 SendStatus(online: true);
             }
             else
             {
-                Status = PlugInStatus.ConnectError;
+                Status = PlugInStatus.Error;
             }
         }
 
@@ -162,26 +160,26 @@ namespace Dravonor.Synapse.Agent.RTMConnector.Plugin
             SendStatus(online: false);
             SettingSynchroniser.Unregister(ContractName, InstanceName);
             Logger.Flush();
-            Status = PlugInStatus.Disconnected;
+            Status = PlugInStatus.Stopping;
             CommunicationFacade.Instance.Shutdown();
             Agent.MessageHandler.UnListen(OnOpenStudies,
                 "Dcm.ExternalIntegration.OpenStudies");
             Agent.MessageHandler.UnListen(OnCloseStudies,
                 "Dcm.ExternalIntegration.CloseStudies");
-            Status = PlugInStatus.Terminated;
+            Status = PlugInStatus.Stopped;
         }
 
         private void SendStatus(bool online)
         {
             string statusJson = JsonConvert.SerializeObject(FormatStatus(online));
-            Agent.SendStatus(statusJson, StatusScope.Global, true);
+            Agent.SendStatus(statusJson, StatusScope.System, true);
         }
 
         protected override object GetPlugInStatusInfo()
         {
-            // Configured counts as online, since the constructor sets that state before
+            // NotReady counts as online, since the constructor sets that state before
             // activation.
-            return FormatStatus(Status == PlugInStatus.Configured || Status == PlugInStatus.Active);
+            return FormatStatus(Status == PlugInStatus.NotReady || Status == PlugInStatus.Ready);
         }
 
         private object FormatStatus(bool online)

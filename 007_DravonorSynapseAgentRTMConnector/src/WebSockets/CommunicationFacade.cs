@@ -6,7 +6,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Dravonor.Synapse.Agent.RTMConnector.Configuration;
-using Dravonor.Synapse.Agent.RTMConnector.Events;
 using Microsoft.Win32;
 using WatsonWebsocket;
 

@@ -1,9 +1,9 @@
-using Dravonor.Zaldatra.Agent.Helper;
-using Dravonor.Zaldatra.Agent.PlugIn;
-using Dravonor.Zaldatra.Agent.PlugIn.Helper;
-using Dravonor.Zaldatra.Agent.PlugIn.Interfaces;
-using Dravonor.Zaldatra.Helper.Model;
-using Dravonor.Zaldatra.XAML;
+using Dravonor.Synapse.Agent.Helper;
+using Dravonor.Synapse.Agent.PlugIn;
+using Dravonor.Synapse.Agent.PlugIn.Helper;
+using Dravonor.Synapse.Agent.PlugIn.Interfaces;
+using Dravonor.Synapse.Helper.Model;
+using MessageBox = Dravonor.Synapse.XAML.MessageBox;
 using RazorEngine.Templating;
 using System;
 using System.Collections.Generic;
@@ -14,11 +14,11 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using ModelPlugInSettings = Dravonor.Zaldatra.Helper.Model.PlugInSettings;
-using ModelPlugInInfo = Dravonor.Zaldatra.Agent.PlugIn.Models.PlugInInfo;
-using mm = Dravonor.Zaldatra.Agent.PlugIn.Models;
+using ModelPlugInSettings = Dravonor.Synapse.Helper.Model.PlugInSettings;
+using ModelPlugInInfo = Dravonor.Synapse.Agent.PlugIn.Models.PlugInInfo;
+using mm = Dravonor.Synapse.Agent.PlugIn.Models;
 
-namespace Dravonor.Zaldatra.Agent.Generics
+namespace Dravonor.Synapse.Agent.Generics
 {
     [PlugInContract("Cmd", "Executable")]
     class CmdPlugIn : TemplatePlugin, IPlugIn, IPlugInConfiguration
@@ -28,8 +28,8 @@ namespace Dravonor.Zaldatra.Agent.Generics
 
         /// <summary>
         /// Each event needs both a template and a command, or neither. A mismatch is reported, and
-        /// if no templates are left the status becomes ConfigurationError. Otherwise the status
-        /// stays Enabled, so the events that are still complete keep working.
+        /// if no templates are left the status becomes Error. Otherwise the status
+        /// stays ReadyWithSomeErrors, so the events that are still complete keep working.
         /// </summary>
         protected override void SetDistinctInstanceConfig(object settings)
         {
@@ -76,7 +76,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
             // Status changes only when at least one event is mismatched, so a fully consistent
             // configuration leaves the status the base class set.
             if (counterErrors > 0)
-                Status = templateInfoList.Count > 0 ? mm.PlugInStatus.Enabled : mm.PlugInStatus.ConfigurationError;
+                Status = templateInfoList.Count > 0 ? mm.PlugInStatus.ReadyWithSomeErrors : mm.PlugInStatus.Error;
         }
 
         /// <summary>
@@ -105,8 +105,8 @@ namespace Dravonor.Zaldatra.Agent.Generics
                 validOpenStudy = false;
                 AddStatusDetail(string.Format(Agent.I18N.Translate("ParamsInconsistent", "{0} parameters inconsistent."), "Open Study"));
                 Trace.TraceError("Open Study template in " + TypeDisplayName + " - " + InstanceName + " is misconfigured");
-                // Enabled, not an error status, so the other events of this instance stay active.
-                Status = mm.PlugInStatus.Enabled;
+                // ReadyWithSomeErrors, not an error status, so the other events of this instance stay active.
+                Status = mm.PlugInStatus.ReadyWithSomeErrors;
             }
 
             var validCloseStudy = ValidatePath(settings.CloseStudyCommand, "CloseStudies");
@@ -125,7 +125,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
                 validCloseStudy = false;
                 AddStatusDetail(string.Format(Agent.I18N.Translate("ParamsInconsistent", "{0} parameters inconsistent."), "Close Study"));
                 Trace.TraceError("Close Study template in " + TypeDisplayName + " - " + InstanceName + " is misconfigured");
-                Status = mm.PlugInStatus.Enabled;
+                Status = mm.PlugInStatus.ReadyWithSomeErrors;
             }
 
             var validLogin = ValidatePath(settings.LoggedInCommand, "LogIn");
@@ -144,7 +144,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
                 validLogin = false;
                 AddStatusDetail(string.Format(Agent.I18N.Translate("ParamsInconsistent", "{0} parameters inconsistent."), "Login Path"));
                 Trace.TraceError("Login template in " + TypeDisplayName + " - " + InstanceName + " is misconfigured");
-                Status = mm.PlugInStatus.Enabled;
+                Status = mm.PlugInStatus.ReadyWithSomeErrors;
             }
 
             var validLogout = ValidatePath(settings.LoggedOutCommand, "LogOut");
@@ -163,7 +163,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
                 validLogout = false;
                 AddStatusDetail(string.Format(Agent.I18N.Translate("ParamsInconsistent", "{0} parameters inconsistent."), "Logout Path"));
                 Trace.TraceError("Logout template in " + TypeDisplayName + " - " + InstanceName + " is misconfigured");
-                Status = mm.PlugInStatus.Enabled;
+                Status = mm.PlugInStatus.ReadyWithSomeErrors;
             }
 
             var validKeyImage = ValidatePath(settings.KeyImageCommand, "Key Image");
@@ -182,7 +182,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
                 validKeyImage = false;
                 AddStatusDetail(string.Format(Agent.I18N.Translate("ParamsInconsistent", "{0} parameters inconsistent."), "Key Image"));
                 Trace.TraceError("Key Image template in " + TypeDisplayName + " - " + InstanceName + " is misconfigured");
-                Status = mm.PlugInStatus.Enabled;
+                Status = mm.PlugInStatus.ReadyWithSomeErrors;
             }
 
             // One valid event is enough to activate. When every event is invalid an exception is
@@ -206,7 +206,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
                 {
                     AddStatusDetail(string.Format(Agent.I18N.Translate("TemplatePathMisconfigured", "{0} path is misconfigured"), path));
                     Trace.TraceError(path + " path in " + TypeDisplayName + " - " + InstanceName + " is misconfigured");
-                    Status = mm.PlugInStatus.Enabled;
+                    Status = mm.PlugInStatus.ReadyWithSomeErrors;
                     return false;
                 }
 
@@ -216,7 +216,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
                 {
                     AddStatusDetail(string.Format(Agent.I18N.Translate("TemplatePathIsFolder", "{0} path should contain an existing folder but cannot be an existing folder"), path));
                     Trace.TraceError(path + " path in " + TypeDisplayName + " - " + InstanceName + " should contain an existing folder but cannot be an existing folder");
-                    Status = mm.PlugInStatus.Enabled;
+                    Status = mm.PlugInStatus.ReadyWithSomeErrors;
                     return false;
                 }
 
@@ -229,7 +229,7 @@ namespace Dravonor.Zaldatra.Agent.Generics
                     // user to close the warning.
                     Agent.MessageBox.ShowAsync(message, Agent.I18N.Translate("CmdNotFoundTitle", "File Not Found"), MessageBox.Buttons.OK, MessageBox.Icons.Warning, MessageBox.Styles.TopMost);
                     Trace.TraceError(message);
-                    Status = mm.PlugInStatus.Enabled;
+                    Status = mm.PlugInStatus.ReadyWithSomeErrors;
                     return false;
                 }
                 return true;
