@@ -2,11 +2,9 @@ using System;
 using System.ComponentModel.Composition;
 using System.IO;
 
-using Dravonor.Synapse.Agent.Utils;
 using Dravonor.Synapse.Agent.PlugIn;
 
 using Dravonor.Synapse.Agent.DicomTransfer.Models;
-using Dravonor.Synapse.Agent.DicomTransfer.Helpers;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

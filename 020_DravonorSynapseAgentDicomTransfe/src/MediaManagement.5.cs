@@ -10,6 +10,7 @@ using System.ComponentModel.Composition;
 using System.Dynamic;
 using System.IO;
 using System.Net.Http;
+using IdentityModel.Client;
 using Dravonor.Synapse.Std.Api.Helper;
 using System.Threading.Tasks;
 
@@ -165,7 +166,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                             string strItemLowerCase = item.ToLower();
                             // Skips shell and web-server files, and skips the marker file, which
                             // was already written by CopySynAddMediaContFile.
-                            if (strItemLowerCase.EndsWith("thumbs.db") || strItemLowerCase.EndsWith("web.config") || strItemLowerCase.EndsWith(STR_SYNADDMEDIA_FILE))
+                            if (strItemLowerCase.EndsWith("thumbs.db") || strItemLowerCase.EndsWith("web.config") || strItemLowerCase.EndsWith(STR_SYNADDMEDIA_FILE.ToLower()))
                             {
                                 continue;
                             }

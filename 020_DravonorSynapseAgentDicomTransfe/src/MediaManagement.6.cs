@@ -93,10 +93,10 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                         m_oProps.IsPDI = oMsg.Value<bool>("buildInRoot");
                         // just in case the enum is wrong
                         MediaFileSetProperties.MediaOutputFormat oFormat = (MediaFileSetProperties.MediaOutputFormat)oMsg.Value<ulong>("outputFormat");
-                        // Zero, SAME_AS_SOURCE and any value the enum check rejects all fall back
+                        // Zero, CREATE_AS_IS (same as source) and any value the enum check rejects all fall back
                         // to lossless JPEG, so OutputFormat never keeps an undefined value or the
                         // source-format choice.
-                        if (!MediaFileSetProperties.IsValidOutputFormat(oFormat) || (oFormat == MediaFileSetProperties.MediaOutputFormat.SAME_AS_SOURCE))
+                        if (!MediaFileSetProperties.IsValidOutputFormat(oFormat) || (oFormat == MediaFileSetProperties.MediaOutputFormat.CREATE_AS_IS))
                         {
                             oFormat = MediaFileSetProperties.MediaOutputFormat.CREATE_AS_JPEG_LOSSLESS;
                         }
@@ -128,7 +128,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                 strMsg = string.Format(STR_USER_SET_SELECTION_EXCEPTION, e.ToString(), "\n");
                 LogMessage(strMsg);
                 // attempt to log the last SynapseMediaManagement error
-                strMsg = m_oSMEx.GetLastErrorMessage();
+                strMsg = m_oSMEx?.GetLastErrorMessage() ?? "";
                 if (strMsg != "")
                 {
                     LogMessage(strMsg);
@@ -250,7 +250,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                 // passed back as is.
                 if (!strResp.StartsWith("{") && string.IsNullOrEmpty(strResp))
                 {
-                    strResp = string.Format(STR_SET_CULTURE_FAILED, strNewCulture);
+                    strResp = string.Format(STR_SET_CULTURE_FAILED, strNewCulture, "\"");
                 }
             }
             catch (Exception e)
@@ -258,7 +258,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                 // The message keeps only the exception text, not the stack trace, together with
                 // the culture that was requested.
                 LogMessage(string.Format(STR_SET_CULTURE_EXCEPTION, new Object[] { strNewCulture, "\n", e.Message, "\"" }));
-                strResp = string.Format(STR_SET_CULTURE_FAILED, strNewCulture);
+                strResp = string.Format(STR_SET_CULTURE_FAILED, strNewCulture, "\"");
             }
             return strResp;
         }

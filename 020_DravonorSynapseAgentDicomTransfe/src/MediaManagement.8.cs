@@ -107,8 +107,8 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                     bWroteMediaFileset ? "true" : "false",
                     m_oProps.IsOpticalDisc ? "true" : "false",
                     GetCurrentLength(),
-                    uiFileSetsToProcess,
                     GetTotalMediaFilesets(),
+                    GetCurrentMediaFileset(),
                     EscapeJson(GetLocalizedString(strProgress, "")),
                     EscapeJson(strSmhMessage));
 

@@ -3,10 +3,7 @@ using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Helper;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Helper.Model;
-using Dravonor.Synapse.MediaManagementEx;
 using Dravonor.Synapse.Std.Api.Helper;
-using Dravonor.Synapse.Std.Api.Helper.DicomApi;
-using Dravonor.Synapse.StdUserIdentity;
 using Newtonsoft.Json;
 using System;
 using System.IO;
@@ -392,7 +389,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
         Retention m_eRetention = DEFAULT_RETENTION;
 
         MediaFileSetProperties m_oProps;
-        object m_oSMEx;
+        dynamic m_oSMEx;
         IAgent m_oAgent;
 
         studySelection m_oSelections;

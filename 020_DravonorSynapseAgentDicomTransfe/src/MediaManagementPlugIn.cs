@@ -8,13 +8,12 @@ using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.DicomTransfer.Models;
 using Dravonor.Synapse.Std.Api.Helper;
-using Dravonor.Synapse.Std.Api.Core;
 using Newtonsoft.Json;
 using System.Net;
 using System.Net.Http;
 using Dravonor.Synapse.Helper;
 using System.Net.Http.Headers;
-using Thinktecture.IdentityModel.Client;
+using IdentityModel.Client;
 
 #endregion
 
@@ -448,9 +447,9 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
 
         protected override object GetPlugInStatusInfo()
         {
-            // RunningWithErrors is still reported as online; only the other states are reported as
+            // ReadyWithSomeErrors is still reported as online; only the other states are reported as
             // offline.
-            return FormatStatus(Status == Dravonor.Synapse.Agent.PlugIn.Models.PlugInStatus.Running || Status == Dravonor.Synapse.Agent.PlugIn.Models.PlugInStatus.RunningWithErrors);
+            return FormatStatus(Status == Dravonor.Synapse.Agent.PlugIn.Models.PlugInStatus.Ready || Status == Dravonor.Synapse.Agent.PlugIn.Models.PlugInStatus.ReadyWithSomeErrors);
         }
 
         private object FormatStatus(bool online)

@@ -18,7 +18,7 @@ using System.Xml.Linq;
 
 namespace Dravonor.Synapse.Agent.Epic
 {
-    [PlugInContract(Name: @"Epic", DisplayName: @"Epic")]
+    [PlugInContract(contractName: @"Epic", typeDisplayName: @"Epic")]
     // ReSharper disable once ClassNeverInstantiated.Global
     internal class EpicPlugIn : TemplatePlugInBase, IPlugIn, IPlugInConfiguration, IFileWatcher
     {
@@ -201,7 +201,7 @@ namespace Dravonor.Synapse.Agent.Epic
             else if (writerError || readerError)
             {
                 // active
-                Status = PlugInStatus.HasWarning;
+                Status = PlugInStatus.ReadyWithSomeErrors;
             }
         }
         protected override void StopPlugIn()
@@ -327,7 +327,7 @@ namespace Dravonor.Synapse.Agent.Epic
             if (readerError)
             {
                 // active
-                Status = PlugInStatus.HasWarning;
+                Status = PlugInStatus.ReadyWithSomeErrors;
             }
             // The writer needs a path and all four writer templates. Each template is bound to the
             // model type its handler passes to PersistData.
@@ -415,7 +415,7 @@ namespace Dravonor.Synapse.Agent.Epic
                 Trace.TraceError($"Error initializing {DisplayName} writer, confituration not complete");
             }
             // The final status combines both sides: both off gives Error, one off gives
-            // HasWarning.
+            // ReadyWithSomeErrors.
             if (writerError)
             {
                 if (readerError)
@@ -426,7 +426,7 @@ namespace Dravonor.Synapse.Agent.Epic
                 else
                 {
                     // active
-                    Status = PlugInStatus.HasWarning;
+                    Status = PlugInStatus.ReadyWithSomeErrors;
                 }
             }
         }
@@ -921,7 +921,7 @@ namespace Dravonor.Synapse.Agent.Epic
             {
                 string encryptedFileContent = string.Empty;
                 Trace.TraceInformation($"Epic writer, {action} writing file {fileName} using {settings.EncryptionAlgorithm.ToString()}");
-                // AES256_HMAC and any unlisted value share the default branch.
+                // AES256HMAC and any unlisted value share the default branch.
                 switch (settings.EncryptionAlgorithm)
                 {
                     case EncryptionAlgorithm.AES128:
@@ -930,7 +930,7 @@ namespace Dravonor.Synapse.Agent.Epic
                     case EncryptionAlgorithm.AES256:
                         encryptedFileContent = EpicCrypto.EpicAes256EncryptIVWithKey(fileContent, settings.EncryptionKey);
                         break;
-                    case EncryptionAlgorithm.AES256_HMAC:
+                    case EncryptionAlgorithm.AES256HMAC:
                     default:
                         encryptedFileContent = EpicCrypto.EpicAes256HMACEncryptIVWithKey(fileContent, settings.EncryptionKey);
                         break;
@@ -957,7 +957,7 @@ namespace Dravonor.Synapse.Agent.Epic
         protected override object GetPlugInStatusInfo()
         {
             // A plug-in with warnings still reports itself online, because one side is working.
-            return this.FormatStatus(Status == PlugInStatus.Running || Status == PlugInStatus.HasWarning);
+            return this.FormatStatus(Status == PlugInStatus.Ready || Status == PlugInStatus.ReadyWithSomeErrors);
         }
 
         private object FormatStatus(bool online)

@@ -79,9 +79,8 @@ namespace Dravonor.Synapse.Agent.Epic
 
         private static EpicSettings GetSettings()
         {
-            // Blocks on the settings task; saveIfNotExist is false, so nothing is written when no
-            // settings are stored.
-            EpicSettings epicSettings = (EpicSettings)Agent.EnterpriseSession.Settings.GetModeledPlugInSettings("Epic", typeof(EpicSettings), saveIfNotExist: false).Result;
+            // Blocks on the settings task; refresh is false, so no refresh is forced.
+            EpicSettings epicSettings = (EpicSettings)Agent.EnterpriseSession.Settings.GetModeledPlugInSettings("Epic", typeof(EpicSettings), refresh: false).Result;
 
             foreach (EpicInstanceSettings epicInstanceSettings in epicSettings.Applications)
             {

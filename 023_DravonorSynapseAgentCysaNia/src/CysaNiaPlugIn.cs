@@ -82,7 +82,7 @@ namespace Dravonor.Synapse.Agent.CysaNia
 
             if (!correctConfiguration)
             {
-                this.Status = PlugInStatus.InvalidConfiguration;
+                this.Status = PlugInStatus.Error;
                 return;
             }
             // The version-independent ProgID is tried first with errors swallowed; only the
@@ -138,12 +138,12 @@ namespace Dravonor.Synapse.Agent.CysaNia
             
 
             var data = JsonConvert.SerializeObject(FormatStatus(online));
-            Agent.SendStatus(data, Dravonor.Synapse.Agent.PlugIn.Interfaces.StatusScope.Instance, true);
+            Agent.SendStatus(data, Dravonor.Synapse.Agent.PlugIn.Interfaces.StatusScope.Single, true);
         }
 
         protected override object GetPlugInStatusInfo()
         {
-            return FormatStatus(Status == PlugInStatus.Active || Status == PlugInStatus.Working);
+            return FormatStatus(Status == PlugInStatus.Ready);
         }
 
         private object FormatStatus(bool online)
@@ -204,9 +204,7 @@ namespace Dravonor.Synapse.Agent.CysaNia
                         // Aggregate throws on an empty, non-null Studies list, before any
                         // acknowledgement is sent.
                         ack.AccessionNumbers = data.Studies != null ? data.Studies.Select(study => study.AccessionNumber).Aggregate((a, b) => a + "," + b) : "";
-                        // The acknowledgement carries "CloseStudy" although the requested action
-                        // was "OpenStudy".
-                        ack.Action = "CloseStudy";
+                        ack.Action = "OpenStudy";
                         
 
                         var ackMessage = JsonConvert.SerializeObject(ack);
