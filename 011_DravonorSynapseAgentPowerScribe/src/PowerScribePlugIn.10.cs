@@ -22,7 +22,7 @@ using Dravonor.Synapse.Agent.PowerScribe.Interfaces;
 
 namespace Dravonor.Synapse.Agent.PowerScribe
 {
-    internal partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IDisposable, IPlugInConfiguration, IPlugInConfigurationSync, IFileWatcher
+    internal partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IDisposable, IPlugInConfiguration, IPlugInConfigurationSync, Interfaces.IFileWatcher
     {
         /// <summary>
         /// Retrieves a value from the Windows Registry. No elevation is required.

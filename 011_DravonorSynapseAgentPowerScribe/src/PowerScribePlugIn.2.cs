@@ -2,8 +2,6 @@ using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
 using Dravonor.Synapse.Helper.Model;
-using Dravonor.Synapse.Helper.Service.PowerScribe;
-using Dravonor.Synapse.Helper.Utility;
 using Dravonor.Synapse.Win32;
 using Newtonsoft.Json;
 using System;
@@ -45,7 +43,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                 this.Agent.MessageHandler.SendMessageAsync(message, "Dcm.DictationAPI.UserLoggedInStatus", 0);
             }
         }
-        private void SendStatus(bool online, Dravonor.Synapse.Agent.PlugIn.Interfaces.StatusScope scope = StatusScope.None, bool async = true)
+        private void SendStatus(bool online, Dravonor.Synapse.Agent.PlugIn.Interfaces.StatusScope scope = StatusScope.Single, bool async = true)
         {
             string message = JsonConvert.SerializeObject(FormatStatus(online, false));
             this.Agent.SendStatus(message, scope, async);
@@ -53,7 +51,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
         /// <summary>
         /// Same as SendStatus except FormatStatus receives true as its second argument.
         /// </summary>
-        private void SendNoAccStatus(bool online, Dravonor.Synapse.Agent.PlugIn.Interfaces.StatusScope scope = StatusScope.None, bool async = true)
+        private void SendNoAccStatus(bool online, Dravonor.Synapse.Agent.PlugIn.Interfaces.StatusScope scope = StatusScope.Single, bool async = true)
         {
             string message = JsonConvert.SerializeObject(FormatStatus(online, true));
             this.Agent.SendStatus(message, scope, async);
@@ -61,15 +59,15 @@ namespace Dravonor.Synapse.Agent.PowerScribe
 
         private bool GetPlugInOnlineStatus()
         {
-            return (this.Status == PlugInStatus.AttentionRequired || this.Status == PlugInStatus.Running);
+            return (this.Status == PlugInStatus.ReadyWithSomeErrors || this.Status == PlugInStatus.Ready);
         }
 
         /// <summary>
-        /// Counts AttentionRequired as online, using the same rule as GetPlugInOnlineStatus.
+        /// Counts ReadyWithSomeErrors as online, using the same rule as GetPlugInOnlineStatus.
         /// </summary>
         protected override object GetPlugInStatusInfo()
         {
-            return FormatStatus((this.Status == PlugInStatus.AttentionRequired || this.Status == PlugInStatus.Running), false);
+            return FormatStatus((this.Status == PlugInStatus.ReadyWithSomeErrors || this.Status == PlugInStatus.Ready), false);
         }
     }
 }

@@ -14,7 +14,7 @@ using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Newtonsoft.Json;
 using Dravonor.Synapse.Agent.PowerScribe.Models;
 using Dravonor.Synapse.Helper.Model;
-using Dravonor.Synapse.XAML;
+using MessageBox = Dravonor.Synapse.XAML.MessageBox;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.ServiceModel;
@@ -25,7 +25,7 @@ using Dravonor.Synapse.Helper;
 
 namespace Dravonor.Synapse.Agent.PowerScribe
 {
-    partial class PowerScribePlugIn : TemplatePlugInBase, IFileWatcher
+    partial class PowerScribePlugIn : TemplatePlugInBase, Interfaces.IFileWatcher
     {
         private dynamic FormatStatus(bool online, bool clearAcc = false)
         {
@@ -118,13 +118,13 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     {
                         switch (closeData.ClosingType)
                         {
-                            case ReportClosingType.Complete:
+                            case ReportClosingType.Sign:
                                 CloseReport(true, false, userType);
                                 break;
 
                             case ReportClosingType.ReviewComplete:
                                 // Attending users get the second flag set to true. Residents are
-                                // handled like Complete. Any other user type gets a warning
+                                // handled like Sign. Any other user type gets a warning
                                 // instead, and the report stays open.
                                 if (userType == DictationUserType.Attending)
                                 {
@@ -141,7 +141,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                                 }
                                 break;
 
-                            case ReportClosingType.SaveReport:
+                            case ReportClosingType.Draft:
                                 // The report is saved first, then closed with both flags false.
                                 SaveReport(false);
                                 CloseReport(false, false, userType);

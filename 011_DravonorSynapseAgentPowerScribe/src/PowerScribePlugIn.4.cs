@@ -4,7 +4,6 @@ using Dravonor.Synapse.Agent.PlugIn.Models;
 using Dravonor.Synapse.Agent.PowerScribe.Interfaces;
 using Dravonor.Synapse.Helper;
 using Dravonor.Synapse.Helper.Model;
-using Dravonor.Synapse.Helper.Proxy;
 using Dravonor.Synapse.RadPortal;
 using Dravonor.Synapse.XAML;
 using Microsoft.Win32;
@@ -22,7 +21,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
     /// <summary>
     /// PowerScribe PlugIn class.
     /// </summary>
-    internal partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IDisposable, IPlugInConfiguration, IPlugInConfigurationSync, IFileWatcher
+    internal partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IDisposable, IPlugInConfiguration, IPlugInConfigurationSync, Interfaces.IFileWatcher
     {
         /// <summary>
         /// Forwards the comparison studies selected in the viewer to the dictation system

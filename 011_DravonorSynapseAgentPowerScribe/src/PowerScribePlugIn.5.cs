@@ -3,7 +3,6 @@ using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Helper;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PowerScribe.Interfaces;
-using Dravonor.Synapse.Helper.Connector;
 using Dravonor.Synapse.Helper.Model;
 using Newtonsoft.Json;
 using Nuance.RadWhere;
@@ -25,7 +24,7 @@ using System.Xml.Serialization;
 
 namespace Dravonor.Synapse.Agent.PowerScribe
 {
-    internal partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IDisposable, IPlugInConfiguration, IPlugInConfigurationSync, IFileWatcher
+    internal partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IDisposable, IPlugInConfiguration, IPlugInConfigurationSync, Interfaces.IFileWatcher
     {
         /// <summary>
         /// Fired when an ImageTransferRequest message is Received
@@ -47,7 +46,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                         {
                             RequestId = keyImage.RequestId,
                             Status = "Failure",
-                            ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.PluginNotConfigured,
+                            ErrorCode = (int)KeyImageErrorCode.PlugInNotConfigured,
                             ErrorText = errMsg
                         });
                         Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -62,7 +61,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                         {
                             RequestId = keyImage.RequestId,
                             Status = "Failure",
-                            ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.WorkstationNotConfigured,
+                            ErrorCode = (int)KeyImageErrorCode.WorkstationNotConfigured,
                             ErrorText = errMsg
                         });
                         Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -77,7 +76,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                         {
                             RequestId = keyImage.RequestId,
                             Status = "Failure",
-                            ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.NoStudyCurrentlyOpened,
+                            ErrorCode = (int)KeyImageErrorCode.NoStudyOpened,
                             ErrorText = errMsg
                         });
                         Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -105,7 +104,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                         {
                             RequestId = keyImage.RequestId,
                             Status = "Failure",
-                            ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.AccessionNumberDoesNotMatch,
+                            ErrorCode = (int)KeyImageErrorCode.AccessionNumberMismatch,
                             ErrorText = errMsg
                         });
                         Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -132,7 +131,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     {
                         RequestId = keyImage.RequestId,
                         Status = "Failure",
-                        ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.UnexpectedError,
+                        ErrorCode = (int)KeyImageErrorCode.UnexpectedError,
                         ErrorText = errMsg
                     });
                     Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -154,7 +153,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                         {
                             RequestId = keyImage.RequestId,
                             Status = "Failure",
-                            ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.DesktopAgentBusy,
+                            ErrorCode = (int)KeyImageErrorCode.Busy,
                             ErrorText = errMsg
                         });
                         Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -181,7 +180,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     {
                         RequestId = imageTransferRequestId,
                         Status = "Failure",
-                        ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.RequestTimeOut,
+                        ErrorCode = (int)KeyImageErrorCode.RequestTimeOut,
                         ErrorText = errMsg
                     });
                     Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -238,7 +237,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                             {
                                 RequestId = requestId,
                                 Status = "Failure",
-                                ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.HTTPRequestError,
+                                ErrorCode = (int)KeyImageErrorCode.HttpRequestError,
                                 ErrorText = errMsg
                             });
                             Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);
@@ -253,7 +252,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     {
                         RequestId = requestId,
                         Status = "Failure",
-                        ErrorCode = (int)KeyImageRequestStatus.ErrorCodes.UnexpectedError,
+                        ErrorCode = (int)KeyImageErrorCode.UnexpectedError,
                         ErrorText = errMsg
                     });
                     Agent.MessageHandler.SendMessageAsync(msgObj, "Dcm.DictationAPI.PowerScribe.ImageTransfer.Status", 0);

@@ -1,29 +1,22 @@
 using Commissure.PACSConnector;
 using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
-using Dravonor.Synapse.Agent.PowerScribe.File;
-using Dravonor.Synapse.Agent.PowerScribe.Helpers;
 using Dravonor.Synapse.Agent.PowerScribe.Interfaces;
 using Dravonor.Synapse.Agent.PowerScribe.Models;
 using Dravonor.Synapse.Helper;
-using Dravonor.Synapse.Helper.Extensions;
-using Dravonor.Synapse.Helper.IntegrationService;
-using Dravonor.Synapse.Helper.Messages;
 using Dravonor.Synapse.Helper.Model;
-using Dravonor.Synapse.Helper.Packages;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.Dynamic;
-using Nuance.IRadWhere;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
 namespace Dravonor.Synapse.Agent.PowerScribe
 {
-    partial class PowerScribePlugIn : TemplatePlugInBase, IFileWatcher
+    partial class PowerScribePlugIn : TemplatePlugInBase, Interfaces.IFileWatcher
     {
         public void OpenStudies(string modality, string procedure, string jsonObj, bool manualDictation)
         {
@@ -45,8 +38,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     Trace.TraceError($"PowerScribePlugIn.OnOpenStudies - failed due to NULL Accession number or RISOrder OrderID. Please check datasource configuration");
                     Agent.MessageHandler.SendMessageAsync(
                         "Failed to open study in PowerScribe because Accession or RISORderID is NULL or Empty.",
-                        "Dcm.DictationAPI.AccRISEmpty",
-                        Dravonor.Synapse.Helper.Messages.MessageSender.EnumSourceCategory.Rule);
+                        "Dcm.DictationAPI.AccRISEmpty");
                     return;
                 }
                 // We need to check if the studies that we receive here, are actually already open
@@ -107,8 +99,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
 
                         Agent.MessageHandler.SendMessageAsync(
                             message,
-                            manualDictation ? "Dcm.ExternalIntegration.DictateStudies_ACK" : "Dcm.ExternalIntegration.OpenStudies_ACK",
-                            Dravonor.Synapse.Helper.Messages.MessageSender.EnumSourceCategory.Rule);
+                            manualDictation ? "Dcm.ExternalIntegration.DictateStudies_ACK" : "Dcm.ExternalIntegration.OpenStudies_ACK");
 
                         // When the study is already open, ReportOpened is sent in place of opening
                         // a new report. The return still passes through the finally block, so the
@@ -128,8 +119,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
 
                             Agent.MessageHandler.SendMessageAsync(
                                messageReportOpen,
-                               "Dcm.DictationAPI.ReportOpened",
-                               Dravonor.Synapse.Helper.Messages.MessageSender.EnumSourceCategory.Rule);
+                               "Dcm.DictationAPI.ReportOpened");
                             return;
                         }
                         else
@@ -161,16 +151,14 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     Trace.TraceError("PowerScribePlugIn.OnOpenStudies failed to acquire the monitor, because previous OpenReport did not return yet");
                     Agent.MessageHandler.SendMessageAsync(
                         "Failed to start RadWhereCom PowerScribe because previous action did not return yet.",
-                        "Dcm.DictationAPI.DictationCannotStart",
-                       Dravonor.Synapse.Helper.Messages.MessageSender.EnumSourceCategory.Rule);
+                        "Dcm.DictationAPI.DictationCannotStart");
                 }
             }
             catch (Exception ex)
             {
                 Agent.MessageHandler.SendMessageAsync(
                     $"Error handling OnOpenStudies - {ex.Message}",
-                    "Dcm.DictationAPI.Error",
-                   Dravonor.Synapse.Helper.Messages.MessageSender.EnumSourceCategory.Rule);
+                    "Dcm.DictationAPI.Error");
                 Trace.TraceError($"Error handling OnOpenStudies - {ex.Message}");
             }
 

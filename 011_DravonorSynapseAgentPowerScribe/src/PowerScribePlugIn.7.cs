@@ -20,7 +20,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 
 namespace Dravonor.Synapse.Agent.PowerScribe {
-    internal partial class PowerScribePlugIn : TemplatePlugInBase, IFileWatcher {
+    internal partial class PowerScribePlugIn : TemplatePlugInBase, Interfaces.IFileWatcher {
         #region Private Methods
 
         /// <summary>

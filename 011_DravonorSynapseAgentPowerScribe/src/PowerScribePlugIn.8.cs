@@ -5,27 +5,21 @@ using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using Nuance.RadWhere;
 using Dravonor.Synapse.Agent.PlugIn;
-using Dravonor.Synapse.Agent.PlugIn.Messages;
 using Dravonor.Synapse.Helper.Model;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using System.ComponentModel.Composition;
 using System.Net.Http;
 using Dravonor.Synapse.Helper;
-using Dravonor.Synapse.Agent.PlugIn.Diagnostics;
 using System.Threading;
 using System.Windows;
 using Commissure.PACSConnector;
-using INativeRadWhere;
 using System.Management;
-using Dravonor.Synapse.RadPortal.Model;
-using AccountProperties = Dravonor.Synapse.RadPortal.Model.AccountProperties;
 using Dravonor.Synapse.Agent.PowerScribe.Models;
-using Dravonor.Synapse.Agent.PlugIn.Win32;
 using Dravonor.Synapse.Agent.PowerScribe.Interfaces;
 
 namespace Dravonor.Synapse.Agent.PowerScribe
 {
-    partial class PowerScribePlugIn : TemplatePlugInBase, IFileWatcher
+    partial class PowerScribePlugIn : TemplatePlugInBase, Interfaces.IFileWatcher
     {
         /// <summary>
         /// Completes the shutdown handling after PowerScribe has terminated or its process has ended.
@@ -135,7 +129,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                 this.openReportInvoked = false;
                 this.StartSendingAccessionNumber();
                 this.SetNonComparisons(accessionNumbers);
-                this.SendStatus(this.GetPlugInOnlineStatus(), StatusScope.AccessionNumber, true);
+                this.SendStatus(this.GetPlugInOnlineStatus(), StatusScope.Single, true);
             }
             catch (Exception ex)
             {
@@ -154,7 +148,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
             {
                 Trace.TraceInformation(string.Format("RadWhereCom Report Closed, Site: {0}, Acc: {1}, Status: {2}, Addendum: {3}, Source: {4}", siteName ?? "", accessionNumbers ?? "", this.GetReportStatusString(status), isAddendum, this.closeReportInvoked == false ? "internal" : "external"));
 
-                this.SendStatus(this.GetPlugInOnlineStatus(), StatusScope.AccessionNumber, false);
+                this.SendStatus(this.GetPlugInOnlineStatus(), StatusScope.Single, false);
                 var id = string.Empty;
 
                 // Do not clear internalPatientID if its empty.

@@ -1,8 +1,6 @@
 namespace Dravonor.Synapse.Agent.PowerScribe
 {
     using Commissure.PACSConnector.Interfaces;
-    using Commissure.PACSConnector.RadWhere.Paperclip;
-    using Commissure.PACSConnector.RadWhere.Paperclip.Interface;
     using Dravonor.Synapse.Agent.Helper;
     using Dravonor.Synapse.Agent.PlugIn;
     using Dravonor.Synapse.Agent.PlugIn.Interfaces;
@@ -12,7 +10,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
     using Dravonor.Synapse.Helper;
     using Dravonor.Synapse.RadPortal;
     using Dravonor.Synapse.RadPortal.RadPortalExplorer;
-    using Dravonor.Synapse.XAML;
+    using MessageBox = Dravonor.Synapse.XAML.MessageBox;
     using Microsoft.Win32;
     using Newtonsoft.Json;
     using System;
@@ -26,6 +24,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
     using System.ServiceModel;
     using System.Text;
     using System.Threading.Tasks;
+    using ReportStatus = Commissure.PACSConnector.Interfaces.ReportStatus;
 
     /// <summary>
     /// Main entry point for plugin
@@ -256,7 +255,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
             if (!isActuallyTurnedOn)
             {
                 // .Result blocks the calling thread until the enterprise settings arrive.
-                var settings = agent.EnterpriseSession.Settings.GetSettings("AutoLaunchPowerScribe").Result;
+                var settings = agent.EnterpriseSession.Settings.GetSettings(new[] { "AutoLaunchPowerScribe" }).Result;
 
                 if (settings.ContainsKey("AutoLaunchPowerScribe"))
                 {

@@ -25,7 +25,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
     using System.Runtime.Remoting.Channels;
 
     [PlugInContract("PowerScribe")]
-    partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IPlugInConfiguration, IPlugInConfigurationSync, IFileWatcher
+    partial class PowerScribePlugIn : TemplatePlugInBase, IPlugIn, IPlugInConfiguration, IPlugInConfigurationSync, Interfaces.IFileWatcher
     {
         private TcpChannel _channel;
         object openReportLock = new object();
@@ -204,7 +204,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                 return userName ?? string.Empty;
             }
         }
-        DictationUserType userType = DictationUserType.None;
+        DictationUserType userType = DictationUserType.Unknown;
 
         /// <summary>
         /// Gets or sets an indication of whether RadWhere has been minimized.
@@ -395,7 +395,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
         /// </summary>
         Version RestrictedMinVersion = new Version("6.5.51.0");
 
-        ProcessManagement.Watcher processWatcher;
+        Dravonor.Synapse.Helper.ProcessManagement.Watcher processWatcher;
         object customFieldsLock = new object();
         object radWhereInitLock = new object();
         object processWatchObh = new object();
@@ -546,7 +546,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     ModelType = template.Action == Dravonor.Synapse.Helper.Model.TemplateType.OpenStudy ? typeof(StudyData) : typeof(SetComparisonInfo)
                 });
             this.GetReportCloseDelayMs();
-            this.autoLaunchOnStartup = this.GetAutoLaunchOnStartupFromRegistry(this.Agent, this.Name);
+            this.autoLaunchOnStartup = GetAutoLaunchOnStartupFromRegistry(this.Agent, this.Name);
         }
 
         /// <summary>
@@ -585,7 +585,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
             
             // Process start and end events are hooked before the application is launched, so a
             // launch made here also reaches TryStartRadWhere through ProcessStarted.
-            processWatcher = new ProcessManagement.Watcher(NuanceProcesses.FileNames);
+            processWatcher = new Dravonor.Synapse.Helper.ProcessManagement.Watcher(NuanceProcesses.FileNames);
             processWatcher.WatchForProcessStart(ProcessStarted);
             processWatcher.WatchForProcessEnd(ProcessEnded);
 
@@ -680,7 +680,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
             this.fileListener?.Watch(this, this.InstanceName, this.settings.ImageStatusFolder);
 
             //if no user logged in, need to send the offline msg to the RW
-            this.SendStatus(true, StatusScope.PlugIn, true);
+            this.SendStatus(true, StatusScope.Single, true);
 
             // The accession timer is started only if an accession number is already present at
             // activation.
@@ -750,7 +750,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                 // offlineSent is set before the no-accession status goes out, so later status
                 // sends can tell the offline state has already been reported.
                 this.offlineSent = true;
-                this.SendNoAccStatus(false, StatusScope.PlugIn, true);
+                this.SendNoAccStatus(false, StatusScope.Single, true);
 
                 bool unsubscribedEvents = false;
                 bool terminationCompleted = false;
@@ -954,7 +954,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
             this.useRadPortalCredentials = this.GetUseRadPortalCredentialsFromRegistry();
 
             var originalAutoLaunchOnStartup = this.autoLaunchOnStartup;
-            this.autoLaunchOnStartup = this.GetAutoLaunchOnStartupFromRegistry(Agent, Name);
+            this.autoLaunchOnStartup = GetAutoLaunchOnStartupFromRegistry(Agent, Name);
 
             // Only a change in auto-launch from off to on, while no start or stop is in progress,
             // triggers a launch and an attempt to log in. A change from on to off has no effect

@@ -408,7 +408,7 @@ namespace Dravonor.Synapse.Agent.CV
                 // Runs once at start, then after each interval until cancellation; WaitOne returns
                 // true as soon as the token is canceled.
                 ProcessIncomingFiles();
-            } while (!token.WaitHandle.WaitOne(CVConstants.ProcessIncomingFilesInterval) && !token.IsCancellationRequested);
+            } while (!token.WaitHandle.WaitOne(Helpers.CVConstants.ProcessIncomingFilesInterval) && !token.IsCancellationRequested);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using Dravonor.Synapse.Agent.PlugIn.Extensions;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
-using Dravonor.Synapse.Shared.Xml;
 using System.Collections.Generic;
 
 namespace Dravonor.Synapse.Agent.CV.Cedars
@@ -15,7 +14,7 @@ namespace Dravonor.Synapse.Agent.CV.Cedars
         private static object listAccess = new object();
         private static List<PlugInSettingUpdate> list = new List<PlugInSettingUpdate>();
 
-        private static Helper.Model.AnalysisIntegrationSettings settings;
+        private static Dravonor.Synapse.Helper.Model.AnalysisIntegrationSettings settings;
 
         public static void Register(IPlugInConfigurationSync plugin, string contractName, string instanceName)
         {

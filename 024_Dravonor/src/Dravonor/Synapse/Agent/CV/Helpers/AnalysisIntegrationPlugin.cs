@@ -1127,7 +1127,7 @@ namespace Dravonor.Synapse.Agent.CV.Helpers
         protected void SendStatus(bool online)
         {
             string statusUpdate = JsonConvert.SerializeObject(FormatStatus(online));
-            Agent.SendStatus(statusUpdate, StatusScope.Team);
+            Agent.SendStatus(statusUpdate, StatusScope.Single);
         }
 
         /// <summary>
@@ -1140,7 +1140,7 @@ namespace Dravonor.Synapse.Agent.CV.Helpers
         {
             // A plugin that never initialized reports no status at all.
             if (!isPluginInitialized) return null;
-            bool online = Status == PlugInStatus.Running || Status == PlugInStatus.Idle;
+            bool online = Status == PlugInStatus.Ready || Status == PlugInStatus.NotReady;
             return FormatStatus(online);
         }
 
@@ -1243,7 +1243,7 @@ namespace Dravonor.Synapse.Agent.CV.Helpers
         protected void OnLaunchApplicationWithDownload(string jsonObj)
         {
             // Launch requests arriving after the plugin has stopped or closed are ignored.
-            if ((Status == PlugInStatus.Stopped) || (Status == PlugInStatus.Closed))
+            if ((Status == PlugInStatus.Stopped) || (Status == PlugInStatus.Disposed))
             {
                 return;
             }

@@ -209,7 +209,7 @@ namespace Dravonor.Synapse.Agent.CV.Invia
         public void OnInviaLaunch(string jsonObj)
         {
             // Ignore the launch event if the process is either starting or stopping.
-            if (Status == PlugInStatus.Starting || Status == PlugInStatus.Stopping)
+            if (Status == PlugInStatus.Activating || Status == PlugInStatus.Stopping)
                 return;
 
             if (string.IsNullOrEmpty(jsonObj))

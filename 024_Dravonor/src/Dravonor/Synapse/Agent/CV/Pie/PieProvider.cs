@@ -10,7 +10,6 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using static Dravonor.Synapse.Helper.Helpers.UserSettingsHelper;
 
 namespace Dravonor.Synapse.Agent.CV.Pie
 {

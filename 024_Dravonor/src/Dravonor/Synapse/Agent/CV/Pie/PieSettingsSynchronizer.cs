@@ -3,7 +3,6 @@ using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
 using Dravonor.Synapse.Helper.Model;
 using System.Collections.Generic;
-using static Dravonor.Synapse.Helper.Helpers.UserSettingsHelper;
 
 namespace Dravonor.Synapse.Agent.CV.Pie
 {

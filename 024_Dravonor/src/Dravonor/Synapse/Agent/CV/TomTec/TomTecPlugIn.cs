@@ -6,21 +6,14 @@ using System.Linq;
 using Dravonor.Synapse.Agent.PlugIn.Extensions;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
-using Dravonor.Synapse.Agent.PlugIn.Configuration;
 using Dravonor.Synapse.Agent.PlugIn;
-using Dravonor.Synapse.Agent.PlugIn.Administration;
-using Dravonor.Synapse.Agent.PlugIn.Forms;
-using Dravonor.Synapse.Helper.Extensions;
 using Dravonor.Synapse.Helper.Model;
 using D = System.Drawing;
 using Dravonor.Synapse.Agent.CV.Helpers;
 using System.Diagnostics;
 using System.IO;
-using Dravonor.Synapse.Helper.Models.Messaging;
 using System.Xml;
 using Dravonor.Synapse.Agent.CV.TabPages;
-using Dravonor.Synapse.Helper.Models;
-using Dravonor.Synapse.Helper.Messaging;
 using System.ServiceModel;
 
 namespace Dravonor.Synapse.Agent.CV.TomTec
@@ -85,7 +78,7 @@ namespace Dravonor.Synapse.Agent.CV.TomTec
             base.ActivatePlugIn();
 
             //Listen for send
-            this.Agent.MessageHandler.Listen<String>(OnLaunchApplicationWithDownloadMessageReceived, "Dcm.ExternalIntegration.LaunchTomTec");
+            this.Agent.MessageHandler.Listen(OnLaunchApplicationWithDownloadMessageReceived, "Dcm.ExternalIntegration.LaunchTomTec");
 
             // On failure the cache manager and watcher are released and the exception is rethrown,
             // so the caller sees activation fail.
@@ -122,7 +115,7 @@ namespace Dravonor.Synapse.Agent.CV.TomTec
 
             base.StopPlugIn();
 
-            this.Agent.MessageHandler.UnListen<String>(OnLaunchApplicationWithDownloadMessageReceived, "Dcm.ExternalIntegration.LaunchTomTec");
+            this.Agent.MessageHandler.UnListen(OnLaunchApplicationWithDownloadMessageReceived, "Dcm.ExternalIntegration.LaunchTomTec");
 
             try
             {

@@ -7,16 +7,11 @@ using System.Linq;
 using System.Reflection;
 using Dravonor.Synapse.Agent.PlugIn.Extensions;
 using Dravonor.Synapse.Helper.Model;
-using Dravonor.Synapse.Helper.Models;
 using System.Threading;
 using System.Net.Http;
 using Dravonor.Synapse.Agent.PlugIn.Models;
 using System.ServiceModel;
 using Dravonor.Synapse.Agent.CV.Helpers;
-using Dravonor.Synapse.Helper.Messaging;
-using Dravonor.Synapse.Helper.Extensions;
-using Dravonor.Synapse.Helper.Client;
-using Dravonor.Synapse.Helper.Queries;
 
 namespace Dravonor.Synapse.Agent.CV.TomTec
 {

@@ -3,7 +3,6 @@ using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using System.ComponentModel.Composition;
 using Dravonor.Synapse.Agent.PlugIn.Extensions;
 using Dravonor.Synapse.Helper.Model;
-using Dravonor.Synapse.Helper.Models;
 using System.Net.Http;
 using Dravonor.Synapse.Agent.CV.TabPages;
 

@@ -14,24 +14,24 @@ using System.Xml.XPath;
 using System.Configuration;
 using System.ServiceModel.Configuration;
 
-using Dravonor.Zaldatra.Agent.CV.Helpers;
-using Dravonor.Zaldatra.Agent.Helper;
-using Dravonor.Zaldatra.Agent.PlugIn;
-using Dravonor.Zaldatra.Agent.PlugIn.Interfaces;
-using Dravonor.Zaldatra.Agent.PlugIn.Models;
+using Dravonor.Synapse.Agent.CV.Helpers;
+using Dravonor.Synapse.Agent.Helper;
+using Dravonor.Synapse.Agent.PlugIn;
+using Dravonor.Synapse.Agent.PlugIn.Interfaces;
+using Dravonor.Synapse.Agent.PlugIn.Models;
 
 using EchoPAC.WCF.Proxy;
-using Dravonor.Zaldatra.Helper.Model;
+using Dravonor.Synapse.Helper.Model;
 
 using Newtonsoft.Json;
 
 using Microsoft.Win32;
 
-using Dravonor.Zaldatra.Helper;
+using Dravonor.Synapse.Helper;
 
-using MessageBox = Dravonor.Zaldatra.XAML.MessageBox;
+using MessageBox = Dravonor.Synapse.XAML.MessageBox;
 
-namespace Dravonor.Zaldatra.Agent.CV.EchoPAC
+namespace Dravonor.Synapse.Agent.CV.EchoPAC
 {
     [PlugInContract("EchoPAC")]
     class EchoPACPlugIn : AnalysisIntegrationPlugin
@@ -534,7 +534,7 @@ namespace Dravonor.Zaldatra.Agent.CV.EchoPAC
                 if (!onLaunchApplicationWithDownload)
                 {
                     // Task.run with wait to block the UIThread temporarily
-                    bool result = Task.Run(() => { return EchoPacProxy.SetState("Sleep"); }).Result;
+                    bool result = Task.Run(() => { return EchoPacProxy.SetState("Sleep", null); }).Result;
                     if (!result)
                     {
                         Trace.TraceError(@"EchoPAC failed in StopApplication() attempting to sleep.");
@@ -568,7 +568,7 @@ namespace Dravonor.Zaldatra.Agent.CV.EchoPAC
 
             if (EchoPacProxy != null)
             {
-                bool result = Task.Run(() => { return EchoPacProxy.SetState("Exit"); }).Result;
+                bool result = Task.Run(() => { return EchoPacProxy.SetState("Exit", null); }).Result;
                 EchoPacProxy.Dispose();
                 EchoPacProxy = null;
 
