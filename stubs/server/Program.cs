@@ -1,12 +1,13 @@
 // Stand-in for the enterprise server (Dcm Api, Synapse Sign On) that the print tool and the desktop agent talk to:
 // an HttpListener server bound to 127.0.0.1. This file starts it and holds the routing table; each area has its own
-// file (Print.cs, ...) and its data under data/.
+// file (Print.cs, Discovery.cs, SignOn.cs, Settings.cs, Hub.cs, Workflow.cs) and its data under data/.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
 
 namespace Server
 {
@@ -20,9 +21,31 @@ namespace Server
         {
             ("GET", "/SynapseSignOn/sso/token", Print.Token),
             ("GET", "/DcmApi/api/print/", Print.Zip),
+            ("GET", "/DcmApi/api/discovery", Discovery.Locations),
+            ("GET", "/DcmApi/secured", Discovery.Secured),
+            ("GET", "/SynapseSignOn/sts/.well-known/openid-configuration", SignOn.Configuration),
+            ("GET", "/SynapseSignOn/sts/.well-known/jwks", SignOn.Jwks),
+            ("GET", "/SynapseSignOn/sts/connect/authorize", SignOn.Authorize),
+            ("POST", "/SynapseSignOn/sts/connect/token", SignOn.Token),
+            ("GET", "/SynapseSignOn/sts/connect/userinfo", SignOn.UserInfo),
+            ("GET", "/SynapseSignOn/sts/connect/endsession", SignOn.EndSession),
+            ("GET", "/DcmApi/api/settings", Settings.General),
+            ("GET", "/DcmApi/api/settings/plugin/", Settings.PlugIn),
+            ("GET", "/DcmApi/api/settings/modeled/", Settings.Modeled),
+            ("GET", "/DcmApi/api/i18n", Settings.Cultures),
+            ("GET", "/DcmApi/api/i18n/", Settings.Translations),
+            ("GET", "/DcmApi/signalr/", Hub.Request),
+            ("POST", "/DcmApi/signalr/", Hub.Request),
+            ("GET", "/DcmApi/webclient/", Hub.WebClientRead),
+            ("POST", "/DcmApi/webclient/", Hub.WebClientSend),
+            ("POST", "/WorkflowEngine/Worklist/Query", Workflow.Query),
+            ("POST", "/WorkflowEngine/Worklist/Retrieve", Workflow.Retrieve),
+            ("GET", "/WorkflowEngine/Worklist/Worklists", Workflow.Worklists),
+            ("GET", "/WorkflowEngine/DataSource/ForUser", Workflow.DataSources),
         };
 
         private readonly HttpListener listener = new HttpListener();
+        private volatile bool closed;
 
         public HttpServer(int port)
         {
@@ -51,6 +74,29 @@ namespace Server
             Send(context, status, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(text));
         }
 
+        public static void SendJson(HttpListenerContext context, int status, object value)
+        {
+            Send(context, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value)));
+        }
+
+        public static void SendXml(HttpListenerContext context, int status, string xml)
+        {
+            Send(context, status, "application/xml; charset=utf-8", Encoding.UTF8.GetBytes(xml));
+        }
+
+        /// <summary>The request body as text.</summary>
+        public static string Body(HttpListenerContext context)
+        {
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>The scheme, host and port the client used, e.g. http://127.0.0.1 or http://127.0.0.1:5000.</summary>
+        public static string BaseUrl(HttpListenerContext context)
+        {
+            return context.Request.Url.GetLeftPart(UriPartial.Authority);
+        }
+
         public void Start()
         {
             listener.Start();
@@ -59,6 +105,7 @@ namespace Server
 
         public void Dispose()
         {
+            closed = true;
             listener.Close();
         }
 
@@ -71,7 +118,7 @@ namespace Server
                 {
                     context = listener.GetContext();
                 }
-                catch (Exception) when (!listener.IsListening)
+                catch (Exception) when (!listener.IsListening || closed)
                 {
                     return;
                 }
