@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Dravonor.Synapse.Agent.AcrossInterfaces;
 using Dravonor.Synapse.Agent.Exceptions;
 using Dravonor.Synapse.Agent.Helper;
 using Dravonor.Synapse.Agent.Interfaces;
@@ -22,6 +21,7 @@ using Dravonor.Synapse.Shared;
 using Dravonor.Synapse.Shared.Exceptions;
 using Dravonor.Synapse.XAML;
 using MessageBox = Dravonor.Synapse.XAML.MessageBox;
+using ICredentials = Dravonor.Synapse.Agent.Interfaces.ICredentials;
 
 namespace Dravonor.Synapse.Agent
 {

@@ -465,13 +465,13 @@ namespace Dravonor.Synapse.Agent
                                 }
                                 catch (CompositionException cx)
                                 {
-                                    // Only the first root cause is examined. When it is or
+                                    // Only the first error is examined (Mono has no RootCauses). When it is or
                                     // contains a CompositionContractException, that inner
                                     // exception's message is shown and logged instead of the
                                     // general composition error.
-                                    if (cx.RootCauses[0].IsOrContains(typeof(CompositionContractException)))
+                                    if (cx.Errors[0].Exception.IsOrContains(typeof(CompositionContractException)))
                                     {
-                                        var cc = cx.RootCauses[0].Get(typeof(CompositionContractException));
+                                        var cc = cx.Errors[0].Exception.Get(typeof(CompositionContractException));
                                         SeverityMessageEx.Invoke(item.ToString(),
                                             string.Format(agent.I18N.Translate("UnableToLoadAssembly", Properties.Resources.UnableToLoadAssembly, false), item.ToString()), cc.Message, Severity.Error);
                                         Logger.Error(string.Format("Unable to load {0}. There may be a problem with the plugin class declaration.", item.ToString()), cc);
@@ -494,9 +494,9 @@ namespace Dravonor.Synapse.Agent
                         catch (CompositionException cx)
                         {
                             string assemblyFile = TryGetComponentName(file.Name);
-                            if (cx.RootCauses[0].IsOrContains(typeof(CompositionContractException)))
+                            if (cx.Errors[0].Exception.IsOrContains(typeof(CompositionContractException)))
                             {
-                                var cc = cx.RootCauses[0].Get(typeof(CompositionContractException));
+                                var cc = cx.Errors[0].Exception.Get(typeof(CompositionContractException));
                                 SeverityMessageEx.Invoke(assemblyFile,
                                 string.Format(agent.I18N.Translate("UnableToLoadAssembly", Properties.Resources.UnableToLoadAssembly, false), assemblyFile), cc.Message, Severity.Error);
                                 Logger.Error(string.Format("Unable to load {0}. ", assemblyFile), cc);

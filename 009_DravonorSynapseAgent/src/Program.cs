@@ -260,7 +260,7 @@ namespace Dravonor.Synapse.Agent
 				tempLocalizer.InitializeOfflineCulture();
 				string message = tempLocalizer.Translate("UnableToLaunchAgentAsUser", Properties.Resources.UnableToLaunchAgentAsUser, false);
 				string title = tempLocalizer.Translate("UnableToLaunchAgentTitle", Properties.Resources.UnableToLaunchAgentTitle, false);
-				agent.MessageBox.Show(message, title, XAML.MessageBox.Buttons.OK, XAML.MessageBox.Icons.Error, XAML.MessageBox.Styles.ServiceNotification);
+				XAML.MessageBox.MessageBox.Show(message, title, null, XAML.MessageBox.Buttons.OK, XAML.MessageBox.Icons.Error, XAML.MessageBox.Styles.ServiceNotification);
 			}
 			catch (Exception ex)
 			{
@@ -282,7 +282,7 @@ namespace Dravonor.Synapse.Agent
 				tmp += "    -exit\t\t: Forces running instance to terminate\r\n\r\n";
 				tmp += "Note: - and / can be substituted";
 
-				agent.MessageBox.Show(tmp, "Synapse Agent " + info.FileVersion + "...", 
+				XAML.MessageBox.MessageBox.Show(tmp, "Synapse Agent " + info.FileVersion + "...", null,
 					Dravonor.Synapse.XAML.MessageBox.Buttons.OK,
 					Dravonor.Synapse.XAML.MessageBox.Icons.Information, 
 					Dravonor.Synapse.XAML.MessageBox.Styles.ServiceNotification);

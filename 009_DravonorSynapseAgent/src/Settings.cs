@@ -207,13 +207,13 @@ namespace Dravonor.Synapse.Agent
             this.localMessagingTextInfo.Text = string.Empty;
             // With either Required setting the label is disabled and a translated notice explains
             // the forced state.
-            if (localCommunicationSetting == HM.LocalCommunicationSetting.RequiredOff)
+            if (localCommunicationSetting == HM.LocalCommunicationSetting.Disabled)
             {
                 this.UseLocalMessagingToggle.On = false;
                 this.UseLocalMessagingLabel.Enabled = false;
                 this.localMessagingTextInfo.Text = this.agent.I18N.Translate("LocalMessagingDisabled", P.Resources.LocalMessagingDisabled);
             }
-            else if (localCommunicationSetting == HM.LocalCommunicationSetting.RequiredOn)
+            else if (localCommunicationSetting == HM.LocalCommunicationSetting.Always)
             {
                 this.UseLocalMessagingToggle.On = true;
                 this.UseLocalMessagingLabel.Enabled = false;

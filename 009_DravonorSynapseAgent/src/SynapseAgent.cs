@@ -223,6 +223,119 @@ namespace Dravonor.Synapse.Agent
         }
 
         /// <summary>
+        /// Makes the agent's parts on the UI thread: translator, data source, enterprise session,
+        /// web launcher, plug-in broker (whose messages it shows), message box, menu items and the
+        /// tray icon, then starts the background loop. The session makes its settings when it
+        /// connects. The WPF tooltip and flyout are not made here; the code runs without them.
+        /// </summary>
+        public SynapseAgent()
+        {
+            // UI work is posted to this thread, and the awaits made on it come back to it.
+            syncContext = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(syncContext);
+            menuLock = new object();
+            notifierLock = new object();
+            statusObj = new object();
+            statusListLock = new object();
+            synapseLogsSettingsLock = new object();
+            statusList = new List<object>();
+            plugins = new List<IPlugInContainer>();
+            pluginLastMessage = new ConcurrentDictionary<string, string>();
+            pluginStatus = new ConcurrentDictionary<string, PlugInStatus>();
+            pluginMessages = new ConcurrentDictionary<string, string>();
+            initializeContextCompleteEvent = new EventWaitHandle(true, EventResetMode.ManualReset);
+            exitAgentEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
+            launchSynapseEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "Launch Synapse");
+            browseUrlEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "BrowseUrl");
+
+            i18N = new I18N(this);
+            managedMessageBox = new ManagedMessageBox(this);
+            dataSourceManager = new Helper.DataSourceManager(this);
+            DataSource = dataSourceManager.DataSource;
+            ServerName = dataSourceManager.DataSourceHost;
+            enterpriseSession = new EnterpriseSession(this);
+            Windows = new Helper.Windows();
+            launcher = new WebLauncher(this);
+
+            // The plug-ins live in the installation's PlugInDir, or beside the agent.
+            using (var key = Registry.LocalMachine.OpenSubKey(Keys.DesktopAgent))
+            {
+                Broker = new PlugInBroker(this)
+                {
+                    PlugInFolder = key?.GetValue(Values.DesktopAgent.PlugInDir) as string ?? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
+                };
+            }
+            Broker.Message += PluginOnMessage;
+            Broker.MessageEx += PluginOnMessageEx;
+            Broker.SeverityMessage += PluginOnSeverityMessage;
+            Broker.SeverityMessageEx += PluginOnSeverityMessageEx;
+
+            messageConsoleLauncher = new MessageConsoleLauncher(this);
+            menuItems = new List<IMenuItemProvider>
+            {
+                new SynapseLauncher(this),
+                new WorklistOrchestratorLauncher(this),
+                new SynapseLauncherEx(this),
+                new DesktopDemoLauncher(this),
+                messageConsoleLauncher,
+                new CultureSelection(this),
+            };
+
+            notifyIcon = new System.Windows.Forms.NotifyIcon { Icon = Resources.IconNotConnected };
+            notifyIcon.MouseDown += NotifyIconOnMouseDown;
+            notifyIcon.MouseDoubleClick += NotifyIconOnDoubleClick;
+            notifyIcon.MouseMove += MouseEventHandler;
+            // The icon's hidden window is a NativeWindow on .NET and a Form under Mono.
+            var iconWindow = GetInstanceField(typeof(System.Windows.Forms.NotifyIcon), notifyIcon, "window");
+            notifyWindow = new Helper.NotifyIcon((iconWindow as Control)?.Handle ?? ((NativeWindow)iconWindow).Handle);
+
+            SystemEvents.SessionEnding += OnSystemEventsSessionEnding;
+            agentBackgroundTask = Task.Factory.StartNew(WaitForAgentEvents, TaskCreationOptions.LongRunning);
+        }
+
+        /// <summary>
+        /// Background loop. The terminate event (another process's -exit) or the exit event ends
+        /// the agent; "Launch Synapse" and "BrowseUrl" come from a second start with
+        /// -launchsynapse or -url, the url being left in HKCU Query. Without access yet, they are
+        /// kept for the end of the next initialization.
+        /// </summary>
+        private void WaitForAgentEvents()
+        {
+            var events = new WaitHandle[] { Program.TerminateInstanceEvent, exitAgentEvent, launchSynapseEvent, browseUrlEvent };
+            while (true)
+            {
+                int signaled = WaitHandle.WaitAny(events);
+                if (signaled <= 1)
+                {
+                    CleanUpBeforeExit();
+                    return;
+                }
+                if (signaled == 2)
+                {
+                    syncContext.Post(o =>
+                    {
+                        if (HasSynapseAccess) { FindOrLaunchSynapse(); } else { Program.LaunchSynapse = true; }
+                    }, null);
+                }
+                else
+                {
+                    string url;
+                    using (var key = Registry.CurrentUser.OpenSubKey(Keys.DesktopAgent))
+                    {
+                        url = key?.GetValue(Values.DesktopAgent.Query) as string;
+                    }
+                    if (!string.IsNullOrEmpty(url))
+                    {
+                        syncContext.Post(o =>
+                        {
+                            if (HasSynapseAccess) { Browse(url); } else { Program.Url = url; }
+                        }, null);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// On Windows logoff or shutdown, silence the tooltip and flyout and signal the background
         /// loop to exit, without waiting for the normal menu path.
         /// </summary>
@@ -2118,7 +2231,7 @@ namespace Dravonor.Synapse.Agent
                 }
                 try
                 {
-                    notifier?.AddMessage(name, message, severity);
+                    notifier?.AddMessage(name, message, (Dravonor.Synapse.XAML.Interfaces.Severity)severity);
                 }
                 catch (Exception) { }
             }

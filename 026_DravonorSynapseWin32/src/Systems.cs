@@ -28,7 +28,23 @@ namespace Dravonor.Synapse.Win32
         /// Reports the real OS version, unlike GetVersionEx, which answers according to the
         /// application manifest. Returns an NTSTATUS, 0 on success.
         /// </summary>
-        [DllImport("ntdll.dll")]
-        public static extern int RtlGetVersion(ref OSVERSIONINFOEX versionInfo);
+        [DllImport("ntdll.dll", EntryPoint = "RtlGetVersion")]
+        private static extern int NativeRtlGetVersion(ref OSVERSIONINFOEX versionInfo);
+
+        /// <summary>
+        /// Where ntdll is missing (Mono) the structure is left as it is and STATUS_NOT_IMPLEMENTED
+        /// comes back.
+        /// </summary>
+        public static int RtlGetVersion(ref OSVERSIONINFOEX versionInfo)
+        {
+            try
+            {
+                return NativeRtlGetVersion(ref versionInfo);
+            }
+            catch (System.Exception e) when (e is System.DllNotFoundException || e is System.EntryPointNotFoundException)
+            {
+                return unchecked((int)0xC0000002);
+            }
+        }
     }
 }

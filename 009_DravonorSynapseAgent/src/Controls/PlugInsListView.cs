@@ -428,8 +428,8 @@ namespace Dravonor.Synapse.Agent.Controls
             }
 
             return agent.I18N.Translate(
-                "PlugInStatus" + PlugInStatus.NotLoaded.ToString(),
-                PlugInStatus.NotLoaded.ToString());
+                "PlugInStatus" + PlugInStatus.NotAvailable.ToString(),
+                PlugInStatus.NotAvailable.ToString());
         }
 
         private void OnDrawSubItem(object sender, DrawListViewSubItemEventArgs e)

@@ -1,4 +1,4 @@
-using Thinktecture.IdentityModel.Client;
+using IdentityModel.Client;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 
 namespace Dravonor.Synapse.Agent.Helper

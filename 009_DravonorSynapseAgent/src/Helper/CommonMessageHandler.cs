@@ -7,7 +7,6 @@ using Dravonor.Synapse.Agent.PlugIn.Models;
 using Dravonor.Synapse.Messaging.Interfaces;
 using NAct;
 using Dravonor.Synapse.Agent.Interfaces;
-using Dravonor.Synapse.Agent.InternalModels;
 using Newtonsoft.Json;
 
 namespace Dravonor.Synapse.Agent.Helper

@@ -1,5 +1,4 @@
 using Dravonor.Synapse.Agent.Interfaces;
-using Dravonor.Synapse.Agent.InternalModels;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Agent.PlugIn.Models;
 using Newtonsoft.Json;

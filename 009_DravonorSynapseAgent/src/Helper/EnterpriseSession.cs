@@ -29,7 +29,6 @@ using Dravonor.Synapse.Agent.Exceptions;
 using System.Reflection;
 using System.Diagnostics;
 using System.IO;
-using Dravonor.Synapse.Agent.PlugIn.ExceptionHandling;
 using System.DirectoryServices.ActiveDirectory;
 using Dravonor.Synapse.Shared.Extensions;
 using Dravonor.Synapse.XAML;
@@ -391,7 +390,7 @@ namespace Dravonor.Synapse.Agent.Helper
                 !LocallyEnabledPlugIns.Any(plugin => plugin.Key.Equals(name)))
             {
                 string original = "";
-                LocallyEnabledPlugIns.ContainsMatchedKey(name, ref original);
+                LocallyEnabledPlugIns.ContainsMatchedKey(name, out original);
                 LocalSettings.RenameKey(original, name);
                 LocalSettings.LoadLocallyEnabledPlugIn(agent);
                 LoadLocallyEnabledPlugIns();

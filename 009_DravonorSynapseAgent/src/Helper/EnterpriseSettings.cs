@@ -15,6 +15,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
+using Constants = Dravonor.Synapse.Agent.PlugIn.Constants;
 
 namespace Dravonor.Synapse.Agent.Helper
 {
@@ -264,11 +265,11 @@ namespace Dravonor.Synapse.Agent.Helper
       {
         var _temp = (string)values["DesktopAgentLocalCommunication"];
         if (string.Equals(_temp, "Never", StringComparison.OrdinalIgnoreCase))
-          LocalCommunicationSetting = LocalCommunicationSetting.NeverUse;
+          LocalCommunicationSetting = LocalCommunicationSetting.Disabled;
         else if (string.Equals(_temp, "Always", StringComparison.OrdinalIgnoreCase))
-          LocalCommunicationSetting = LocalCommunicationSetting.AlwaysUse;
+          LocalCommunicationSetting = LocalCommunicationSetting.Always;
         else
-          LocalCommunicationSetting = LocalCommunicationSetting.Auto;
+          LocalCommunicationSetting = LocalCommunicationSetting.Optional;
 
         // The ports must come back as numeric strings, otherwise int.Parse throws. If values is
         // null, the 8081/8080 defaults are kept.
@@ -318,11 +319,11 @@ namespace Dravonor.Synapse.Agent.Helper
 
           selectedBrowser = subKey.GetValue(RegistryValues.DesktopAgent.SelectedBrowser, string.Empty).ToString();
           // Auto leaves UseLocalMessaging as the user last set it; only Always and Never force it.
-          if (LocalCommunicationSetting == LocalCommunicationSetting.AlwaysUse)
+          if (LocalCommunicationSetting == LocalCommunicationSetting.Always)
           {
             subKey.SetValue(RegistryValues.DesktopAgent.UseLocalMessaging, true);
           }
-          else if (LocalCommunicationSetting == LocalCommunicationSetting.NeverUse)
+          else if (LocalCommunicationSetting == LocalCommunicationSetting.Disabled)
           {
             subKey.SetValue(RegistryValues.DesktopAgent.UseLocalMessaging, false);
           }

@@ -17,7 +17,7 @@ namespace Dravonor.Synapse.Agent.Helper
     public event PlugInMessageSeverityEventHandler SeverityMessage;
     public Task<PlugInStatus> GetStatus()
     {
-      return Task.Run(() => { return PlugInStatus.BadError; });
+      return Task.Run(() => { return PlugInStatus.Error; });
     }
     public Task Activate()
     {

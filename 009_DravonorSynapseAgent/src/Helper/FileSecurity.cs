@@ -44,7 +44,16 @@ namespace Dravonor.Synapse.Agent.Helper
 		{
 			bool writeAllow = false;
 			bool writeDeny = false;
-			var accessControlList = Directory.GetAccessControl(path);
+			DirectorySecurity accessControlList;
+			try
+			{
+				accessControlList = Directory.GetAccessControl(path);
+			}
+			catch (System.PlatformNotSupportedException)
+			{
+				// Mono keeps no ACLs: the folder is taken as writable.
+				return true;
+			}
 			if (accessControlList == null)
 				return false;
 			var accessRules = accessControlList.GetAccessRules(true, true, typeof(SecurityIdentifier));

@@ -18,7 +18,7 @@ namespace Dravonor.Synapse.Agent.Helper
         /// </summary>
         internal static Dictionary<String, Boolean> LoadLocallyEnabledPlugIn(IAgentInternal agent)
         {
-            PluginInterfaces.IEnterpriseSessionSettings settings = agent.EnterpriseSession.Settings;
+            PluginInterfaces.IEnterpriseSettings settings = agent.EnterpriseSession.Settings;
 
             Dictionary<String, Boolean> locallyEnabledPlugIn = new Dictionary<String, Boolean>();
             // CreateSubKey opens the key, creating it first if needed, so loading on a fresh

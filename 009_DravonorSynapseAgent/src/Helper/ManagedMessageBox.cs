@@ -17,6 +17,12 @@ namespace Dravonor.Synapse.Agent.Helper
     {
         private IAgent agent; 
 
+        /// <summary>
+        /// The XAML message box is WPF. Where WPF is missing (Mono) no box can be displayed, and
+        /// the XAML box is not touched.
+        /// </summary>
+        private static readonly bool wpfPresent = Type.GetType("System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35", false) != null;
+
         public ManagedMessageBox(IAgent agent)
         {
             this.agent = agent;
@@ -26,19 +32,22 @@ namespace Dravonor.Synapse.Agent.Helper
         {
             get
             {
-                return MessageBox.CanDisplay();
+                return wpfPresent && MessageBox.CanDisplay();
             }
         }
         Boolean IMessageBox.IsVisible
         {
             get
             {
-                return MessageBox.IsVisible();
+                return wpfPresent && MessageBox.IsVisible();
             }
         }
         void IMessageBoxInternal.CloseAndBlock()
         {
-            MessageBox.CloseAndBlock();
+            if (wpfPresent)
+            {
+                MessageBox.CloseAndBlock();
+            }
         }
 
         String ITranslator.Translate(String key, String defMessage)

@@ -67,7 +67,7 @@ namespace Dravonor.Synapse.Agent.Helper
         public async Task<PlugInStatus> GetStatus()
         {
             // A failing plug-in reports NoStatus instead of throwing.
-            PlugInStatus status = PlugInStatus.NoStatus;
+            PlugInStatus status = PlugInStatus.Unknown;
             try
             {
                  status = await this.plugIn.GetStatus();

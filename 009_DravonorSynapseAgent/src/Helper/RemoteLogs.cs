@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using Dravonor.Synapse.Agent.PlugIn.Models.Messages.Logging;
+using static Dravonor.Synapse.Agent.PlugIn.Models.Messages.Logging;
 
 
 namespace Dravonor.Synapse.Agent.Helper

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
-using Dravonor.Synapse.Agent.PlugIn.Models.Messages.Logging;
+using static Dravonor.Synapse.Agent.PlugIn.Models.Messages.Logging;
 
 namespace Dravonor.Synapse.Agent.Helper
 {

@@ -12,15 +12,14 @@ using Dravonor.Synapse.Agent.Interfaces;
 using Dravonor.Synapse.Agent.Model;
 using Dravonor.Synapse.Agent.Exceptions;
 using Dravonor.Synapse.Shared.Exceptions;
-using Thinktecture.IdentityModel.Client;
+using IdentityModel.Client;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using System.Diagnostics;
 using System.Collections.Generic;
 using Dravonor.Synapse.Shared.Extensions;
 using Newtonsoft.Json;
-using Dravonor.Synapse.Agent.PlugIn.Messages;
 using System.Security.Cryptography;
-using System.IdentityModel.Tokens;
+using System.IdentityModel.Tokens.Jwt;
 
 namespace Dravonor.Synapse.Agent.Helper
 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Dravonor.Synapse.Agent.Interfaces;
-using Dravonor.Synapse.Agent.Misc;
 using Dravonor.Synapse.Agent.PlugIn.Helper;
 using Dravonor.Synapse.Agent.Properties;
 using Dravonor.Synapse.Helper;

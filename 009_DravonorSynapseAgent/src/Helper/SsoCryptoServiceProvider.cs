@@ -1,7 +1,7 @@
 using Dravonor.Synapse.Agent.Interfaces;
 using Dravonor.Synapse.Shared.Http;
 using Dravonor.Synapse.Shared.Models;
-using Microsoft.Owin.Security.DataHandler.Encoder;
+using TextEncodings = Dravonor.Synapse.Shared.Static;
 using System;
 using System.Security.Cryptography;
 using System.Text;

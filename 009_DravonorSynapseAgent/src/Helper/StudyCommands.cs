@@ -168,7 +168,7 @@ namespace Dravonor.Synapse.Agent.Helper
                         StudyUid = chosenStudy.studyUID,
                         StudyStatusCode = chosenStudy.StudyStatusCD?.ToString() ?? string.Empty,
                         IsValidForAR = chosenStudy.IsValidForAR,
-                        IsVna = chosenStudy.DataSourceType == DsType.VNA,
+                        IsVna = chosenStudy.DataSourceType == DsType.Vna,
                         IsValidForARReport = chosenStudy.IsValidForArReport
                             ? "true"
                             : "false",
@@ -353,7 +353,7 @@ namespace Dravonor.Synapse.Agent.Helper
             // For example, two resolved studies give
             // [{"id":"a","dataSource":"X"},{"id":"b","dataSource":"Y"}].
             var cppVal = JsonConvert.SerializeObject(compList);
-            agent.EnterpriseSession.ClinicalContext.SetClinicalContext("comparedStudyUuids", cppVal, "Viewer");
+            agent.EnterpriseSession.ClinicalContext.SetClinicalContext("comparedStudyUuids", cppVal, "Viewer", null);
         }
 
         public void OpenViewer(bool autoWinLogin)
@@ -384,7 +384,7 @@ namespace Dravonor.Synapse.Agent.Helper
                 (!string.IsNullOrWhiteSpace(dataSource) ? "&datasource=" + HttpUtility.UrlEncode(dataSource) : "") +
                 (!string.IsNullOrWhiteSpace(ticket) ? "&ticket=" + ticket : "") +
                 // Unless the browser is the embedded one, turn off VX
-                (webLauncher.SelectedBrowser != Browsers.EmbeddedIE ? "&vx=false" : "") +
+                (webLauncher.SelectedBrowser != Browsers.SynapseVX ? "&vx=false" : "") +
                 "&culture=en-US";
 
             // The ticket is masked before logging, so the URL in the trace shows "&ticket=***".

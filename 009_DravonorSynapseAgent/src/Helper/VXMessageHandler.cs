@@ -7,7 +7,7 @@ using Dravonor.Synapse.Agent.PlugIn.Models;
 using Dravonor.Synapse.Agent.Properties;
 using Dravonor.Synapse.Messaging;
 using Dravonor.Synapse.Messaging.Interfaces;
-using ConnectionState = Dravonor.Synapse.Agent.PlugIn.Helper.ConnectionState;
+using ConnectionState = Dravonor.Synapse.Agent.PlugIn.Models.ConnectionState;
 
 namespace Dravonor.Synapse.Agent.Helper
 {

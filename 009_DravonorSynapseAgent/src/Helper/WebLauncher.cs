@@ -27,8 +27,8 @@ namespace Dravonor.Synapse.Agent.Helper
             this.agent = agent;
             Chrome = false;
             Edge = false;
-            selectedBrowser = Browsers.NotSet;
-            DefaultBrowser = Browsers.Unknown;
+            selectedBrowser = Browsers.Default;
+            DefaultBrowser = Browsers.Unsupported;
 
             //check if Chrome or Edge browser is installed
             var startMenuInternet = Registry.LocalMachine.OpenSubKey(RegistryKeysWow6432.StartMenuInternet)
@@ -368,7 +368,7 @@ namespace Dravonor.Synapse.Agent.Helper
             var path = uri.Scheme + "://" + uri.Host + uri.LocalPath + query;
             switch (browser)
             {
-                case Browsers.NotSet:
+                case Browsers.Default:
                     switch (DefaultBrowser)
                     {
                         case Browsers.Chrome:
@@ -441,7 +441,7 @@ namespace Dravonor.Synapse.Agent.Helper
                             ? Browsers.Edge
                             : (Chrome
                                 ? Browsers.Chrome
-                                : Browsers.Unknown);
+                                : Browsers.Unsupported);
                     }
                 }
                 catch (Exception)
@@ -476,7 +476,7 @@ namespace Dravonor.Synapse.Agent.Helper
                             ? Browsers.Edge
                             : (Chrome
                                 ? Browsers.Chrome
-                                : Browsers.Unknown);
+                                : Browsers.Unsupported);
                     }
                 }
                 catch (Exception)

@@ -52,7 +52,7 @@ namespace Dravonor.Synapse.Agent.MenuItems
                         // An entry is enabled only when the launcher reports that browser as
                         // available.
                         Enabled = launcher != null && launcher.Chrome,
-                        Checked = launcher != null && (launcher.SelectedBrowser == Browsers.Chrome || (launcher.SelectedBrowser == Browsers.Native && launcher.DefaultBrowser == Browsers.Chrome)),
+                        Checked = launcher != null && (launcher.SelectedBrowser == Browsers.Chrome || (launcher.SelectedBrowser == Browsers.Default && launcher.DefaultBrowser == Browsers.Chrome)),
                         Tag = Browsers.Chrome,
                     },
 
@@ -67,7 +67,7 @@ namespace Dravonor.Synapse.Agent.MenuItems
                     })
                     {
                         Enabled = launcher != null && launcher.Edge,
-                        Checked = launcher != null && (launcher.SelectedBrowser == Browsers.Edge || (launcher.SelectedBrowser == Browsers.Native && launcher.DefaultBrowser == Browsers.Edge)),
+                        Checked = launcher != null && (launcher.SelectedBrowser == Browsers.Edge || (launcher.SelectedBrowser == Browsers.Default && launcher.DefaultBrowser == Browsers.Edge)),
                         Tag = Browsers.Edge,
                     }
 

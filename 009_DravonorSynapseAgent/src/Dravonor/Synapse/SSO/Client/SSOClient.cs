@@ -473,7 +473,7 @@ namespace Dravonor.Synapse.SSO.Client
                         loginSSOResult.Canceled = loginResult.Error == "UserCancel";
                         if (!loginSSOResult.Canceled)
                         {
-                            loginSSOResult.ErrorMessage = loginResult.ErrorDescription ?? loginResult.Error;
+                            loginSSOResult.ErrorMessage = loginResult.Error;
                         }
                     }
                 }
@@ -547,7 +547,7 @@ namespace Dravonor.Synapse.SSO.Client
                     }
                     else
                     {
-                        logoutSSOResult.ErrorMessage = logoutResult.ErrorDescription ?? logoutResult.Error;
+                        logoutSSOResult.ErrorMessage = logoutResult.Error;
                     }
                 }
             }
@@ -692,7 +692,7 @@ namespace Dravonor.Synapse.SSO.Client
                     }
                     else
                     {
-                        refreshSSOTokenResult.ErrorMessage = refreshTokenResult.ErrorDescription ?? refreshTokenResult.Error;
+                        refreshSSOTokenResult.ErrorMessage = refreshTokenResult.Error;
                     }
                 }
                 else
@@ -715,7 +715,7 @@ namespace Dravonor.Synapse.SSO.Client
                             refreshSSOTokenResult.Succeeded = !userInfoResult.IsError;
                             if (!refreshSSOTokenResult.Succeeded)
                             {
-                                refreshSSOTokenResult.ErrorMessage = userInfoResult.ErrorDescription ?? userInfoResult.Error;
+                                refreshSSOTokenResult.ErrorMessage = userInfoResult.Error;
                             }
                             else
                             {

@@ -1,0 +1,9 @@
+using System;
+
+namespace Dravonor.Synapse.Agent.Interfaces
+{
+    internal interface IBroker : IDisposable
+    {
+
+    }
+}

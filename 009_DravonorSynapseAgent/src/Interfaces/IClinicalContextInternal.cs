@@ -1,0 +1,7 @@
+namespace Dravonor.Synapse.Agent.Interfaces
+{
+    internal interface IClinicalContextInternal
+    {
+        void Listen();
+    }
+}

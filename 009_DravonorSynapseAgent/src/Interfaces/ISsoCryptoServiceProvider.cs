@@ -1,0 +1,6 @@
+namespace Dravonor.Synapse.Agent.Interfaces
+{
+    internal interface ISsoCryptoServiceProvider
+    {
+    }
+}
