@@ -40,9 +40,9 @@ namespace Dravonor.Synapse.Agent.Desktop
             set
             {
                 tempPath = value;
-                // A trailing backslash is added so file names can be appended directly. The
-                // directory is created as soon as the path is assigned.
-                if (!tempPath.EndsWith("\\")) { tempPath += "\\"; }
+                // A trailing separator (a backslash on Windows) is added so file names can be
+                // appended directly. The directory is created as soon as the path is assigned.
+                if (!tempPath.EndsWith(Path.DirectorySeparatorChar.ToString())) { tempPath += Path.DirectorySeparatorChar; }
                 Directory.CreateDirectory(tempPath);
             }
         }

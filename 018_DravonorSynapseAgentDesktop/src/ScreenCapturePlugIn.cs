@@ -63,15 +63,13 @@ namespace Dravonor.Synapse.Agent.Desktop
     }
 
     /// <summary>
-    /// On SCREEN_CAPTURE_REQUESTED: acknowledges, shows the capture form on the UI thread (the thread
-    /// the plug-in was made on, or an STA thread of its own when that one has no message loop) and
-    /// answers with SCREEN_CAPTURE_COMPLETED (the preview and the image in the configured format),
-    /// SCREEN_CAPTURE_CANCELED, or SCREEN_CAPTURE_ERROR (the error message).
+    /// On SCREEN_CAPTURE_REQUESTED: acknowledges, shows the capture form on a UI (STA) thread of its
+    /// own and answers with SCREEN_CAPTURE_COMPLETED (the preview and the image in the configured
+    /// format), SCREEN_CAPTURE_CANCELED, or SCREEN_CAPTURE_ERROR (the error message).
     /// </summary>
     [PlugInContract("ScreenCapture", "Screen Capture")]
     internal class ScreenCapturePlugIn : PlugInBase, IPlugIn
     {
-        private readonly SynchronizationContext uiContext = SynchronizationContext.Current;
         private ScreenCaptureSettings settings;
         private bool moveToolBoxAfterSelection;
 
@@ -106,11 +104,6 @@ namespace Dravonor.Synapse.Agent.Desktop
         private void OnCaptureRequested(string json)
         {
             Agent.MessageHandler.SendMessageAsync(json, Messages.ScreenCapture.RequestedAck);
-            if (uiContext != null)
-            {
-                uiContext.Post(state => Capture(), null);
-                return;
-            }
             var thread = new Thread(Capture);
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();

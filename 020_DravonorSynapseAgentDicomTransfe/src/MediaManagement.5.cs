@@ -128,7 +128,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                     }
                     catch (Exception ex)
                     {
-                        strMessage = string.Format(STR_GET_PROPERTIES_EXCEPTION, ex?.InnerException?.Message ?? ex.Message, "\n");
+                        strMessage = string.Format(STR_ADD_EXTRA_CONTENT_EXCEPTION, ex?.InnerException?.Message ?? ex.Message, "\n");
                         LogMessage(strMessage);
                         strResult = m_strExtraContentMessage;
                         return false;
@@ -194,7 +194,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                     }
                     catch (Exception ex)
                     {
-                        strMessage = string.Format(STR_GET_PROPERTIES_EXCEPTION, ex.Message, "\n");
+                        strMessage = string.Format(STR_ADD_EXTRA_CONTENT_EXCEPTION, ex.Message, "\n");
                         LogMessage(strMessage);
                         strResult = m_strExtraContentMessage;
                         try
@@ -213,7 +213,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                 }
                 catch (Exception ex)
                 {
-                    strMessage = string.Format(STR_GET_PROPERTIES_EXCEPTION, ex.Message, "\n");
+                    strMessage = string.Format(STR_ADD_EXTRA_CONTENT_EXCEPTION, ex.Message, "\n");
                     LogMessage(strMessage);
                     strResult = m_strExtraContentMessage;
                     return false;

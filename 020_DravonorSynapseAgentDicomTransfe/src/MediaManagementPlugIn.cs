@@ -78,8 +78,8 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                     HttpResponseMessage httpStreamResponse = await client.GetAsync(strCurURL);
                     int iAttempts = 0;
                     // HTTP 409 Conflict is treated as "not ready yet": the request is repeated
-                    // after m_iSleepInterval, at most m_iMaxAttempts extra times. With 5 attempts
-                    // and a 2000 ms interval, the wait before giving up is about 10 seconds plus
+                    // after m_iSleepInterval, at most m_iMaxAttempts extra times. With 99 attempts
+                    // and a 3000 ms interval, the wait before giving up is about 297 seconds plus
                     // the request times. Any other non-OK status ends the method at once.
                     while ((httpStreamResponse.StatusCode == HttpStatusCode.Conflict) && (iAttempts < m_iMaxAttempts))
                     {

@@ -74,18 +74,36 @@ namespace PlugIns.Tests
                 Thread.Sleep(20);
         }
 
+        /// <summary>Epic's side: writes an encrypted StudyOpen command and moves it into the reader folder.</summary>
+        private void Drop(string name, string accession, DateTime generated, string withKey, string auth = "")
+        {
+            var xml = "<EpicStudyData><Event>StudyOpen</Event><TimeGenerated>" + generated.ToString("yyyyMMddHHmmss") + "</TimeGenerated>" + auth +
+                      "<AccessionNumbers><AccessionNumber>" + accession + "</AccessionNumber></AccessionNumbers></EpicStudyData>";
+            var staged = Path.Combine(Path.GetDirectoryName(reader), name);
+            File.WriteAllText(staged, EpicCrypto.EpicAes256HMACEncryptIVWithKey(xml, withKey));
+            File.Move(staged, Path.Combine(reader, name));
+        }
+
         [Fact]
         public void ReaderRunsTheOpenScriptForAnEncryptedEpicCommand()
         {
             Assert.Equal(PlugInStatus.Ready, plugIn.GetStatus().Result);
-            var xml = "<EpicStudyData><Event>StudyOpen</Event><TimeGenerated>" + DateTime.Now.ToString("yyyyMMddHHmmss") +
-                      "</TimeGenerated><AuthenticationData>EPIC/jdoe</AuthenticationData><AccessionNumbers><AccessionNumber>ACC1</AccessionNumber></AccessionNumbers></EpicStudyData>";
-            var staged = Path.Combine(Path.GetDirectoryName(reader), "cmd.xml");
-            File.WriteAllText(staged, EpicCrypto.EpicAes256HMACEncryptIVWithKey(xml, key));
-            File.Move(staged, Path.Combine(reader, "cmd.xml"));
+            Drop("cmd.xml", "ACC1", DateTime.Now, key, "<AuthenticationData>EPIC/jdoe</AuthenticationData>");
 
             WaitFor(() => agent.Commands.Contains("Open ACC1"));
             Assert.Equal(new[] { "Ticket jdoe", "Open ACC1" }, agent.Commands.ToArray());
+        }
+
+        [Fact]
+        public void ReaderDropsExpiredCommandsAndFilesNotEncryptedWithTheKey()
+        {
+            Drop("old.xml", "OLD", DateTime.Now.AddMinutes(-6), key);
+            Drop("foreign.xml", "FOREIGN", DateTime.Now, EpicCrypto.GenerateAes256HMACEncryptionKey());
+            Drop("cmd.xml", "ACC1", DateTime.Now, key);
+
+            WaitFor(() => agent.Commands.Contains("Open ACC1"));
+            Thread.Sleep(500);
+            Assert.Equal(new[] { "Open ACC1" }, agent.Commands.ToArray());
         }
 
         [Fact]

@@ -1,96 +1,145 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Xml.Serialization;
 using Dravonor.Synapse.Agent.Generics;
+using Dravonor.Synapse.Agent.Interfaces;
 using Dravonor.Synapse.Helper.Model;
+using Moq;
 using Xunit;
 
 namespace Plugins.Tests
 {
+    /// <summary>
+    /// The generic plug-ins with the server stand-in's example settings, loaded by the agent's own
+    /// broker from a plug-in folder and activated through its container.
+    /// </summary>
     public class GenericsTests
     {
-        private const string OpenStudy = "{\"Studies\":[{\"AccessionNumber\":\"A1\"}]}";
+        private static readonly string Acc = "A" + Guid.NewGuid().ToString("N").Substring(0, 8), Acc2 = "B" + Acc.Substring(1);
+        private static readonly string TwoStudies = "{\"Studies\":[{\"AccessionNumber\":\"" + Acc + "\",\"Modality\":\"CT\",\"LastName\":\"Doe\"},{\"AccessionNumber\":\"" + Acc2 + "\",\"Modality\":\"MR\",\"LastName\":\"Roe\"}]}";
+        private static readonly string Rendered = "OPEN " + Acc + " CT Doe\nOPEN " + Acc2 + " MR Roe\n";
+
+        private static T Example<T>(string key)
+        {
+            var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "server", "data", "settings", "modeled", key + ".xml");
+            using (var reader = new StringReader(File.ReadAllText(file)))
+                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+        }
+
+        private static string TempFile() => Path.Combine(Path.GetTempPath(), "GenericsTests." + Guid.NewGuid().ToString("N"), "out.txt");
+
+        /// <summary>Loads contract/instance with the agent's (internal) PlugInBroker and activates it.</summary>
+        private static IPlugInContainer Load(FakeAgent agent, string contract, string instance, ConcurrentQueue<string> details = null)
+        {
+            var folder = Path.GetDirectoryName(TempFile());
+            Directory.CreateDirectory(folder);
+            File.Copy(typeof(TCPProvider).Assembly.Location, Path.Combine(folder, "Dravonor.Synapse.Agent.Generics.dll"));
+            var type = typeof(IPlugInContainer).Assembly.GetType("Dravonor.Synapse.Agent.PlugInBroker");
+            var broker = Activator.CreateInstance(type, agent.Object);
+            type.GetProperty("PlugInFolder").SetValue(broker, folder);
+            var container = (IPlugInContainer)type.GetMethod("LoadPlugIn", new[] { typeof(string), typeof(string) }).Invoke(broker, new object[] { contract, instance });
+            container.StatusDetail += (name, detail) => details?.Enqueue(detail);
+            container.Activate().Wait();
+            return container;
+        }
 
         [Fact]
-        public void Tcp_OpenStudy_SendsTheRenderedTemplateToTheConfiguredPort()
+        public void Tcp_OpenStudies_SendsTheRenderedTextToItsPort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var settings = Example<TCPSettings>("TCP");
+            settings.Applications[0].Port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
             var agent = new FakeAgent();
-            agent.Settings("TCP", typeof(TCPSettings), new TCPSettings
-            {
-                Applications = new List<TCPInstanceSettings>
-                {
-                    new TCPInstanceSettings { Name = "Ris", Enabled = true, Host = "127.0.0.1", Port = port.ToString(), OpenStudyTemplate = new Template { RazorTemplate = "OPEN @Model.Studies[0].AccessionNumber" } }
-                }
-            });
+            agent.Settings("TCP", typeof(TCPSettings), settings);
 
-            var plugIn = new TCPProvider(agent.Object).GetInstance("Ris");
-            plugIn.Activate().Wait();
-            agent.Listeners["Dcm.ExternalIntegration.OpenStudies"](OpenStudy);
+            Load(agent, "TCP", "RIS");
+            agent.Listeners["Dcm.ExternalIntegration.OpenStudies"](TwoStudies);
 
-            Assert.Contains("\"AccessionNumbers\":\"A1\"", agent.WaitFor("Dcm.ExternalIntegration.OpenStudies_ACK"));
+            Assert.Contains("\"AccessionNumbers\":\"" + Acc + "," + Acc2 + "\"", agent.WaitFor("Dcm.ExternalIntegration.OpenStudies_ACK"));
             using (var client = listener.AcceptTcpClient())
             using (var reader = new StreamReader(client.GetStream()))
-                Assert.Equal("OPEN A1", reader.ReadToEnd());
+                Assert.Equal(Rendered, reader.ReadToEnd().Replace("\r\n", "\n"));
             listener.Stop();
         }
 
         [Fact]
-        public void FileWriter_OpenStudy_WritesTheRenderedTemplateToItsPath()
+        public void FileWriter_OpenStudies_WritesTheRenderedTextToItsPath()
         {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "open.txt");
+            var settings = Example<FileWriterSettings>("FileWriter");
+            var file = settings.Applications[0].OpenStudyTemplate.Path = TempFile();
             var agent = new FakeAgent();
-            agent.Settings("FileWriter", typeof(FileWriterSettings), new FileWriterSettings
-            {
-                Applications = new List<FileWriterInstanceSettings>
-                {
-                    new FileWriterInstanceSettings
-                    {
-                        Name = "Fw", Enabled = true,
-                        OpenStudyTemplate = new Template { Path = file, RazorTemplate = "OPEN @Model.Studies[0].AccessionNumber" },
-                        CloseStudyTemplate = new Template(), ComparisonsChangedTemplate = new Template(), LoggedInTemplate = new Template(),
-                        LoggedOutTemplate = new Template(), StudyActiveTemplate = new Template(), KeyImageTemplate = new Template()
-                    }
-                }
-            });
+            agent.Settings("FileWriter", typeof(FileWriterSettings), settings);
 
-            var plugIn = new FileWriterProvider(agent.Object).GetInstance("Fw");
-            plugIn.Activate().Wait();
-            agent.Listeners["Dcm.ExternalIntegration.OpenStudies"](OpenStudy);
+            Load(agent, "FileWriter", "Reports");
+            agent.Listeners["Dcm.ExternalIntegration.OpenStudies"](TwoStudies);
 
-            Assert.Equal("OPEN A1", File.ReadAllText(file));
+            Assert.Contains(Acc + "," + Acc2, agent.WaitFor("Dcm.ExternalIntegration.OpenStudies_ACK"));
+            Assert.Equal(Rendered, File.ReadAllText(file).Replace("\r\n", "\n"));
         }
 
         [Fact]
-        public void Cmd_OpenStudy_RunsTheCommandWithTheRenderedTemplate()
+        public void Cmd_OpenStudies_RunsItsProgramWithTheRenderedArguments()
         {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
             var agent = new FakeAgent();
-            agent.Settings("Cmd", typeof(CmdSettings), new CmdSettings
-            {
-                Applications = new List<CmdInstanceSettings>
-                {
-                    new CmdInstanceSettings
-                    {
-                        Name = "Run", Enabled = true, OpenSudyCommand = "/bin/sh",
-                        OpenStudyTemplate = new Template { RazorTemplate = "-c \"echo @Model.Studies[0].AccessionNumber > " + file + "\"" },
-                        CloseStudyTemplate = new Template(), LoggedInTemplate = new Template(), LoggedOutTemplate = new Template(), KeyImageTemplate = new Template()
-                    }
-                }
-            });
+            agent.Settings("Cmd", typeof(CmdSettings), Example<CmdSettings>("Cmd"));
 
-            var plugIn = new CmdProvider(agent.Object).GetInstance("Run");
-            plugIn.Activate().Wait();
-            agent.Listeners["Dcm.ExternalIntegration.OpenStudies"](OpenStudy);
+            Load(agent, "Cmd", "Folders");
+            agent.Listeners["Dcm.ExternalIntegration.OpenStudies"](TwoStudies);
 
-            for (int i = 0; i < 100 && !File.Exists(file); i++)
+            Assert.Contains(Acc + "," + Acc2, agent.WaitFor("Dcm.ExternalIntegration.OpenStudies_ACK"));
+            var folder = "/tmp/synapse-generics/cmd/";
+            for (int i = 0; i < 100 && !Directory.Exists(folder + Acc2); i++)
                 Thread.Sleep(100);
-            Assert.Equal("A1", File.ReadAllText(file).Trim());
+            Assert.True(Directory.Exists(folder + Acc) && Directory.Exists(folder + Acc2));
+            Directory.Delete(folder + Acc);
+            Directory.Delete(folder + Acc2);
+        }
+
+        [Fact]
+        public void TemplateThatDoesNotCompile_IsReported_AndTheOthersStillRun()
+        {
+            var settings = Example<FileWriterSettings>("FileWriter");
+            var file = settings.Applications[0].OpenStudyTemplate.Path = TempFile();
+            settings.Applications[0].CloseStudyTemplate.RazorTemplate = "@Model.NoSuchMember";
+            var agent = new FakeAgent();
+            agent.Settings("FileWriter", typeof(FileWriterSettings), settings);
+            var details = new ConcurrentQueue<string>();
+
+            Load(agent, "FileWriter", "Reports", details);
+            agent.Listeners["Dcm.ExternalIntegration.OpenStudies"](TwoStudies);
+
+            Assert.Contains("An unexpected error occured and was logged.", details);
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
+        public void Dictation_ListensForItsModality_AndDropsStudiesNotFlaggedForDictation()
+        {
+            var settings = Example<FileWriterSettings>("FileWriter");
+            var file = settings.Applications[0].OpenStudyTemplate.Path = TempFile();
+            settings.Applications[0].Dictation = true;
+            settings.Applications[0].Modality = "CT";
+            var agent = new FakeAgent();
+            agent.Settings("FileWriter", typeof(FileWriterSettings), settings);
+            var listeners = new ConcurrentDictionary<string, Action<string, string, string>>();
+            var modalities = new ConcurrentDictionary<string, string>();
+            Mock.Get(agent.Object.MessageHandler)
+                .Setup(h => h.Listen(It.IsAny<Action<string, string, string>>(), It.IsAny<string>(), It.IsAny<string>(), It.IsAny<string>()))
+                .Callback((Action<string, string, string> callback, string key, string modality, string procedure) => { listeners[key] = callback; modalities[key] = modality; })
+                .Returns(true);
+
+            Load(agent, "FileWriter", "Reports");
+
+            Assert.Equal("CT", modalities["Dcm.ExternalIntegration.OpenStudies"]);
+            listeners["Dcm.ExternalIntegration.OpenStudies"]("CT", "", TwoStudies);
+            Assert.False(File.Exists(file));
+            listeners["Dcm.ExternalIntegration.OpenStudies"]("CT", "", TwoStudies.Replace("]}", "],\"NotifyDictation\":true}"));
+            Assert.True(File.Exists(file));
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Dravonor.Synapse.Agent.RTMConnector.WebSockets
             _server.ClientDisconnected += ClientDisconnected;
             _server.MessageReceived += MessageReceived;
 
-            vxInstallPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Fuji Medical Systems USA\Synapse\VX", "Path", null);
+            vxInstallPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Brilanix Medical Systems USA\Synapse\VX", "Path", null);
             Logger.LogInformation("VX install path {0}", vxInstallPath);
 
             return true;

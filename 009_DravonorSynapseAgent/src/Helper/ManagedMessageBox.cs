@@ -8,6 +8,7 @@ using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.XAML.Interfaces;
 using Dravonor.Synapse.XAML.MessageBox;
 
+using Logger = Dravonor.Synapse.Agent.PlugIn.Helper.Logger;
 using MessageBox = Dravonor.Synapse.XAML.MessageBox.MessageBox;
 
 namespace Dravonor.Synapse.Agent.Helper
@@ -61,11 +62,17 @@ namespace Dravonor.Synapse.Agent.Helper
         /// </summary>
         public DialogResult Show(String text, Buttons buttons = Buttons.OK, Icons icon = Icons.NONE, Styles styles = Styles.SYSTEM_MODAL)
         {
-            return MessageBox.Show(text, null, this, buttons, icon, styles);
+            return Show(text, null, buttons, icon, styles);
         }
 
         public DialogResult Show(String text, String caption, Buttons buttons = Buttons.OK, Icons icon = Icons.NONE, Styles styles = Styles.SYSTEM_MODAL)
         {
+            if (!wpfPresent)
+            {
+                // No box without WPF: the text goes to the log and nothing is chosen.
+                Logger.Warning($"Message box not shown (no WPF): {caption}: {text}");
+                return DialogResult.None;
+            }
             return MessageBox.Show(text, caption, this, buttons, icon, styles);
         }
 
@@ -73,12 +80,12 @@ namespace Dravonor.Synapse.Agent.Helper
         {
             // Runs Show on a pool thread so the caller does not block; the returned task completes
             // when the user closes the box.
-            return Task.Run<DialogResult>(()=>  MessageBox.Show(text, null, this, buttons, icon, styles));
+            return Task.Run<DialogResult>(()=>  Show(text, null, buttons, icon, styles));
         }
 
         public Task<DialogResult> ShowAsync(String text, String caption, Buttons buttons = Buttons.OK, Icons icon = Icons.NONE, Styles styles = Styles.SYSTEM_MODAL)
         {
-            return Task.Run<DialogResult>(() => MessageBox.Show(text, caption, this, buttons, icon, styles));
+            return Task.Run<DialogResult>(() => Show(text, caption, buttons, icon, styles));
         }
     }
 }

@@ -319,6 +319,9 @@ namespace Dravonor.Synapse.SSO.Client
         public DateTimeOffset LastRefreshFailureTime { get; private set; } = DateTimeOffset.MinValue;
 
         private Task refreshTokenTask = Task.CompletedTask;
+
+        static SSOClient() => MonoRsa.RegisterOnMono();
+
         /// <summary>
         /// Initializes the instance of the SSO client object.
         /// </summary>
