@@ -102,6 +102,9 @@ namespace WatsonWebsocket
             public Session(WatsonWsServer owner)
             {
                 this.owner = owner;
+                // No permessage-deflate (as WatsonWebsocket): browsers read websocket-sharp's
+                // compressed frames after the first as empty.
+                IgnoreExtensions = true;
             }
 
             private ClientMetadata Client => new ClientMetadata(Guid.Parse(ID));

@@ -100,6 +100,7 @@ namespace Plugins.Tests
             var vx = new TcpListener(IPAddress.Loopback, 0);
             vx.Start();
             var url = "http://127.0.0.1:" + ((IPEndPoint)vx.LocalEndpoint).Port + "/study/A3";
+            var installed = Registry.GetValue(VxKey, "Path", null);
             Registry.SetValue(VxKey, "Path", "/usr/bin/curl");
             try
             {
@@ -118,8 +119,12 @@ namespace Plugins.Tests
             }
             finally
             {
-                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Brilanix Medical Systems USA\Synapse\VX", true))
-                    key?.DeleteValue("Path", false);
+                // The machine's own VX path (the agent reads it too) is put back.
+                if (installed != null)
+                    Registry.SetValue(VxKey, "Path", installed);
+                else
+                    using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Brilanix Medical Systems USA\Synapse\VX", true))
+                        key?.DeleteValue("Path", false);
                 vx.Stop();
             }
         }
