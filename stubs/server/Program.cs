@@ -1,6 +1,6 @@
 // Stand-in for the enterprise server (Dcm Api, Synapse Sign On) that the print tool and the desktop agent talk to:
 // an HttpListener server bound to 127.0.0.1. This file starts it and holds the routing table; each area has its own
-// file (Print.cs, Discovery.cs, SignOn.cs, Settings.cs, Hub.cs, Workflow.cs) and its data under data/.
+// file (Print.cs, Discovery.cs, SignOn.cs, Settings.cs, Hub.cs, Workflow.cs, DicomWeb.cs, RadPortal.cs) and its data under data/.
 using System;
 using System.IO;
 using System.Linq;
@@ -42,15 +42,22 @@ namespace Server
             ("POST", "/WorkflowEngine/Worklist/Retrieve", Workflow.Retrieve),
             ("GET", "/WorkflowEngine/Worklist/Worklists", Workflow.Worklists),
             ("GET", "/WorkflowEngine/DataSource/ForUser", Workflow.DataSources),
+            ("POST", "/RadPortal/Services/", RadPortal.Service),
+            ("GET", "/RadPortal/Services/CustomFields/", RadPortal.CustomFields),
+            ("GET", "/DicomWeb/wado-rs/", DicomWeb.Wado),
+            ("POST", "/DicomWeb/stow-rs/studies", DicomWeb.Stow),
+            ("GET", "/ViewerService/auditLog/studyDownload", DicomWeb.AuditStudyDownload),
+            ("GET", "/api/dcm/storage/", DicomWeb.Storage),
+            ("POST", "/api/dcm/storage/", DicomWeb.Storage),
         };
 
         private readonly HttpListener listener = new HttpListener();
         private volatile bool closed;
 
-        public HttpServer(int port)
+        public HttpServer(int port, string host = "127.0.0.1")
         {
             Port = port;
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://{host}:{port}/");
         }
 
         public int Port { get; }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Dravonor.Synapse.Agent.Helper;
 using Dravonor.Synapse.Agent.PlugIn.Models;
 using Dravonor.Synapse.Agent.PowerScribe;
@@ -10,7 +11,10 @@ using Dravonor.Synapse.Agent.PowerScribe.TabPages;
 using Dravonor.Synapse.Helper.Model;
 using Microsoft.Win32;
 using Newtonsoft.Json;
+using System.Net;
 using System.Reflection;
+using Dravonor.Synapse.Agent.PlugIn;
+using Dravonor.Synapse.Helper;
 using System.Windows.Forms;
 using Xunit;
 
@@ -40,7 +44,8 @@ namespace PowerScribeCV.Tests
                 key.SetValue(RegistryValues.PlugIn.PowerScribe.AutoLaunchOnStartup, "False");
             }
 
-            var settings = new PowerScribeSettings { Applications = new List<PowerScribeInstanceSettings> { new PowerScribeInstanceSettings { Name = "PS1", Enabled = true, Modality = "CT" } } };
+            var comparisons = new Template { Name = "Comparisons", Action = TemplateType.ComparisonsChanged, RazorTemplate = "Comparisons:@foreach (var study in Model.Studies) {<text> @study.AccessionNumber</text>}" };
+            var settings = new PowerScribeSettings { Applications = new List<PowerScribeInstanceSettings> { new PowerScribeInstanceSettings { Name = "PS1", Enabled = true, Modality = "CT", Templates = { comparisons } } } };
             agent = new FakeAgent("PowerScribe", typeof(PowerScribeSettings), settings);
             plugIn = (PowerScribePlugIn)new PowerScribeProvider(agent.Agent.Object).GetInstance("PS1");
         }
@@ -53,9 +58,9 @@ namespace PowerScribeCV.Tests
             Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
         }
 
-        private void Open(string accession)
+        private void Open(params string[] accessions)
         {
-            var study = new StudyData { NotifyDictation = true, Studies = new List<StudyInfo> { new StudyInfo { AccessionNumber = accession } } };
+            var study = new StudyData { NotifyDictation = true, Studies = accessions.Select(a => new StudyInfo { AccessionNumber = a }).ToList() };
             plugIn.OnOpenStudies("CT", "", JsonConvert.SerializeObject(study));
         }
 
@@ -85,7 +90,78 @@ namespace PowerScribeCV.Tests
             Assert.Equal("ACC2", closed["accessionNumbers"]);
             Assert.Equal("final", closed["status"]);
         }
-    
+
+        [Fact]
+        public void SetComparisonsWritesTheComparisonsIntoTheReportsRadPortalField()
+        {
+            using (var portal = RadPortalTests.StartServer())
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(keyName))
+                using (var radPortal = key.CreateSubKey("RadPortal"))
+                {
+                    key.SetValue(RegistryValues.PlugIn.PowerScribe.UseDesktopCredentials, "False");
+                    key.SetValue(RegistryValues.PlugIn.PowerScribe.UseRadPortalCredentials, "True");
+                    radPortal.SetValue(RegistryValues.PlugIn.PowerScribe.UseHttp, 1);
+                    radPortal.SetValue(RegistryValues.PlugIn.PowerScribe.Host, "127.0.0.1:" + portal.Port);
+                    radPortal.SetValue(RegistryValues.PlugIn.PowerScribe.RPU, DataProtection.Protect("radiologist", UserSettingsTabPage.Enthropy));
+                    radPortal.SetValue(RegistryValues.PlugIn.PowerScribe.RPP, DataProtection.Protect("secret", UserSettingsTabPage.Enthropy));
+                }
+                plugIn.Update();
+                // Activation compiles the templates, after a WMI step that Mono lacks.
+                typeof(TemplatePlugInBase).GetMethod("CompileTemplates", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugIn, null);
+                Open("ACC1");
+                agent.Messages("Dcm.DictationAPI.ReportOpened");
+
+                var comparison = new SetComparisonInfo { AccessionNumber = "ACC1", NotifyDictation = true, Studies = new List<StudyInfo> { new StudyInfo { AccessionNumber = "ACC2" } } };
+                typeof(PowerScribePlugIn).GetMethod("OnSetComparisons", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugIn, new object[] { "CT", "", JsonConvert.SerializeObject(comparison) });
+
+                Assert.Contains("ACC2", Assert.Single(agent.Messages("Dcm.ExternalIntegration.SetComparisons_ACK")));
+                var fields = new WebClient().DownloadString($"http://127.0.0.1:{portal.Port}/RadPortal/Services/CustomFields/5001");
+                Assert.Equal("Comparisons: ACC2", JsonConvert.DeserializeObject<Dictionary<string, string>>(fields)["Comparisons"]);
+            }
+        }
+
+        [Fact]
+        public void DissociateOrdersTakesAnOrderOutOfTheOpenReportButNotTheLast()
+        {
+            Open("ACC1", "ACC2");
+            agent.Messages("Dcm.DictationAPI.ReportOpened");
+
+            plugIn.OnDissociateOrders("CT", "", "ACC2");
+            Assert.Equal("ACC2", Assert.Single(agent.Messages("Dcm.ExternalIntegration.DissociateOrders_ACK")));
+            Assert.Contains(agent.Messages("Dcm.DictationAPI.AccessionNumbersChanged"), m => m.Contains("\"accessionNumbers\":\"ACC1\""));
+
+            plugIn.OnDissociateOrders("CT", "", "ACC1");
+            Assert.Single(agent.Messages("Dcm.DictationAPI.InvalidOperation"));
+        }
+
+        [Fact]
+        public void LoggedInStatusAndZPositionRequestsAreAnswered()
+        {
+            Open("ACC1");
+            agent.Messages("Dcm.DictationAPI.ReportOpened");
+
+            plugIn.OnUserLoggedInStatusRequest("{\"ComponentName\":\"PowerScribe\",\"RequestId\":\"r1\"}");
+            plugIn.OnSetZPosition("{\"Position\":\"TopMost\",\"RequestId\":\"z1\"}");
+
+            var status = JsonConvert.DeserializeObject<Dictionary<string, object>>(Assert.Single(agent.Messages("Dcm.DictationAPI.UserLoggedInStatus")));
+            Assert.Equal("r1", status["RequestId"]);
+            Assert.Equal(true, status["Online"]);
+            Assert.Equal("{\"RequestId\":\"z1\",\"Position\":\"TopMost\"}", Assert.Single(agent.Messages("Dcm.DictationAPI.SetZPosition_ACK")));
+        }
+
+        [Fact]
+        public void ActivationFailsWhenTheDictationApplicationIsNotInstalled()
+        {
+            var statuses = new List<PlugInStatus>();
+            plugIn.StatusChange += (name, status) => statuses.Add(status);
+
+            var failure = Assert.Throws<AggregateException>(() => plugIn.Activate().Wait());
+
+            Assert.Equal("Nuance IRadWhere does not seem to be installed", failure.InnerException.Message);
+            Assert.Equal(PlugInStatus.Error, statuses[statuses.Count - 1]);
+        }
+
         [Fact]
         public void RadPortalCredentialsSavedOnTheSettingsPageReachThePlugIn()
         {
