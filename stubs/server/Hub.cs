@@ -13,7 +13,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using System.Web;
 using Newtonsoft.Json.Linq;
 
 namespace Server
@@ -41,7 +40,7 @@ namespace Server
         public static void Request(HttpListenerContext context, string rest)
         {
             var query = context.Request.QueryString;
-            var form = context.Request.HttpMethod == "POST" ? HttpUtility.ParseQueryString(HttpServer.Body(context)) : new NameValueCollection();
+            var form = context.Request.HttpMethod == "POST" ? SignOn.Form(HttpServer.Body(context)) : new NameValueCollection();
             if (!Settings.Authorized(context))
                 return;
             if (!(query["connectionData"] ?? "").ToLowerInvariant().Contains("\"" + HubName.ToLowerInvariant() + "\""))

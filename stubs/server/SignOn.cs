@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -106,11 +105,25 @@ namespace Server
             Redirect(context, redirectUri + (redirectUri.Contains("?") ? "&" : "?") + parameters);
         }
 
+        // The fields of a form body. Not HttpUtility.ParseQueryString: under Mono, in an AppDomain other than the first (as
+        // a test runner makes), it puts a web.config reader in place of the domain's .config, whose settings (e.g. WCF
+        // client endpoints) are then lost to the tests that run the stand-in in-process.
+        internal static NameValueCollection Form(string body)
+        {
+            var form = new NameValueCollection();
+            foreach (var field in body.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var pair = field.Split(new[] { '=' }, 2);
+                form.Add(Uri.UnescapeDataString(pair[0].Replace('+', ' ')), pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "");
+            }
+            return form;
+        }
+
         // POST /SynapseSignOn/sts/connect/token (form): grant_type=authorization_code (code, redirect_uri,
         // code_verifier) or refresh_token (refresh_token); the client by client_id/client_secret or Basic auth.
         public static void Token(HttpListenerContext context, string rest)
         {
-            var form = HttpUtility.ParseQueryString(HttpServer.Body(context));
+            var form = Form(HttpServer.Body(context));
             string clientId = form["client_id"], secret = form["client_secret"];
             var basic = context.Request.Headers["Authorization"];
             if (basic != null && basic.StartsWith("Basic "))

@@ -117,6 +117,9 @@ namespace PowerScribeCV.Tests
         public void AFailedResultUploadIsReportedAndKeptForRetry()
         {
             var retryCache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Synapse", "3rdPartyUploads", "data");
+            // The retry cache is the user's: a result left there by an earlier run must not be taken for this one.
+            void Clear() { foreach (var file in Directory.Exists(retryCache) ? Directory.GetFiles(retryCache, "*ImageComResults.xml.*") : new string[0]) File.Delete(file); }
+            Clear();
             var agent = Launch("TomTec", typeof(TomTecSettings), new TomTecSettings { Applications = new List<TomTecInstanceSettings> { App<TomTecInstanceSettings>() } }, a => new TomTecProvider(a).GetInstance("CV"),
                 "Dcm.ExternalIntegration.LaunchTomTec", LaunchData(Study), null, () => Directory.GetFiles(retryCache, "*ImageComResults.xml.control").Any(), uploadHost: "127.0.0.1:9");
             try
@@ -127,8 +130,7 @@ namespace PowerScribeCV.Tests
             }
             finally
             {
-                foreach (var file in Directory.GetFiles(retryCache, "*ImageComResults.xml.*"))
-                    File.Delete(file);
+                Clear();
             }
         }
 

@@ -38,6 +38,7 @@ namespace PowerScribeCV.Tests
             File.Copy("/bin/sleep", Path.Combine(folder, "Nuance.PowerScribe360"));
             client = Process.Start(new ProcessStartInfo(Path.Combine(folder, "Nuance.PowerScribe360"), "120") { UseShellExecute = false });
 
+            Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
             using (var key = Registry.CurrentUser.CreateSubKey(keyName))
             {
                 key.SetValue(RegistryValues.PlugIn.PowerScribe.UseDesktopCredentials, "True");
@@ -155,11 +156,22 @@ namespace PowerScribeCV.Tests
         {
             var statuses = new List<PlugInStatus>();
             plugIn.StatusChange += (name, status) => statuses.Add(status);
+            // The machine's GAC folder, where stubs/PowerScribe/install.sh may have put the interop assembly: set aside.
+            var gac = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "/Microsoft.NET/assembly/GAC_MSIL/Nuance.IRadWhere";
+            if (Directory.Exists(gac))
+                Directory.Move(gac, gac + ".aside");
+            try
+            {
+                var failure = Assert.Throws<AggregateException>(() => plugIn.Activate().Wait());
 
-            var failure = Assert.Throws<AggregateException>(() => plugIn.Activate().Wait());
-
-            Assert.Equal("Nuance IRadWhere does not seem to be installed", failure.InnerException.Message);
-            Assert.Equal(PlugInStatus.Error, statuses[statuses.Count - 1]);
+                Assert.Equal("Nuance IRadWhere does not seem to be installed", failure.InnerException.Message);
+                Assert.Equal(PlugInStatus.Error, statuses[statuses.Count - 1]);
+            }
+            finally
+            {
+                if (Directory.Exists(gac + ".aside"))
+                    Directory.Move(gac + ".aside", gac);
+            }
         }
 
         [Fact]
