@@ -165,16 +165,19 @@ namespace Server
         private static void Main(string[] args)
         {
             var port = 80;
+            var host = "127.0.0.1";
             for (var i = 0; i < args.Length - 1; i++)
             {
                 if (args[i] == "--port")
                     port = int.Parse(args[i + 1]);
+                if (args[i] == "--host")
+                    host = args[i + 1];
             }
 
-            using (var server = new HttpServer(port))
+            using (var server = new HttpServer(port, host))
             {
                 server.Start();
-                Console.WriteLine($"Enterprise server stand-in listening on http://127.0.0.1:{port}/");
+                Console.WriteLine($"Enterprise server stand-in listening on http://{host}:{port}/");
                 Thread.Sleep(Timeout.Infinite);
             }
         }
