@@ -579,7 +579,7 @@ namespace Dravonor.Synapse.Agent
                     {
                         // With RegistryValueKind.String the enum is stored by name. For example,
                         // TraceEventType.Warning is written as "Warning", not as its number.
-                        hkcuKey.SetValue(XV.DesktopAgent.Severity, this.agent.DesktopLogSeverity, RegistryValueKind.String);
+                        hkcuKey.SetValue(XV.DesktopAgent.Severity, this.agent.DesktopLogSeverity.ToString(), RegistryValueKind.String);
                         hkcuKey.Close();
                     }
                 }
