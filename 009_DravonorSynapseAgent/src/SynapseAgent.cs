@@ -226,7 +226,8 @@ namespace Dravonor.Synapse.Agent
         /// Makes the agent's parts on the UI thread: translator, data source, enterprise session,
         /// web launcher, plug-in broker (whose messages it shows), message box, menu items and the
         /// tray icon, then starts the background loop. The session makes its settings when it
-        /// connects. The WPF tooltip and flyout are not made here; the code runs without them.
+        /// connects. The WPF tooltip and flyout are made where WPF is present; without them (Mono)
+        /// the code runs on.
         /// </summary>
         public SynapseAgent()
         {
@@ -250,6 +251,11 @@ namespace Dravonor.Synapse.Agent
 
             i18N = new I18N(this);
             managedMessageBox = new ManagedMessageBox(this);
+            if (ManagedMessageBox.wpfPresent)
+            {
+                notifier = XamlTools.CreateTrayNotifyEx();
+                toolTip = XamlTools.CreateToolTip();
+            }
             dataSourceManager = new Helper.DataSourceManager(this);
             DataSource = dataSourceManager.DataSource;
             ServerName = dataSourceManager.DataSourceHost;

@@ -129,7 +129,18 @@ namespace Server
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Dispatch(context));
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    // A request the listener already answered itself (e.g. 411 for a POST without a body) cannot be answered again.
+                    try
+                    {
+                        Dispatch(context);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.PathAndQuery}: {e.Message}");
+                    }
+                });
             }
         }
 

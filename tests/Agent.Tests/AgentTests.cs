@@ -47,6 +47,8 @@ namespace Agent.Tests
             // Mono takes LocalApplicationData from XDG_DATA_HOME and maps the code's backslashes.
             start.EnvironmentVariables["XDG_DATA_HOME"] = home;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // Where the machine lists Chrome, -exit opens the uninstall page in it.
+            start.EnvironmentVariables["PATH"] = ServerConnectionTests.BrowserPath;
             using (var process = Process.Start(start))
             {
                 bool ended = process.WaitForExit(60000);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -38,6 +39,9 @@ namespace Agent.Tests
         private readonly IAgentInternalEx agent;
         private static EnterpriseSession session;
         private static DataSourceManager dataSourceManager;
+        /// <summary>PATH with the browser stand-in (stubs/browser/Chrome) first.</summary>
+        internal static readonly string BrowserPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/browser"))
+            + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
 
         public ServerConnectionTests()
         {
@@ -170,6 +174,25 @@ namespace Agent.Tests
                 await Assert.ThrowsAsync<RejectedConnectionException>(() => session.GetLocationsAsync("", "", DataSource, false, false, default));
                 await reply;
             }
+        }
+
+        /// <summary>
+        /// With Chrome listed under StartMenuInternet, a launch starts it (the browser stand-in, stubs/browser) with the
+        /// session's DCM Service url, the desktop session and vx=false.
+        /// </summary>
+        [Fact]
+        public async Task LaunchStartsTheListedBrowserWithTheSessionUrl()
+        {
+            Serve();
+            await session.InitializeServerConnectionAsync("Test");
+            Registry.LocalMachine.CreateSubKey(RegistryKeys.StartMenuInternet + @"\Google Chrome").Close();
+            var log = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("CHROME_LOG", log);
+            Environment.SetEnvironmentVariable("PATH", BrowserPath);
+
+            var launcher = new WebLauncher(agent) { DesktopSessionId = "AgentTests-desktop" };
+            launcher.Launch(null, launcher.SelectedBrowser).WaitForExit();
+            Assert.StartsWith("--new-window " + DataSource + "/dcm/?desktopSession=AgentTests-desktop&vx=false", File.ReadAllText(log));
         }
 
         /// <summary>

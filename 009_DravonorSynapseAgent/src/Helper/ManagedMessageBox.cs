@@ -22,7 +22,7 @@ namespace Dravonor.Synapse.Agent.Helper
         /// The XAML message box is WPF. Where WPF is missing (Mono) no box can be displayed, and
         /// the XAML box is not touched.
         /// </summary>
-        private static readonly bool wpfPresent = Type.GetType("System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35", false) != null;
+        internal static readonly bool wpfPresent = Type.GetType("System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35", false) != null;
 
         public ManagedMessageBox(IAgent agent)
         {
