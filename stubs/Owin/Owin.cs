@@ -1,8 +1,14 @@
 // Stand-in for Owin, Microsoft.Owin.Hosting, Microsoft.Owin.Cors and Microsoft.AspNet.Cors (not
-// served). A plain host that lets the self-hosted hub's start-up code run: WebApp.Start makes the
-// Startup class build its app (the middleware list) for the URL; no HTTP listener is opened.
+// served). WebApp.Start makes the Startup class build its app (the middleware list) for the URL and
+// serves it with an HttpListener on that URL until disposed: each request goes through the
+// middleware in order (a middleware is a Func<HttpListenerContext, bool> that answers the request
+// and returns true, or returns false to hand it on); one that none answers gets 404. UseCors adds
+// the Access-Control-Allow-* headers for the origins its policy allows and answers preflights.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Owin.Cors;
 
@@ -10,9 +16,7 @@ namespace Owin
 {
     public interface IAppBuilder
     {
-        IDictionary<string, object> Properties { get; }
-
-        /// <summary>Adds a middleware (with its arguments) to the app.</summary>
+        /// <summary>Adds a middleware (a Func&lt;HttpListenerContext, bool&gt;) to the app.</summary>
         IAppBuilder Use(object middleware, params object[] args);
     }
 
@@ -20,7 +24,32 @@ namespace Owin
     {
         public static IAppBuilder UseCors(this IAppBuilder app, CorsOptions options)
         {
-            return app.Use(typeof(CorsOptions), options);
+            return app.Use(new Func<HttpListenerContext, bool>(context => Cors(context, options)));
+        }
+
+        // A request with an Origin the policy allows gets its Access-Control-Allow-* headers; a preflight (OPTIONS with
+        // Access-Control-Request-Method) is answered here, without the headers where the origin is refused.
+        private static bool Cors(HttpListenerContext context, CorsOptions options)
+        {
+            var origin = context.Request.Headers["Origin"];
+            if (origin == null)
+                return false;
+            var preflight = context.Request.HttpMethod == "OPTIONS" && context.Request.Headers["Access-Control-Request-Method"] != null;
+            var policy = options.PolicyProvider.PolicyResolver(context.Request).Result;
+            var headers = context.Response.Headers;
+            if (policy.AllowAnyOrigin || policy.Origins.Contains(origin, StringComparer.OrdinalIgnoreCase))
+            {
+                headers["Access-Control-Allow-Origin"] = policy.AllowAnyOrigin && !policy.SupportsCredentials ? "*" : origin;
+                if (policy.SupportsCredentials)
+                    headers["Access-Control-Allow-Credentials"] = "true";
+                if (preflight && policy.AllowAnyMethod)
+                    headers["Access-Control-Allow-Methods"] = context.Request.Headers["Access-Control-Request-Method"];
+                if (preflight && policy.AllowAnyHeader && context.Request.Headers["Access-Control-Request-Headers"] != null)
+                    headers["Access-Control-Allow-Headers"] = context.Request.Headers["Access-Control-Request-Headers"];
+            }
+            if (preflight)
+                context.Response.StatusCode = 200;
+            return preflight;
         }
     }
 }
@@ -31,34 +60,80 @@ namespace Microsoft.Owin.Hosting
 
     public static class WebApp
     {
-        /// <summary>Builds the app of TStartup for url; disposing the result stops it.</summary>
+        /// <summary>Builds the app of TStartup and serves it on url; disposing the result stops it.</summary>
         public static IDisposable Start<TStartup>(string url)
         {
-            var app = new AppBuilder(new Uri(url));
+            var app = new AppBuilder(url);
             typeof(TStartup).GetMethod("Configuration").Invoke(Activator.CreateInstance(typeof(TStartup)), new object[] { app });
+            app.Start();
             return app;
         }
 
         private class AppBuilder : IAppBuilder, IDisposable
         {
-            private readonly List<Tuple<object, object[]>> middleware = new List<Tuple<object, object[]>>();
+            private readonly List<Func<HttpListenerContext, bool>> middleware = new List<Func<HttpListenerContext, bool>>();
+            private readonly HttpListener listener = new HttpListener();
 
-            public AppBuilder(Uri url)
+            public AppBuilder(string url)
             {
-                Properties["host.Addresses"] = url;
+                listener.Prefixes.Add(url);
             }
-
-            public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
 
             public IAppBuilder Use(object middleware, params object[] args)
             {
-                this.middleware.Add(Tuple.Create(middleware, args));
+                this.middleware.Add((Func<HttpListenerContext, bool>)middleware);
                 return this;
+            }
+
+            public void Start()
+            {
+                listener.Start();
+                new Thread(Listen) { IsBackground = true }.Start();
             }
 
             public void Dispose()
             {
-                middleware.Clear();
+                listener.Close();
+            }
+
+            private void Listen()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try
+                    {
+                        context = listener.GetContext();
+                    }
+                    catch (Exception) when (!listener.IsListening)
+                    {
+                        return;
+                    }
+                    ThreadPool.QueueUserWorkItem(_ => Serve(context));
+                }
+            }
+
+            private void Serve(HttpListenerContext context)
+            {
+                try
+                {
+                    if (!middleware.Any(m => m(context)))
+                        context.Response.StatusCode = 404;
+                    context.Response.Close();
+                }
+                catch (Exception e)
+                {
+                    // A request that the listener already answered itself (411 for a POST without a body), or whose client
+                    // has gone, cannot be answered again: it is logged.
+                    Console.Error.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.PathAndQuery}: {e}");
+                    try
+                    {
+                        context.Response.Abort();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
             }
         }
     }

@@ -1,12 +1,14 @@
-// Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core, not served). A plain in-process
-// hub host that lets the self-hosted hub code run: a hub context keeps the groups its connections
-// joined; no transport is served, so a call made on Clients reaches no remote client.
+// Stand-in for the SignalR server (Microsoft.AspNet.SignalR.Core, not served): hubs, their contexts and
+// groups, the authorize attribute and MapSignalR, which serves the public hub classes of the process at
+// /signalr through HubDispatcher (the SignalR 2 protocol over long polling). A call made on Clients, from
+// a hub call or from GlobalHost.ConnectionManager.GetHubContext<T>(), waits for its connections' polls.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Dynamic;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR.Hubs;
 
@@ -93,15 +95,26 @@ namespace Microsoft.AspNet.SignalR
 
         public IHubContext GetHubContext<T>() where T : IHub
         {
-            return contexts.GetOrAdd(typeof(T), t => new HubContext());
+            return For(typeof(T));
+        }
+
+        internal HubContext For(Type hubType)
+        {
+            return contexts.GetOrAdd(hubType, t => new HubContext(t.Name));
         }
     }
 
-    /// <summary>The connections of one hub type: a handler for each, and the groups they joined.</summary>
+    /// <summary>The groups of one hub type's connections; calls on Clients go to the connections' polls.</summary>
     internal class HubContext : IHubContext, IGroupManager, IHubConnectionContext<object>
     {
         private readonly ConcurrentDictionary<string, HashSet<string>> groups = new ConcurrentDictionary<string, HashSet<string>>();
 
+        public HubContext(string hubName)
+        {
+            HubName = hubName;
+        }
+
+        public string HubName { get; }
         public IHubConnectionContext<dynamic> Clients { get { return this; } }
         public IGroupManager Groups { get { return this; } }
 
@@ -123,15 +136,60 @@ namespace Microsoft.AspNet.SignalR
 
         public object Group(string groupName, params string[] excludeConnectionIds)
         {
-            return new ClientsProxy();
+            return new ClientsProxy(HubName, () => Members(groupName).Except(excludeConnectionIds));
+        }
+
+        /// <summary>The groups that have connections still there, with how many.</summary>
+        internal IDictionary<string, int> LiveGroups()
+        {
+            return groups.Keys.Select(g => new { Group = g, Count = HubDispatcher.Live(Members(g)).Count() })
+                .Where(g => g.Count > 0).ToDictionary(g => g.Group, g => g.Count);
+        }
+
+        private string[] Members(string groupName)
+        {
+            if (!groups.TryGetValue(groupName, out var members))
+                return new string[0];
+            lock (members)
+                return members.ToArray();
         }
     }
 
-    /// <summary>Takes any client method call; with no transport there is no client to send it to.</summary>
+    /// <summary>Clients as a hub call sees them: the hub's groups and the calling connection.</summary>
+    internal class CallerClients : IHubCallerConnectionContext<object>
+    {
+        private readonly HubContext context;
+        private readonly string connectionId;
+
+        public CallerClients(HubContext context, string connectionId)
+        {
+            this.context = context;
+            this.connectionId = connectionId;
+        }
+
+        public object Caller { get { return new ClientsProxy(context.HubName, () => new[] { connectionId }); } }
+
+        public object Group(string groupName, params string[] excludeConnectionIds)
+        {
+            return context.Group(groupName, excludeConnectionIds);
+        }
+    }
+
+    /// <summary>Takes any client method call, e.g. OnNotify(key, data), as a message {H, M, A} to its connections.</summary>
     internal class ClientsProxy : DynamicObject
     {
+        private readonly string hubName;
+        private readonly Func<IEnumerable<string>> connectionIds;
+
+        public ClientsProxy(string hubName, Func<IEnumerable<string>> connectionIds)
+        {
+            this.hubName = hubName;
+            this.connectionIds = connectionIds;
+        }
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
+            HubDispatcher.Deliver(connectionIds(), hubName, binder.Name, args);
             result = Task.FromResult(0);
             return true;
         }
@@ -161,10 +219,18 @@ namespace Owin
 {
     public static class OwinExtensions
     {
-        /// <summary>Adds the hubs to the app.</summary>
+        /// <summary>Serves the public hub classes of the process at /signalr.</summary>
         public static IAppBuilder MapSignalR(this IAppBuilder app)
         {
-            return app.Use(typeof(Microsoft.AspNet.SignalR.Hub), Microsoft.AspNet.SignalR.GlobalHost.ConnectionManager);
+            var hubs = Microsoft.AspNet.SignalR.Hubs.HubDispatcher.PublicHubs();
+            return app.Use(new Func<HttpListenerContext, bool>(context =>
+            {
+                var path = context.Request.Url.AbsolutePath;
+                if (!path.StartsWith("/signalr/", StringComparison.OrdinalIgnoreCase))
+                    return false;
+                Microsoft.AspNet.SignalR.Hubs.HubDispatcher.ProcessRequest(context, path.Substring("/signalr/".Length), hubs);
+                return true;
+            }));
         }
     }
 }

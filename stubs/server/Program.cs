@@ -7,7 +7,9 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
+using Owin;
 
 namespace Server
 {
@@ -51,13 +53,13 @@ namespace Server
             ("POST", "/api/dcm/storage/", DicomWeb.Storage),
         };
 
-        private readonly HttpListener listener = new HttpListener();
-        private volatile bool closed;
+        private readonly string url;
+        private IDisposable app;
 
         public HttpServer(int port, string host = "127.0.0.1")
         {
             Port = port;
-            listener.Prefixes.Add($"http://{host}:{port}/");
+            url = $"http://{host}:{port}/";
         }
 
         public int Port { get; }
@@ -104,43 +106,26 @@ namespace Server
             return context.Request.Url.GetLeftPart(UriPartial.Authority);
         }
 
+        /// <summary>Serves the routes on the URL through the OWIN host stand-in (stubs/Owin).</summary>
         public void Start()
         {
-            listener.Start();
-            new Thread(Listen) { IsBackground = true }.Start();
+            app = WebApp.Start<Startup>(url);
         }
 
         public void Dispose()
         {
-            closed = true;
-            listener.Close();
+            app?.Dispose();
         }
 
-        private void Listen()
+        private sealed class Startup
         {
-            while (listener.IsListening)
+            public void Configuration(IAppBuilder app)
             {
-                HttpListenerContext context;
-                try
+                app.Use(new Func<HttpListenerContext, bool>(context =>
                 {
-                    context = listener.GetContext();
-                }
-                catch (Exception) when (!listener.IsListening || closed)
-                {
-                    return;
-                }
-                ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    // A request the listener already answered itself (e.g. 411 for a POST without a body) cannot be answered again.
-                    try
-                    {
-                        Dispatch(context);
-                    }
-                    catch (Exception e)
-                    {
-                        Console.Error.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.PathAndQuery}: {e.Message}");
-                    }
-                });
+                    Dispatch(context);
+                    return true;
+                }));
             }
         }
 

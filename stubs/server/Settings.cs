@@ -1,7 +1,10 @@
 // Stand-in for the Dcm Api settings and i18n services: the plug-in settings XML per key (data/settings/plugin/<key>.xml,
-// e.g. DESKTOP_AGENT), the general settings JSON (data/settings/general.json, the requested keys), each plug-in's modeled
-// settings (data/settings/modeled/<key>.xml; an absent file answers an empty <{key}Settings><Applications/>), the
-// cultures list (data/i18n/cultures.json) and the translations (data/i18n/<culture>/<application>.xml).
+// e.g. DESKTOP_AGENT), the general settings JSON (data/settings/general.json, the requested keys; the server's option
+// --settings F reads data/settings/F instead, e.g. general-local.json, where DesktopAgentLocalCommunication is Always),
+// each plug-in's modeled settings (data/settings/modeled/<key>.xml; an absent file answers an empty
+// <{key}Settings><Applications/>), the cultures list (data/i18n/cultures.json) and the translations
+// (data/i18n/<culture>/<application>.xml).
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -48,7 +51,9 @@ namespace Server
             }
             if (!Authorized(context))
                 return;
-            var all = JObject.Parse(File.ReadAllText(HttpServer.DataPath("settings", "general.json")));
+            var args = Environment.GetCommandLineArgs();
+            var option = Array.IndexOf(args, "--settings") + 1;
+            var all = JObject.Parse(File.ReadAllText(HttpServer.DataPath("settings", option > 0 && option < args.Length ? args[option] : "general.json")));
             var keys = (context.Request.QueryString["keys"] ?? "").Split(',').Select(k => k.Trim()).Where(k => k.Length > 0);
             var result = new JObject();
             foreach (var key in keys.Where(k => all[k] != null))

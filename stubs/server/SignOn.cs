@@ -163,10 +163,13 @@ namespace Server
             }
 
             var issuer = Issuer(context);
+            // The access token is issued in the name of the sign-on service (.../SynapseSignOn, audience .../resources), as
+            // the agent's own hub checks it (003 AuthorizeAuthBearerAttribute); the identity token by the STS.
+            var service = issuer.Substring(0, issuer.Length - "/sts".Length);
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var accessToken = Jwt(new JObject
             {
-                ["iss"] = issuer, ["aud"] = issuer + "/resources", ["client_id"] = clientId, ["sub"] = grant.User["sub"],
+                ["iss"] = service, ["aud"] = service + "/resources", ["client_id"] = clientId, ["sub"] = grant.User["sub"],
                 ["name"] = grant.User["name"], ["scope"] = grant.Scope, ["iat"] = now, ["nbf"] = now, ["exp"] = now + AccessTokenLifetime,
                 ["jti"] = NewHandle(),
             });

@@ -17,6 +17,7 @@ using Dravonor.Synapse.Helper.Model;
 using Dravonor.Synapse.Messaging;
 using Dravonor.Synapse.Shared.Exceptions;
 using Dravonor.Synapse.Shared.Extensions;
+using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Win32;
 using Server;
 using Xunit;
@@ -223,6 +224,58 @@ namespace Agent.Tests
                 for (var i = 0; i < 20 && !sent.Contains("AGENT_TEST_RESPONSE"); i++, await Task.Delay(500))
                     sent = await Http.GetStringAsync($"{session.Urls["Dcm Api"]}/webclient/{group}");
                 Assert.Contains("AGENT_TEST_RESPONSE", sent);
+            }
+        }
+
+        /// <summary>
+        /// Local messaging: the agent's message handler hosts its own hub on localhost:8081 and joins its group
+        /// (localhost:8081); a web client with the signed-on user's token joins it too, and each hears the other.
+        /// </summary>
+        [Fact]
+        public async Task WebClientMessagesTheAgentsOwnHub()
+        {
+            Serve();
+            await session.InitializeServerConnectionAsync("Test");
+            const string group = "localhost:8081";
+            using (var handler = SignalRMessageHandler.NewMessageHandler(null, group, agent))
+            using (var connection = new HubConnection("http://localhost:8081/signalr", false))
+            {
+                await handler.InitializeAsync(session.Locations["Synapse Sign On"].HttpPath, "", DataSource, "localhost", 8081, false);
+                var heard = new TaskCompletionSource<string>();
+                handler.Listen(data => heard.TrySetResult(data), "MACHINE_INFO_REQUEST");
+                connection.Headers.Add(session.SignOn.Header.Name, session.SignOn.Header.Value);
+                var hub = connection.CreateHubProxy("MessageHubAuth");
+                var notified = new TaskCompletionSource<string>();
+                hub.On<string, string>("OnNotify", (key, data) => notified.TrySetResult(key + "=" + data));
+                await connection.Start();
+                await hub.Invoke("Join", group);
+
+                await hub.Invoke("Notify", group, "MACHINE_INFO_REQUEST", "{\"RequestId\":\"m1\"}");
+                Assert.Same(heard.Task, await Task.WhenAny(heard.Task, Task.Delay(30000)));
+                Assert.Equal("{\"RequestId\":\"m1\"}", await heard.Task);
+                await handler.SendMessageAsync("{\"RequestId\":\"m1\"}", "MACHINE_INFO_RESPONSE");
+                Assert.Same(notified.Task, await Task.WhenAny(notified.Task, Task.Delay(30000)));
+                Assert.Equal("MACHINE_INFO_RESPONSE={\"RequestId\":\"m1\"}", await notified.Task);
+            }
+        }
+
+        /// <summary>The agent's own hub refuses a web client without a token, or with one the sign-on did not issue.</summary>
+        [Fact]
+        public async Task AgentsOwnHubRefusesWebClientsWithoutAValidToken()
+        {
+            Serve();
+            using (var handler = SignalRMessageHandler.NewMessageHandler(null, "localhost:8081", agent))
+            {
+                await handler.InitializeAsync(DataSource + "/SynapseSignOn", "", DataSource, "localhost", 8081, false);
+                foreach (var token in new[] { null, "eyJhbGciOiJSUzI1NiJ9.eyJleHAiOjk5OTk5OTk5OTl9.c2lnbmF0dXJl" })
+                    using (var connection = new HubConnection("http://localhost:8081/signalr", false))
+                    {
+                        if (token != null)
+                            connection.Headers.Add("Authorization", "Bearer " + token);
+                        connection.CreateHubProxy("MessageHubAuth");
+                        var refused = await Assert.ThrowsAsync<HttpClientException>(() => connection.Start());
+                        Assert.Equal(HttpStatusCode.Unauthorized, refused.Response.StatusCode);
+                    }
             }
         }
     }

@@ -344,7 +344,9 @@ namespace Dravonor.Synapse.Shared.Security
             {
                 // Only the modulus and exponent are imported; x5c and kid are ignored, so the
                 // resolver returns this key whatever kid the token names.
-                RSACryptoServiceProvider crypto_provider = new RSACryptoServiceProvider();
+                // RSA.Create(): an RSACryptoServiceProvider on Windows; under Mono the agent's MonoRsa (009
+                // SSO/Client/MonoRsa.cs), as Microsoft.IdentityModel cannot verify with Mono's provider.
+                RSA crypto_provider = RSA.Create();
 
                 // Set the store public key information
                 crypto_provider.ImportParameters(
