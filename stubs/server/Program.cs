@@ -168,6 +168,8 @@ namespace Server
                     port = int.Parse(args[i + 1]);
                 if (args[i] == "--host")
                     host = args[i + 1];
+                if (args[i] == "--settings")
+                    Settings.GeneralFile = args[i + 1];
             }
 
             using (var server = new HttpServer(port, host))

@@ -4,7 +4,6 @@
 // each plug-in's modeled settings (data/settings/modeled/<key>.xml; an absent file answers an empty
 // <{key}Settings><Applications/>), the cultures list (data/i18n/cultures.json) and the translations
 // (data/i18n/<culture>/<application>.xml).
-using System;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,6 +14,9 @@ namespace Server
 {
     public static class Settings
     {
+        /// <summary>The general settings file under data/settings (the server's option --settings).</summary>
+        public static string GeneralFile { get; set; } = "general.json";
+
         // GET /DcmApi/api/settings/plugin/{key}
         public static void PlugIn(HttpListenerContext context, string key)
         {
@@ -51,9 +53,7 @@ namespace Server
             }
             if (!Authorized(context))
                 return;
-            var args = Environment.GetCommandLineArgs();
-            var option = Array.IndexOf(args, "--settings") + 1;
-            var all = JObject.Parse(File.ReadAllText(HttpServer.DataPath("settings", option > 0 && option < args.Length ? args[option] : "general.json")));
+            var all = JObject.Parse(File.ReadAllText(HttpServer.DataPath("settings", GeneralFile)));
             var keys = (context.Request.QueryString["keys"] ?? "").Split(',').Select(k => k.Trim()).Where(k => k.Length > 0);
             var result = new JObject();
             foreach (var key in keys.Where(k => all[k] != null))
