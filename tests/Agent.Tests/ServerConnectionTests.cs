@@ -6,10 +6,12 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Dravonor.Synapse.Agent.Exceptions;
 using Dravonor.Synapse.Agent.Helper;
 using Dravonor.Synapse.Agent.Interfaces;
+using Dravonor.Synapse.Agent.MenuItems;
 using Dravonor.Synapse.Agent.Model;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Dravonor.Synapse.Helper;
@@ -40,6 +42,7 @@ namespace Agent.Tests
         private readonly IAgentInternalEx agent;
         private static EnterpriseSession session;
         private static DataSourceManager dataSourceManager;
+        private SetWebLauncherEventHandler setWebLauncher;
         /// <summary>PATH with the browser stand-in (stubs/browser/Chrome) first.</summary>
         internal static readonly string BrowserPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/browser"))
             + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
@@ -59,6 +62,8 @@ namespace Agent.Tests
                 ["get_WebLauncher"] = _ => Fake<IWebLauncherEx>.Of(new Members()),
                 ["get_EnterpriseSession"] = _ => session,
                 ["get_DataSourceManager"] = _ => dataSourceManager,
+                ["get_Windows"] = _ => new Windows(),
+                ["add_SetWebLauncher"] = a => { setWebLauncher += (SetWebLauncherEventHandler)a[0]; return null; },
             });
             dataSourceManager = new DataSourceManager(agent);
             session = new EnterpriseSession(agent);
@@ -178,8 +183,9 @@ namespace Agent.Tests
         }
 
         /// <summary>
-        /// With Chrome listed under StartMenuInternet, a launch starts it (the browser stand-in, stubs/browser) with the
-        /// session's DCM Service url, the desktop session and vx=false.
+        /// With Chrome listed under StartMenuInternet, the tray's Synapse item on a freshly started agent (no WINDOW_TITLE
+        /// yet) starts it (the browser stand-in, stubs/browser) with the session's DCM Service url, the desktop session
+        /// and vx=false.
         /// </summary>
         [Fact]
         public async Task LaunchStartsTheListedBrowserWithTheSessionUrl()
@@ -191,8 +197,16 @@ namespace Agent.Tests
             Environment.SetEnvironmentVariable("CHROME_LOG", log);
             Environment.SetEnvironmentVariable("PATH", BrowserPath);
 
-            var launcher = new WebLauncher(agent) { DesktopSessionId = "AgentTests-desktop" };
-            launcher.Launch(null, launcher.SelectedBrowser).WaitForExit();
+            using (var synapseItem = new SynapseLauncher(agent))
+            {
+                setWebLauncher(new WebLauncher(agent) { DesktopSessionId = "AgentTests-desktop" });
+                // The tray's click comes on the UI thread, which has a synchronization context.
+                var context = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+                synapseItem.MenuItem.PerformClick();
+                SynchronizationContext.SetSynchronizationContext(context);
+                for (var i = 0; i < 60 && !File.ReadAllText(log).Contains("\n"); i++) await Task.Delay(500);
+            }
             Assert.StartsWith("--new-window " + DataSource + "/dcm/?desktopSession=AgentTests-desktop&vx=false", File.ReadAllText(log));
         }
 

@@ -13,9 +13,15 @@ namespace Dravonor.Synapse.Agent.Helper
     {
         /// <summary>
         /// Shared by all instances; maps a window id to the title text used when searching for that
-        /// window.
+        /// window. Each id starts as its own title until a WINDOW_TITLE message replaces it.
         /// </summary>
-        private static ConcurrentDictionary<string, string> windowTitles = new ConcurrentDictionary<string, string>();
+        private static ConcurrentDictionary<string, string> windowTitles = new ConcurrentDictionary<string, string>()
+        {
+            [Synapse.Helper.SynapseWindowId.PowerJacket] = Synapse.Helper.SynapseWindowId.PowerJacket,
+            [Synapse.Helper.SynapseWindowId.Viewer] = Synapse.Helper.SynapseWindowId.Viewer,
+            [Synapse.Helper.SynapseWindowId.Worklist] = Synapse.Helper.SynapseWindowId.Worklist,
+            [Synapse.Helper.SynapseWindowId.WorklistOrchestrator] = Synapse.Helper.SynapseWindowId.WorklistOrchestrator
+        };
 
         public static void SetWindowTitle(string id, string title)
         {
@@ -29,8 +35,7 @@ namespace Dravonor.Synapse.Agent.Helper
             }
         }
         /// <summary>
-        /// Indexing throws KeyNotFoundException if no title was set for the id. The search matches
-        /// Chrome or IE window classes; when several windows match, the first is used.
+        /// The search matches Chrome or IE window classes; when several windows match, the first is used.
         /// </summary>
         public IntPtr FindWorklistWindow()
         {
