@@ -627,9 +627,14 @@ namespace Dravonor.Synapse.Agent.Generics
             }
             string json = JsonConvert.SerializeObject(status);
             Agent.MessageHandler.SendMessageAsync(json, ack);
-            // FirstOrDefault returns null and .Name throws if no close template was configured,
+            // Falls back to an empty template name if no close template was configured,
             // for example when manual invocation reaches this with only an open template.
-            PersistData(closeData, templateInfoList.FirstOrDefault(t => t.Type == TemplateType.CloseStudy).Name);
+            PersistData(closeData, templateInfoList.FirstOr(t => t.Type == TemplateType.CloseStudy, new TemplateInfo
+            {
+                IsValid = true,
+                Name = "",
+                Type = ""
+            }).Name);
         }
 
         public void OnOpenStudy(string modality, string procedure, string jsonObj)
