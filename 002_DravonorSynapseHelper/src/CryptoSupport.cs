@@ -35,9 +35,10 @@ namespace Dravonor.Synapse.Helper
         {
             byte[] encryptedBase64B = Convert.FromBase64String(encryptedBase64Str);
             // with Nebraska filling encrypted password string to 256 length with \0 character, this action might not needed
-            if (encryptedBase64B.Length < 256)
+            int keyLength = privatekey.KeySize / 8;
+            if (encryptedBase64B.Length < keyLength)
             {
-                int dif = 256 - encryptedBase64B.Length;
+                int dif = keyLength - encryptedBase64B.Length;
                 List<byte> fl = new List<byte>();
                 while (dif > 0)
                 {
