@@ -30,10 +30,7 @@ namespace Dravonor.Synapse.Messaging
         }
         public void UnJoin(string id)
         {
-            if (JoinedIds.Contains(id))
-            {
-                Groups.Remove(Context.ConnectionId, id);
-            }
+            Groups.Remove(Context.ConnectionId, id);
             Clients.Caller.OnUnJoin();
         }
 
