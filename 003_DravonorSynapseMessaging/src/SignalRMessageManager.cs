@@ -116,9 +116,9 @@ namespace Dravonor.Synapse.Messaging
 
         private void OnHubProxyConnectionStateChanged(object sender, ConnectionStateChangedEventArgs e)
         {
-            // This throws if no one has subscribed, because the manager's own no-op handler is
-            // attached only at the end of InitializeAsync.
-            this.ConnectionStateChanged.Invoke(this, e);
+            // Nothing is raised if no one has subscribed yet, because the manager's own no-op
+            // handler is attached only at the end of InitializeAsync.
+            this.ConnectionStateChanged?.Invoke(this, e);
         }
 
         public string ServerName
