@@ -4,6 +4,7 @@ using Dravonor.Synapse.Messaging.Objects;
 using System;
 using GarroZo;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using System.Dynamic;
 using Dravonor.Synapse.Messaging.Interfaces;
@@ -146,10 +147,11 @@ namespace Dravonor.Synapse.Messaging
                 MessageReceivedEventArgs args;
                 args = new MessageReceivedEventArgs();
                 args.key = data.key;
-                // data.data.Value is non-null only when data is a JSON primitive; an object or
-                // array yields null, so it is re-serialized to its JSON text instead of passed as
-                // a string.
-                args.data = string.IsNullOrWhiteSpace(data.data.Value) ? JsonConvert.SerializeObject(data.data) : data.data.Value;
+                // Only a non-blank JSON string is passed as is; an object, array, number or other
+                // token is re-serialized to its JSON text instead of passed as a string.
+                JValue dataToken = data.data as JValue;
+                string dataText = dataToken?.Value as string;
+                args.data = string.IsNullOrWhiteSpace(dataText) ? JsonConvert.SerializeObject(data.data) : dataText;
                 args.modality = data.modality;
                 args.procedure = data.procedure;
                 args.id = data.id;
