@@ -68,9 +68,12 @@ namespace Dravonor.Synapse.RadPortal
         }
         finally
         {
-          // Close runs even after a fault, and Close on a faulted channel throws, which can
+          // A faulted channel is aborted rather than closed, since Close on it throws and would
           // replace the original exception.
-          explorer?.Close();
+          if ( explorer?.State == CommunicationState.Faulted )
+            explorer.Abort();
+          else
+            explorer?.Close();
         }
       } );
     }
@@ -99,7 +102,10 @@ namespace Dravonor.Synapse.RadPortal
       }
       finally
       {
-        customfield?.Close();
+        if ( customfield?.State == CommunicationState.Faulted )
+          customfield.Abort();
+        else
+          customfield?.Close();
       }
     }
 
