@@ -129,13 +129,21 @@ namespace Dravonor.Synapse.XAML.MessageBox
             if (MessageBox.CanDisplay())
             {
                 MessageBox.BlockDisplay();
-                if (messageBox != null)
+                MessageBox box = messageBox;
+                if (box != null)
                 {
-                    // Invoke runs the close on the dialog's own STA thread.
-                    messageBox.Invoke(new WF.MethodInvoker(() =>
+                    try
                     {
-                        messageBox.CloseAndReturnDefault();
-                    }));
+                        // Invoke runs the close on the dialog's own STA thread.
+                        box.Invoke(new WF.MethodInvoker(() =>
+                        {
+                            box.CloseAndReturnDefault();
+                        }));
+                    }
+                    catch (System.InvalidOperationException)
+                    {
+                        // No handle yet (Load then closes it) or already closed and disposed.
+                    }
                 }
             }
         }
@@ -171,6 +179,11 @@ namespace Dravonor.Synapse.XAML.MessageBox
 
         private void MessageBox_Load(object sender, System.EventArgs e)
         {
+            if (!MessageBox.CanDisplay())
+            {
+                this.CloseAndReturnDefault();
+                return;
+            }
             this.display = new MessageBoxDisplay(this, this.buttons, this.icon, this.translator);
             this.elementHost.Child = this.display;
 
