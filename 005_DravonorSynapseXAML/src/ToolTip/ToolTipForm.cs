@@ -219,14 +219,14 @@ namespace Dravonor.Synapse.XAML.ToolTip
                 }
                 this.fadingTimer?.Dispose();
                 this.fadingTimer = null;
-
-                // Invoke blocks the caller until the UI thread has closed the form, and this
-                // happens while the lock is still held.
-                this.Invoke(new MethodInvoker(() =>
-                {
-                    this.Close();
-                }));
             }
+
+            // Invoke blocks the caller until the UI thread has closed the form, and this
+            // happens after the lock is released.
+            this.Invoke(new MethodInvoker(() =>
+            {
+                this.Close();
+            }));
         }
         #endregion
 
@@ -336,6 +336,8 @@ namespace Dravonor.Synapse.XAML.ToolTip
                 }
                 // Every show restarts the countdown, so a bubble that keeps being updated stays
                 // visible.
+                this.fadingTimer?.Stop();
+                this.Opacity = 1;
                 this.ResetTimer();
             }));
         }
