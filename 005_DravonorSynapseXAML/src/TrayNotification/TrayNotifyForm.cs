@@ -267,11 +267,11 @@ namespace Dravonor.Synapse.XAML.TrayNotification
                     fadingTimer.Tick -= new System.EventHandler(this.FadingWindow);
                 fadingTimer?.Dispose();
                 fadingTimer = null;
-                this.Invoke((System.Windows.Forms.MethodInvoker)delegate
-                {
-                    Close();
-                });
             }
+            this.Invoke((System.Windows.Forms.MethodInvoker)delegate
+            {
+                Close();
+            });
         }
 
         #endregion IHTToolTip
@@ -292,7 +292,7 @@ namespace Dravonor.Synapse.XAML.TrayNotification
 
             foreach (KeyValuePair<uint, ITrayNotifyEvents> entry in notifications)
             {
-                entry.Value.ToolTipHiden();
+                entry.Value?.ToolTipHiden();
             }
         }
 
@@ -363,7 +363,7 @@ namespace Dravonor.Synapse.XAML.TrayNotification
 
             foreach (KeyValuePair<uint, ITrayNotifyEvents> entry in notifications)
             {
-                entry.Value.ToolTipShown();
+                entry.Value?.ToolTipShown();
             }
         }
         #region IConnectionPoint
