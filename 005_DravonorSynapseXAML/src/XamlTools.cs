@@ -143,7 +143,7 @@ namespace Dravonor.Synapse.XAML
             {
                 result = results[results[1].area <= results[0].area?1:0].trayRect;
             }
-            else if(results[0].area < baseArea)
+            else if(results.Count == 1 && results[0].area < baseArea)
             {
                 result = results[0].trayRect;
             }
