@@ -20,8 +20,11 @@ namespace Dravonor.Synapse.VxAgent.Util
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern bool GetComputerNameEx(COMPUTER_NAME_FORMAT NameType, [Out] StringBuilder lpBuffer, ref uint lpnSize);
 
-        [DllImport("netapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        static extern uint NetGetJoinInformation(String server, [MarshalAs(UnmanagedType.LPWStr)] ref string lpBuffer, ref uint netsetupJoinStatus);
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern uint NetGetJoinInformation(String server, ref IntPtr lpBuffer, ref uint netsetupJoinStatus);
+
+        [DllImport("netapi32.dll", SetLastError = true)]
+        static extern uint NetApiBufferFree(IntPtr buffer);
 
         private enum COMPUTER_NAME_FORMAT
         {
@@ -194,12 +197,19 @@ namespace Dravonor.Synapse.VxAgent.Util
         public static String GetNetbiosDomainName()
         {
             uint type = 0;
-            string returnValue = "";
+            IntPtr buffer = IntPtr.Zero;
             // Note: joinStatus will be either
             // NetSetupUnknownStatus(0), NetSetupUnjoined(1), NetSetupWorkgroupName(2), or NetSetupDomainName(3).
-            if (NetGetJoinInformation(null, ref returnValue, ref type) == 0)
+            if (NetGetJoinInformation(null, ref buffer, ref type) == 0)
             {
-                return (returnValue);
+                try
+                {
+                    return (Marshal.PtrToStringUni(buffer));
+                }
+                finally
+                {
+                    NetApiBufferFree(buffer);
+                }
             }
             return null;
         }
