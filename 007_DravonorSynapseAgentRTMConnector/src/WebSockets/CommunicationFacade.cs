@@ -96,7 +96,12 @@ namespace Dravonor.Synapse.Agent.RTMConnector.WebSockets
 
             var dto = new { msgid = msgid, data = o };
             var str = JsonSerializer.Serialize<object>(dto);
-            _clients.ForEach(x =>
+            List<Guid> clients;
+            lock (_clients)
+            {
+                clients = new List<Guid>(_clients);
+            }
+            clients.ForEach(x =>
             {
                 try
                 {
@@ -156,12 +161,18 @@ namespace Dravonor.Synapse.Agent.RTMConnector.WebSockets
         private void ClientDisconnected(object sender, DisconnectionEventArgs e)
         {
             Logger.LogInformation("Websocket to local browser disconnected - [{0}]", e.Client.Guid);
-            _clients.Remove(e.Client.Guid);
+            lock (_clients)
+            {
+                _clients.Remove(e.Client.Guid);
+            }
         }
         private void ClientConnected(object sender, ConnectionEventArgs e)
         {
             Logger.LogInformation("Websocket to local browser connected - [{0}]", e.Client.Guid);
-            _clients.Add(e.Client.Guid);
+            lock (_clients)
+            {
+                _clients.Add(e.Client.Guid);
+            }
             Send("HANDSHAKE", vxInstallPath == null ? "V1.1" : "V1.1 VX");
         }
     }
