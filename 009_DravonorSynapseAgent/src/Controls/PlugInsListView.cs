@@ -260,7 +260,11 @@ namespace Dravonor.Synapse.Agent.Controls
             // latest save.
             RestartList = new Dictionary<string, bool>(t);
 
-            enterpriseSession.SaveManualInvocation(t);
+            var manualChanged = from ListViewItem item in Items.Cast<ListViewItem>()
+                                           where !(bool)item.SubItems[4].Tag && ((ManualInvocation)item.SubItems[3].Tag).CurrentValue != ((ManualInvocation)item.SubItems[3].Tag).OriginalValue
+                                           select new { Name = item.Text, Manual = ((ManualInvocation)item.SubItems[3].Tag).CurrentValue };
+
+            enterpriseSession.SaveManualInvocation(manualChanged.ToDictionary((pair) => { return pair.Name; }, (pair) => { return pair.Manual; }));
         }
 
         /// <summary>
@@ -381,7 +385,7 @@ namespace Dravonor.Synapse.Agent.Controls
                 MouseStopTimer.Stop();
                 MouseStopTimer.Start();
             }
-            else
+            else if (t.Item == null || t.SubItem == null || t.SubItem.Name != "Status")
             {
                 toolTipItemIndex = -1;
                 TraceVerbose("Stop Timer");
@@ -704,7 +708,7 @@ namespace Dravonor.Synapse.Agent.Controls
 
         /// <summary>
         /// Turning a toggle off always succeeds. Turning it on is refused if another enabled row
-        /// has the same contract or a conflicting contract. Rows that share this exclusivity are
+        /// has the same contract while this one is exclusive, or a conflicting contract. Rows that share this exclusivity are
         /// repainted so their grayed state follows.
         /// </summary>
         private void ToggleEnabled()
@@ -732,7 +736,7 @@ namespace Dravonor.Synapse.Agent.Controls
                         // This also matches the selected row's own entry. It is still off at this
                         // point, so it does not block.
                         return ((LocallyEnabledItem)item.SubItems[6].Tag).CurrentValue &&
-                                (item.SubItems[2].Tag.Equals(this.Items[Selection].SubItems[2].Tag) ||
+                                ((toggledTag.ExclusiveContract && item.SubItems[2].Tag.Equals(this.Items[Selection].SubItems[2].Tag)) ||
                                 toggledTag.ConflictingContracts.Contains(item.SubItems[2].Tag));
                     }).Any())
                     {
