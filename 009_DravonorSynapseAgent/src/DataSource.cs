@@ -232,7 +232,7 @@ namespace Dravonor.Synapse.Agent
 
             // An empty URL, which is what a failed availability test leaves, is never stored as
             // the data source.
-            if (!this.Url.Text.Equals(this.originalUrl, StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrWhiteSpace(this.Url.Text))
+            if (result == DialogResult.Yes && !this.Url.Text.Equals(this.originalUrl, StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrWhiteSpace(this.Url.Text))
                 this.manager.SetDataSource(this.Url.Text);
 
             var newList = new List<string>();
@@ -684,7 +684,8 @@ namespace Dravonor.Synapse.Agent
             this.AcceptBtn.Enabled = ((this.FindString(this.DataSourceList.Text) > -1 & dirty || 
                 ((IEnterpriseSessionInternal) this.agent.EnterpriseSession).Status == ConnectionStatus.ConnectionFailed || 
                 ((IEnterpriseSessionInternal) this.agent.EnterpriseSession).Status == ConnectionStatus.NotLoggedOn) && 
-                this.availabilityOk && this.credentialsOk && this.compatibilityOk);
+                this.availabilityOk && this.credentialsOk && this.compatibilityOk &&
+                this.DataSourceList.Text.Equals(this.lastTestedDatSource, StringComparison.InvariantCultureIgnoreCase));
 
             if (this.AcceptBtn.Enabled)
                 this.AcceptBtn.Focus();
