@@ -406,6 +406,8 @@ namespace Dravonor.Synapse.SSO.Client
         public async Task<SSOTokenResult> LoginSSOAsync()
         {
             SSOTokenResult loginSSOResult = new SSOTokenResult();
+            bool isLoginStarted = false;
+            CancellationToken cancellationToken = CancellationToken.None;
             try
             {
                 Task awaitTask;
@@ -421,13 +423,15 @@ namespace Dravonor.Synapse.SSO.Client
                         throw new InvalidOperationException("Object is terminated");
                     }
                     this.isLoggingIn = true;
+                    isLoginStarted = true;
+                    cancellationToken = this.cancellationTokenSource.Token;
                     // Waits for any automatic refresh already running so it cannot overwrite the
                     // tokens this login is about to store.
                     awaitTask = this.refreshTokenTask ?? Task.CompletedTask;
                 }
                 await awaitTask;
 
-                LoginResult loginResult = await this.oidcClient.LoginAsync(cancellationToken: this.cancellationTokenSource.Token);
+                LoginResult loginResult = await this.oidcClient.LoginAsync(cancellationToken: cancellationToken);
 
                 loginSSOResult.Succeeded = !loginResult.IsError;
                 lock (this)
@@ -483,12 +487,15 @@ namespace Dravonor.Synapse.SSO.Client
             }
             catch (Exception ex)
             {
-                this.isLoggingIn = false;
-                this.IsLoggedIn = false;
+                if (isLoginStarted)
+                {
+                    this.isLoggingIn = false;
+                    this.IsLoggedIn = false;
+                }
                 loginSSOResult.Succeeded = false;
                 // Canceled is true only when Cancel or TerminateAsync fired the shared token, not
                 // for other exceptions.
-                loginSSOResult.Canceled = this.cancellationTokenSource.IsCancellationRequested;
+                loginSSOResult.Canceled = cancellationToken.IsCancellationRequested;
                 loginSSOResult.ErrorMessage = ex.Message;
                 loginSSOResult.IsConnectionFailure = IsServerConnectionException(ex);
                 loginSSOResult.Exception = ex;
@@ -513,6 +520,7 @@ namespace Dravonor.Synapse.SSO.Client
             try
             {
                 Task awaitTask;
+                CancellationToken cancellationToken;
                 lock (this)
                 {
                     if (this.IsTerminated)
@@ -526,6 +534,7 @@ namespace Dravonor.Synapse.SSO.Client
 
                     awaitTask = this.refreshTokenTask ?? Task.CompletedTask;
                     this.isLoggingOut = true;
+                    cancellationToken = this.cancellationTokenSource.Token;
                 }
                 await awaitTask;
 
@@ -538,7 +547,7 @@ namespace Dravonor.Synapse.SSO.Client
                     BrowserDisplayMode = displayMode,
                     BrowserTimeout = 10,
                 };
-                LogoutResult logoutResult = await this.oidcClient.LogoutAsync(logoutRequest, this.cancellationTokenSource.Token);
+                LogoutResult logoutResult = await this.oidcClient.LogoutAsync(logoutRequest, cancellationToken);
 
                 logoutSSOResult.Succeeded = !logoutResult.IsError;
                 if (!logoutSSOResult.Succeeded)
@@ -600,6 +609,7 @@ namespace Dravonor.Synapse.SSO.Client
         public async Task<SSOTokenResult> RefreshTokenAsync(string refreshToken = "")
         {
             SSOTokenResult refreshResult = new SSOTokenResult();
+            bool isRefreshStarted = false;
             try
             {
                 Task awaitTask;
@@ -629,6 +639,7 @@ namespace Dravonor.Synapse.SSO.Client
 
                     awaitTask = this.refreshTokenTask ?? Task.CompletedTask;
                     this.isRefreshing = true;
+                    isRefreshStarted = true;
                 }
                 await awaitTask;
 
@@ -645,7 +656,10 @@ namespace Dravonor.Synapse.SSO.Client
             }
             catch (Exception ex)
             {
-                this.isRefreshing = false;
+                if (isRefreshStarted)
+                {
+                    this.isRefreshing = false;
+                }
                 refreshResult.Succeeded = false;
                 refreshResult.Canceled = false;
                 refreshResult.ErrorMessage = ex.Message;
@@ -659,12 +673,14 @@ namespace Dravonor.Synapse.SSO.Client
         private async Task<SSOTokenResult> RefreshTokenInternalAsync(string refreshToken = "")
         {
             SSOTokenResult refreshSSOTokenResult = new SSOTokenResult();
+            CancellationToken cancellationToken = CancellationToken.None;
             try
             {
                 if (this.IsTerminated)
                 {
                     throw new InvalidOperationException("Object is terminated");
                 }
+                cancellationToken = this.cancellationTokenSource.Token;
 
                 if (string.IsNullOrEmpty(refreshToken))
                 {
@@ -681,7 +697,7 @@ namespace Dravonor.Synapse.SSO.Client
                 refreshSSOTokenResult.IdentityToken = this.IdentityToken;
                 refreshSSOTokenResult.RefreshToken = this.RefreshToken;
 
-                RefreshTokenResult refreshTokenResult = await this.oidcClient.RefreshTokenAsync(refreshToken: refreshToken, cancellationToken: this.cancellationTokenSource.Token);
+                RefreshTokenResult refreshTokenResult = await this.oidcClient.RefreshTokenAsync(refreshToken: refreshToken, cancellationToken: cancellationToken);
                 refreshSSOTokenResult.Succeeded = !refreshTokenResult.IsError;
                 if (!refreshSSOTokenResult.Succeeded)
                 {
@@ -708,7 +724,7 @@ namespace Dravonor.Synapse.SSO.Client
                     // in.
                     if (!this.IsLoggedIn)
                     {
-                        UserInfoResult userInfoResult = await this.oidcClient.GetUserInfoAsync(refreshTokenResult.AccessToken, this.cancellationTokenSource.Token);
+                        UserInfoResult userInfoResult = await this.oidcClient.GetUserInfoAsync(refreshTokenResult.AccessToken, cancellationToken);
 
                         lock (this)
                         {
@@ -768,7 +784,7 @@ namespace Dravonor.Synapse.SSO.Client
             catch (Exception ex)
             {
                 refreshSSOTokenResult.Succeeded = false;
-                refreshSSOTokenResult.Canceled = this.cancellationTokenSource.IsCancellationRequested;
+                refreshSSOTokenResult.Canceled = cancellationToken.IsCancellationRequested;
                 refreshSSOTokenResult.IsConnectionFailure = IsServerConnectionException(ex);
                 refreshSSOTokenResult.ErrorMessage = ex.Message;
                 refreshSSOTokenResult.Exception = ex;
@@ -809,6 +825,7 @@ namespace Dravonor.Synapse.SSO.Client
                 if (this.cancellationTokenSource != null && !this.cancellationTokenSource.IsCancellationRequested)
                 {
                     this.cancellationTokenSource.Cancel();
+                    this.cancellationTokenSource = new CancellationTokenSource();
                 }
             }
         }
@@ -964,13 +981,25 @@ namespace Dravonor.Synapse.SSO.Client
                         // The check is skipped while a login, logout or manual refresh is in
                         // progress; these flags are read under the lock so the decision and the
                         // assignment of refreshTokenTask are atomic with respect to those methods.
-                        this.refreshTokenTask = (!this.IsLoggedIn || this.isLoggingIn || this.isLoggingOut || this.isRefreshing) ? Task.CompletedTask : this.CheckTokenRefreshAsync();
+                        this.refreshTokenTask = (!this.IsLoggedIn || this.isLoggingIn || this.isLoggingOut || this.isRefreshing) ? Task.CompletedTask : this.CheckTokenRefreshGuardedAsync();
                     }
                     // Blocks the background thread until the check finishes, so only one automatic
                     // refresh runs at a time and login, logout and manual refresh can await
                     // refreshTokenTask to avoid racing it.
                     this.refreshTokenTask.Wait();
                 }
+            }
+        }
+
+        private async Task CheckTokenRefreshGuardedAsync()
+        {
+            try
+            {
+                await this.CheckTokenRefreshAsync();
+            }
+            catch (Exception)
+            {
+                // An exception thrown by an event handler must not end the background loop.
             }
         }
 
@@ -1045,8 +1074,9 @@ namespace Dravonor.Synapse.SSO.Client
             }
             if (expiredTokenEventArgs != null)
             {
-                // Handlers run outside the lock on the background thread, so they can call back
-                // into this client without deadlocking.
+                // Yielding lets the background loop release its lock first, so handlers run
+                // outside the lock and can call back into this client without deadlocking.
+                await Task.Yield();
                 this.AccessTokenExpired?.Invoke(this, expiredTokenEventArgs);
             }
         }
