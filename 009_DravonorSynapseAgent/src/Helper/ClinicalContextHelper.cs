@@ -63,10 +63,9 @@ namespace Dravonor.Synapse.Agent.Helper
 				// The entry is removed whether or not the reply arrived, so the dictionary holds
 				// no finished requests.
 				requests.TryRemove(data.RequestId, out outVal);
-				if (outVal != null)
+				if (outVal != null && outVal.Data.Data.Count > 0)
 				{
-					// Only the first returned value is used; an empty Data list throws here rather
-					// than returning the default.
+					// Only the first returned value is used; an empty Data list returns the default.
 					result = outVal.Data.Data[0].Value;
 				}
 			}
