@@ -370,9 +370,8 @@ namespace Dravonor.Synapse.Agent.Helper
           switch (item)
           {
             case "SynapseVX":
-              // This re-tests selectedBrowser rather than "SynapseVX", and selectedBrowser is
-              // already known to be unsupported here, so this branch always picks Default.
-              if (PlugIn.Helper.Browser.Supported(selectedBrowser, agent.WebLauncher.SynapseVXInstalled))
+              // SynapseVX is picked only when the environment supports it, otherwise Default.
+              if (PlugIn.Helper.Browser.Supported("SynapseVX", agent.WebLauncher.SynapseVXInstalled))
               {
                 settings.Browser = "SynapseVX";
               }
