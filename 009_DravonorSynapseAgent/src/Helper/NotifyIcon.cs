@@ -23,6 +23,10 @@ namespace Dravonor.Synapse.Agent.Helper
                     base.WndProc(ref m);
                 }
             }
+            else
+            {
+                base.WndProc(ref m);
+            }
 
             // After WM_NCDESTROY the handle is no longer valid, so it is released even when
             // Enabled is false.
