@@ -246,6 +246,7 @@ namespace Dravonor.Synapse.Agent.Helper
 				process.StartInfo.RedirectStandardError = true;
 
 				process.Start();
+				Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
 				process.WaitForExit();
 
 				if (process.ExitCode == 1)
@@ -262,7 +263,7 @@ namespace Dravonor.Synapse.Agent.Helper
 						{
 							// Output is logged only for information; a read failure is ignored so
 							// it cannot change the result.
-							Logger.Error(process.StandardOutput.ReadToEnd());
+							Logger.Error(outputTask.Result);
 						}
 						catch (Exception)
 						{ }
