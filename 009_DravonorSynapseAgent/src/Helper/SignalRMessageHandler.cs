@@ -45,8 +45,8 @@ namespace Dravonor.Synapse.Agent.Helper
         /// <param name="e"></param>
         private void OnManagerConnectionStateChanged(object sender, PlugIn.Models.ConnectionStateChangedEventArgs e)
         {
-            // This throws a NullReferenceException when no one has subscribed.
-            ConnectionStateChanged(this, e);
+            // Nothing is raised when no one has subscribed.
+            ConnectionStateChanged?.Invoke(this, e);
         }
 
         ~SignalRMessageHandler()
@@ -141,7 +141,7 @@ namespace Dravonor.Synapse.Agent.Helper
                         // lock the entire refresh so SendMessage, ReceiveMessage, etc. don't send with the old token
                         tokenUpateLock.EnterReadLock();
 
-                        this.SendFilteredMessage(message, key); // Must be done this way for Plugins
+                        this.SendFilteredMessage(message, key).Wait(); // Must be done this way for Plugins
                     }
                     catch (Exception e)
                     {
