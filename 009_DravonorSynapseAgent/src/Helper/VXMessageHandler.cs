@@ -30,10 +30,9 @@ namespace Dravonor.Synapse.Agent.Helper
         /// </summary>
         private void OnManagerConnectionStateChanged(object sender, PlugIn.Models.ConnectionStateChangedEventArgs e)
         {
-            // Raised with this handler as sender, so listeners never see the manager. Invoke runs
-            // without a null check, so a subscriber must be attached before the manager reports a
-            // change.
-            ConnectionStateChanged.Invoke(this, e);
+            // Raised with this handler as sender, so listeners never see the manager. Nothing is
+            // raised when no one has subscribed.
+            ConnectionStateChanged?.Invoke(this, e);
         }
 
         /// <summary>
@@ -107,9 +106,9 @@ namespace Dravonor.Synapse.Agent.Helper
 
                 try
                 {
-                    // The returned task is not awaited here, so only exceptions thrown
-                    // synchronously by the call reach this catch.
-                    SendFilteredMessage(message, key);
+                    // Waits for the send to finish, so any failure, including one wrapped by
+                    // Wait, reaches this catch.
+                    SendFilteredMessage(message, key).Wait();
                 }
                 catch (Exception ex)
                 {
