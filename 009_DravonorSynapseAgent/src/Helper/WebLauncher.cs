@@ -292,7 +292,7 @@ namespace Dravonor.Synapse.Agent.Helper
                         // back to a browser.
                         throw new Exception("SynapseVX not installed.");
                     }
-                    Trace.TraceInformation("Launch " + launchPath + " " + launchParams);
+                    Trace.TraceInformation("Launch " + launchPath);
                     process = Process.Start(launchPath, launchParams);
                     break;
                 default:
@@ -323,8 +323,8 @@ namespace Dravonor.Synapse.Agent.Helper
 
         public Process Browse(string url)
         {
-            // Throws if there is no sign-on; unlike Launch, a null SignOn is not checked here.
-            var useWindowsAuthentication = agent != null && ((ISignOnInternal)((IEnterpriseSessionInternal)agent.EnterpriseSession).SignOn).UsingWinAuth;
+            // Windows authentication counts only when a sign-on exists and reports UsingWinAuth.
+            var useWindowsAuthentication = agent != null && ((IEnterpriseSessionInternal)agent.EnterpriseSession).SignOn != null && ((ISignOnInternal)((IEnterpriseSessionInternal)agent.EnterpriseSession).SignOn).UsingWinAuth;
             return Browse(url, SelectedBrowser, useWindowsAuthentication);
         }
 
@@ -337,7 +337,7 @@ namespace Dravonor.Synapse.Agent.Helper
         {
             Uri uri = new Uri(url);
             var query = uri.Query;
-            var usingSynapseVXExt = agent != null && (((IAgentEnterpriseSettings)agent.EnterpriseSession.Settings).LoginClientWithAgentUser && !string.IsNullOrEmpty(agent.EnterpriseSession.SignOn.AccessToken));
+            var usingSynapseVXExt = agent != null && (((IAgentEnterpriseSettings)agent.EnterpriseSession.Settings).LoginClientWithAgentUser && agent.EnterpriseSession.SignOn != null && !string.IsNullOrEmpty(agent.EnterpriseSession.SignOn.AccessToken));
 
             if (browser != Browsers.SynapseVX)
             {
@@ -354,18 +354,18 @@ namespace Dravonor.Synapse.Agent.Helper
                 }
             }
 
-            // For SynapseVX with an empty query, these parameters start with & and no ?.
+            // For SynapseVX with an empty query, the ticket parameter starts the query with ?.
             if (useWindowsAuthentication && !usingSynapseVXExt && (browser != Browsers.SynapseVX))
             {
                 query += "&winpass=true";
             }
             else if ((query.IndexOf("ticket=") < 0) & usingSynapseVXExt)
             {
-                query += "&ticket=" + Uri.EscapeDataString(agent.EnterpriseSession.SignOn.AccessToken);
+                query += (string.IsNullOrEmpty(query) ? "?" : "&") + "ticket=" + Uri.EscapeDataString(agent.EnterpriseSession.SignOn.AccessToken);
             }
 
-            // The port and fragment of the incoming url are dropped when the url is rebuilt.
-            var path = uri.Scheme + "://" + uri.Host + uri.LocalPath + query;
+            // The fragment of the incoming url is dropped when the url is rebuilt.
+            var path = uri.Scheme + "://" + uri.Authority + uri.AbsolutePath + query;
             switch (browser)
             {
                 case Browsers.Default:
@@ -390,7 +390,7 @@ namespace Dravonor.Synapse.Agent.Helper
                     {
                         throw new Exception("SynapseVX not installed.");
                     }
-                    Trace.TraceInformation("Browse " + launchPath + " " + launchParams);
+                    Trace.TraceInformation("Browse " + launchPath);
                     return Process.Start(launchPath, launchParams);
 
                 default:
