@@ -31,7 +31,7 @@ namespace Dravonor.Synapse.Agent
         /// Convert.ToBoolean(null) returns false, and text other than true or false throws on first
         /// access.
         /// </summary>
-        private readonly Lazy<bool> allowUnspecifiedPlugIns = new Lazy<bool>(Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["AllowUnspecifiedPlugins"]));
+        private readonly Lazy<bool> allowUnspecifiedPlugIns = new Lazy<bool>(() => Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["AllowUnspecifiedPlugins"]));
 
         #endregion
 
