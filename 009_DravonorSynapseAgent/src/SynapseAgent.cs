@@ -1388,6 +1388,8 @@ namespace Dravonor.Synapse.Agent
                 {
                     var vxInfo = JsonConvert.DeserializeObject<MachineInfoData>(jsonData);
                     var vxProcess = Process.GetProcessById(vxInfo.Reference);
+                    VxProcess?.Dispose();
+                    VxProcess = vxProcess;
                     vxProcess.EnableRaisingEvents = true;
                     vxProcess.Exited += OnVxProcessTerminated;
                 }
@@ -1770,9 +1772,9 @@ namespace Dravonor.Synapse.Agent
             }
             if (!settings.UseDiagnosticViewer)
             {
-                queryString += $"&vx=false";
+                queryString += string.IsNullOrEmpty(queryString) ? "?vx=false" : "&vx=false";
             }
-            url = $"{urlToBrowse.Scheme}://{urlToBrowse.Host}{urlToBrowse.LocalPath}{queryString}";
+            url = $"{urlToBrowse.Scheme}://{urlToBrowse.Authority}{urlToBrowse.AbsolutePath}{queryString}";
             launcher.Browse(url);
         }
 
@@ -2476,6 +2478,10 @@ namespace Dravonor.Synapse.Agent
             foreach (var name in plugInNames)
             {
                 var plugin = Broker.LoadPlugIn(name);
+                if (plugin == null)
+                {
+                    continue;
+                }
                 // Blocks on GetInfo, so this must not run on the UI thread. An existing entry for
                 // the same contract and instance is replaced so the menu reflects the newly loaded
                 // info.
@@ -2487,7 +2493,10 @@ namespace Dravonor.Synapse.Agent
 
                 if (plugin != null)
                 {
-                    plugins.Add(plugin);
+                    lock (plugins)
+                    {
+                        plugins.Add(plugin);
+                    }
                     plugInsTasks.Add(ActivatePlugIn(plugin));
                 }
             }
@@ -2571,7 +2580,10 @@ namespace Dravonor.Synapse.Agent
                     plugin.MessageEx -= PluginOnMessageEx;
                     plugin.StatusDetail -= PlugInOnStatusDetail;
                     plugin.Dispose();
-                    plugins.Remove(plugin);
+                    lock (plugins)
+                    {
+                        plugins.Remove(plugin);
+                    }
                 }
             });
         }
