@@ -61,7 +61,7 @@ namespace Dravonor.Synapse.Agent.i18n
                     if (!string.IsNullOrEmpty(eTagData) || !string.IsNullOrEmpty(remoteData))
                     {
                         //if ETags match then no new content is expected, if offline then just load the cache file only once
-                        if (eTag == eTagData)
+                        if (eTag == eTagData && !string.IsNullOrEmpty(eTag))
                         {
                             //already loaded from cache
                             if (OfflineCultures.Any(item => item == culture))
@@ -130,7 +130,7 @@ namespace Dravonor.Synapse.Agent.i18n
                                 catch (Exception)
                                 {
                                     //special case for SDA if no en-US is available then fallback to internal strictly used en-US strings
-                                    if (culture.Equals("en-us", StringComparison.InvariantCultureIgnoreCase))
+                                    if (culture.Equals("en-us", StringComparison.InvariantCultureIgnoreCase) && !Translations.ContainsKey(culture))
                                     {
                                         Trace.TraceError($"An exception occured while loading offline {culture} culture. Falling back to internal en-US strings.");
                                         // An empty en-US table makes the culture count as loaded,
