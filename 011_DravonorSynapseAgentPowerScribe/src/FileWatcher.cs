@@ -151,8 +151,15 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                 {
                     // The file is deleted only after every matching plugin has finished. If a
                     // plugin throws, WaitAll throws before the delete and the file stays on disk.
-                    Task.WaitAll(tasks.ToArray());
-                    File.Delete(e.FullPath);
+                    try
+                    {
+                        Task.WaitAll(tasks.ToArray());
+                        File.Delete(e.FullPath);
+                    }
+                    catch (AggregateException ex)
+                    {
+                        Trace.TraceError(ex.ToString());
+                    }
                 }
             }
             else
