@@ -301,7 +301,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
             if (!string.IsNullOrWhiteSpace(risDSNames))
             {
                 var disEnableDS = risDSNames.Split(',');
-                var currentDS = string.Join(",", studies.Select(s => s.DataSource));
+                var currentDS = string.Join(",", studies.Select(s => s.DataSource).Distinct(StringComparer.InvariantCultureIgnoreCase));
                 foreach (var ds in disEnableDS)
                 {
                     if (isRISEnable = string.Equals(ds, currentDS, StringComparison.InvariantCultureIgnoreCase))
