@@ -477,7 +477,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     // second-to-last line of the log, contain no " ERROR RAS" entry. When nothing
                     // matches, the host stays empty and the caller falls back to the configured
                     // host.
-                    KeyValuePair<int, string> pingResult = lines.LastOrDefault(line => line.Value.Contains(" INFO NetworkConnectivity Pinging:") && line.Value.Contains("|Status:+Success") && (!lines[line.Key + 1].Contains(" ERROR RAS")) && (!lines[line.Key + 2].Contains(" ERROR RAS")) && (!lines[lineArray.Length - 2].Contains(" ERROR RAS")));
+                    KeyValuePair<int, string> pingResult = lines.LastOrDefault(line => line.Value.Contains(" INFO NetworkConnectivity Pinging:") && line.Value.Contains("|Status:+Success") && (line.Key + 1 >= lineArray.Length || !lines[line.Key + 1].Contains(" ERROR RAS")) && (line.Key + 2 >= lineArray.Length || !lines[line.Key + 2].Contains(" ERROR RAS")) && (lineArray.Length < 2 || !lines[lineArray.Length - 2].Contains(" ERROR RAS")));
 
                     // LastOrDefault on a KeyValuePair returns a default pair whose Value is null
                     // when no line matches.
