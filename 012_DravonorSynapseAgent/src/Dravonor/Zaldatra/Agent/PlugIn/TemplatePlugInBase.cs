@@ -155,7 +155,16 @@ namespace Dravonor.Synapse.Agent.PlugIn
         public bool IsValidFilePath(string path)
         {
             bool valid = true;
-            string fileName = Path.GetFileName(path);
+            string fileName;
+            try
+            {
+                fileName = Path.GetFileName(path);
+            }
+            catch (ArgumentException)
+            {
+                Trace.TraceError("Path " + path + " contains invalid character for " + DisplayName);
+                return false;
+            }
             if (string.IsNullOrWhiteSpace(fileName))
             {
                 Trace.TraceError("Path " + path + " contains no file name for " + DisplayName);
