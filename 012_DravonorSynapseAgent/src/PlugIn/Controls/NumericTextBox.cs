@@ -184,7 +184,7 @@ namespace Dravonor.Synapse.Agent.PlugIn.Controls
 
                         // Limits are compared as decimal, so a very large or special
                         // floating-point value can throw and is treated as invalid.
-                        if ((EnforceMinimalValue && Convert.ToDecimal(prediction.PredictedValue) < Min) ||
+                        if ((EnforceMinimalValue && Convert.ToDecimal(prediction.PredictedValue) < Math.Min(Min, 0m)) ||
                             (EnforceMaximalValue && Convert.ToDecimal(prediction.PredictedValue) > Max))
                         {
                             // handle it to prevent input
