@@ -237,6 +237,12 @@ namespace Dravonor.Synapse.Agent.PlugIn.Data
 
                 break;
 
+                case EncryptionAlgorithm.AES256HMAC:
+
+                result = EpicCrypto.EpicAes256HMACDecryptIVWithKey(input, password);
+
+                break;
+
                 case EncryptionAlgorithm.AES256:
                 default:
 
