@@ -165,7 +165,14 @@ namespace Dravonor.Synapse.Agent.PlugIn
                     // Otherwise files are processed concurrently.
                     if (_processFilesSequentially)
                     {
-                        task.Wait();
+                        try
+                        {
+                            task.Wait();
+                        }
+                        catch (Exception ex)
+                        {
+                            Trace.TraceError("FileReader:  File processing task failed.  " + ex.ToString());
+                        }
                     }
                 }
 
