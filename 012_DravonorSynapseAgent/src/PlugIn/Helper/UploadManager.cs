@@ -173,7 +173,14 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
                     // Blocks until the resend task ends, and the task can be in the middle of an
                     // upload. Because instanceSemaphore is held, Instance callers wait for that
                     // too.
-                    instance.StopThread();
+                    try
+                    {
+                        instance.StopThread();
+                    }
+                    catch (AggregateException ex)
+                    {
+                        Trace.TraceError(string.Format("CV UploadManager: Resend task ended with an error. {0}", ex));
+                    }
                     instance = null;
                 }
             }
@@ -278,9 +285,10 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
         private int TryUploadFile(string filePath, string serverUrl, byte[] retryBuffer)
         {
             ICancellableStream dataStream;
-            // Released at the end of the method. An exception thrown before that point, such as a
-            // missing file in FileInfo, leaves the semaphore held and blocks every later upload.
+            // Released when the method ends, whether it returns or throws.
             tryUploadFileSemaphore.Wait();
+            try
+            {
             int status = 0;
             string resultString = null;
             bool isResultCachedError = false;
@@ -407,8 +415,12 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
                 Trace.TraceError("CV UploadManager: Upload Uploading " + dataSource + " failed quietly. HttpStatusCode: " + resultString);
 
             dataStream.Dispose();
-            tryUploadFileSemaphore.Release();
             return status;
+            }
+            finally
+            {
+                tryUploadFileSemaphore.Release();
+            }
         }
 
 
@@ -473,16 +485,16 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
             List<string> AppAlerted = new List<string>();
             foreach (string filePath in files)
             {
+                try
+                {
                 string[] separators = { "-" };
                 // Cache names are guid-seconds-originalName. Splitting into at most 3 parts keeps
                 // dashes inside the original name in part [2], and part [1] is the creation time
                 // in seconds.
                 string[] parsedFileName = Path.GetFileNameWithoutExtension(filePath).Split(separators, 3, StringSplitOptions.None);
                 string extension = Path.GetExtension(parsedFileName[2]);
-                // The extension of the original name chooses the folder: "xml" means data,
-                // anything else means images. A data file without "xml" in its extension is looked
-                // for in the image folder, and then it is deleted as unpaired.
-                string controlFile = Path.Combine(extension.Contains("xml") ? uploadDataCache : uploadImageCache, Path.GetFileNameWithoutExtension(filePath) + ".control");
+                // The control file sits in the same cache folder as its data file.
+                string controlFile = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".control");
 
                 // check if it has a control file pair
                 if (!File.Exists(controlFile))
@@ -543,6 +555,11 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
                 // until the file expires after 24 hours.
                 agent.MessageHandler.SendMessageAsync(controlFileLines[4], "Dcm.ExternalIntegration.AnalysisIntegrationUploadFailed", 0);
                 AppAlerted.Add(controlFileLines[4]);
+                }
+                catch (Exception e)
+                {
+                    Trace.TraceError(string.Format("CV UploadManager: Error processing upload retry file {0}. {1}", filePath, e));
+                }
             }
 
             return true;
