@@ -54,7 +54,8 @@ namespace Dravonor.Synapse.UI {
 					return;
 				}
 				var rect = new Rectangle(0, 0, Image.Width, Image.Height);
-				var hoverImage = new Bitmap(rect.Width, rect.Height, Image.PixelFormat);
+				var format = (Image.PixelFormat & PixelFormat.Indexed) != 0 ? PixelFormat.Format32bppArgb : Image.PixelFormat;
+				var hoverImage = new Bitmap(rect.Width, rect.Height, format);
 				hoverImage.SetResolution(Image.HorizontalResolution, Image.VerticalResolution);
 				HoverImage = hoverImage;
 				var hoverGraphics = Graphics.FromImage(HoverImage);
@@ -63,7 +64,7 @@ namespace Dravonor.Synapse.UI {
 				// Changing Display later does not rebuild them, so set the colours before
 				// assigning Image.
 				HoverImage = ModifyColor((Bitmap)HoverImage, Display.Background, Display.HoverBackground, Display.Foreground, Display.HoverForeground);
-				var depressedImage = new Bitmap(rect.Width, rect.Height, Image.PixelFormat);
+				var depressedImage = new Bitmap(rect.Width, rect.Height, format);
 				depressedImage.SetResolution(Image.HorizontalResolution, Image.VerticalResolution);
 				DepressedImage = depressedImage;
 				var depressedGraphics = Graphics.FromImage(DepressedImage);
@@ -72,7 +73,7 @@ namespace Dravonor.Synapse.UI {
 				// a pressed look. The copy's last row and column are cut off.
 				depressedGraphics.DrawImage(Image, 1, 1, rect, GraphicsUnit.Pixel);
 				DepressedImage = ModifyColor((Bitmap)DepressedImage, Display.Background, Display.DepressedBackground, Display.Foreground, Display.DepressedForeground);
-				var disabledImage = new Bitmap(rect.Width, rect.Height, Image.PixelFormat);
+				var disabledImage = new Bitmap(rect.Width, rect.Height, format);
 				disabledImage.SetResolution(Image.HorizontalResolution, Image.VerticalResolution);
 				DisabledImage = disabledImage;
 				var disabledGraphics = Graphics.FromImage(DisabledImage);
@@ -81,7 +82,7 @@ namespace Dravonor.Synapse.UI {
 				// then everything else is flattened to Background, leaving a two-colour glyph.
 				DisabledImage = ModifyColor((Bitmap)DisabledImage, Display.Foreground, Display.DisabledForeground);
 				DisabledImage = ModifyColorOthers((Bitmap)DisabledImage, Display.DisabledForeground, Display.Background); 
-				var toggledImage = new Bitmap(rect.Width, rect.Height, Image.PixelFormat);
+				var toggledImage = new Bitmap(rect.Width, rect.Height, format);
 				toggledImage.SetResolution(Image.HorizontalResolution, Image.VerticalResolution);
 				ToggledImage = toggledImage;
 				var toggledGraphics = Graphics.FromImage(ToggledImage);
