@@ -795,12 +795,12 @@ namespace Dravonor.Synapse.UI
             var currScreen = Screen.FromPoint(location);
             if (parentMenu == null)
             {
-                // A root menu is shifted by the work area origin only when that origin is
+                // A root menu is shifted by the primary work area origin only when that origin is
                 // positive, and only one axis is shifted, X before Y.
-                if (currScreen.WorkingArea.X > 0)
-                    updatedLocation.X = updatedLocation.X - currScreen.WorkingArea.Location.X;
-                else if (currScreen.WorkingArea.Y > 0)
-                    updatedLocation.Y = updatedLocation.Y - currScreen.WorkingArea.Location.Y;
+                if (SystemInformation.WorkingArea.X > 0)
+                    updatedLocation.X = updatedLocation.X - SystemInformation.WorkingArea.Location.X;
+                else if (SystemInformation.WorkingArea.Y > 0)
+                    updatedLocation.Y = updatedLocation.Y - SystemInformation.WorkingArea.Location.Y;
             }
             
             // On overflow the menu is moved left or up, so it fits with a 40 pixel gap from the
