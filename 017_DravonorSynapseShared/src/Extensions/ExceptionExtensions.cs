@@ -29,10 +29,9 @@ namespace Dravonor.Synapse.Shared.Extensions
             {
                 if (((AggregateException)exception).InnerExceptions.Any(innerEx => IsOrContains(innerEx, type)))
                 {
-                    // Single throws when more than one inner exception contains the type, so two
-                    // matching branches make this call fail.
+                    // When several inner exceptions contain the type, the first of them is used.
                     return
-                        ((AggregateException)exception).InnerExceptions.Single(innerEx => IsOrContains(innerEx, type))
+                        ((AggregateException)exception).InnerExceptions.First(innerEx => IsOrContains(innerEx, type))
                             .Get(type);
                 }
                 return null;
