@@ -66,9 +66,8 @@ namespace Dravonor.Synapse.Shared.Security
             }
 
             // Reached when no audience matched, including when the token carries no audiences.
-            // string.Join throws ArgumentNullException if ValidAudiences is null, so a null
-            // ValidAudiences turns this message into that exception.
-            throw new SecurityTokenInvalidAudienceException(string.Format(CultureInfo.InvariantCulture, "IDX10214: Audience validation failed. Audiences: '{0}'. Did not match:  validationParameters.ValidAudience: '{1}' or validationParameters.ValidAudiences: '{2}'", string.Join(",", audiences), validationParameters.ValidAudience ?? "null", string.Join(",", validationParameters.ValidAudiences)));
+            // A null ValidAudiences is reported as 'null' in the message.
+            throw new SecurityTokenInvalidAudienceException(string.Format(CultureInfo.InvariantCulture, "IDX10214: Audience validation failed. Audiences: '{0}'. Did not match:  validationParameters.ValidAudience: '{1}' or validationParameters.ValidAudiences: '{2}'", string.Join(",", audiences), validationParameters.ValidAudience ?? "null", validationParameters.ValidAudiences == null ? "null" : string.Join(",", validationParameters.ValidAudiences)));
 
         }
     }
