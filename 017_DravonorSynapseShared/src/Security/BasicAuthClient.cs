@@ -252,7 +252,7 @@ namespace Dravonor.Synapse.Shared.Security
                 msg.Headers.TryAddWithoutValidation("Synapse", "true");
                 // Basic credentials are the UTF-8 bytes of "id:secret" in standard Base64, not the
                 // URL-safe form.
-                msg.Headers.TryAddWithoutValidation("Authorization", $"Basic {Convert.ToBase64String(Encoding.UTF8.GetBytes(_credentials))}");
+                msg.Headers.TryAddWithoutValidation("Authorization", $"Basic {Convert.ToBase64String(Encoding.UTF8.GetBytes(_credentials ?? string.Empty))}");
                 HttpResponseMessage response;
 
                 if (cancellationToken != null)
