@@ -46,8 +46,8 @@ namespace Dravonor.Synapse.Shared.Security
             {
                 foreach (var validIssuer in validationParameters.ValidIssuers)
                 {
-                    // A null entry in ValidIssuers never matches here, but it makes the suffix
-                    // check below throw NullReferenceException.
+                    // A null entry in ValidIssuers never matches here, and the suffix check
+                    // below skips it.
                     if (string.Equals(validIssuer, issuer, StringComparison.InvariantCultureIgnoreCase))
                     {
                         return issuer;
@@ -55,9 +55,8 @@ namespace Dravonor.Synapse.Shared.Security
 
                     // accepts both cases of input to address token tool bug
                     string resourcesRemains = "/resources";
-                    // Substring throws ArgumentOutOfRangeException when an entry is shorter than
-                    // ten characters, which aborts the loop instead of reporting a mismatch.
-                    if (validIssuer.Substring(validIssuer.Length - resourcesRemains.Length) == resourcesRemains)
+                    // An entry shorter than the suffix simply does not match, and the loop goes on.
+                    if (validIssuer != null && validIssuer.EndsWith(resourcesRemains, StringComparison.Ordinal))
                     {
                         if (string.Equals(validIssuer.Remove(validIssuer.Length - resourcesRemains.Length), issuer, StringComparison.InvariantCultureIgnoreCase))
                         {
