@@ -29,8 +29,8 @@ namespace Dravonor.Synapse.Shared.Security
         private bool _httpsOnly;
         private bool _validateAudience;
         /// <summary>
-        /// Static, so cached reference-token results are shared by every instance, even instances
-        /// pointed at different issuers.
+        /// Static, so the cache is shared by every instance; entries are keyed by issuer as well
+        /// as by token.
         /// </summary>
         private static MemoryCache _refTokenCache = new MemoryCache("refTokenCache");
         private static readonly int ExpireAfter = 5; // can be adjusted as needed
@@ -178,10 +178,14 @@ namespace Dravonor.Synapse.Shared.Security
             try
             {
                 // Init failure is rethrown here and caught below, which routes to secondary
-                // validation. Awaiting the same task again rethrows the same error without
-                // retrying the fetch.
+                // validation. A completed initialization that did not succeed is started again
+                // so the fetch is retried.
                 if(InitializedSuccessfully == false)
                 {
+                    if (Initialization.IsCompleted)
+                    {
+                        Initialization = InitAsync();
+                    }
                     InitializeSynchronously();
                 }
                 // throws if invalid
@@ -384,11 +388,12 @@ namespace Dravonor.Synapse.Shared.Security
             // validated token in the cache recently.
             // This way we don't have to let our client run amok
             // or the token denial of service attacks begin.
-            if (_refTokenCache.Contains(token))
+            var cacheKey = _issuerUriHttp + "|" + _issuerUriHttps + "|" + token;
+            if (_refTokenCache.Contains(cacheKey))
             {
                 // Failures are cached too, so a token rejected while the STS is unreachable stays
                 // rejected until the entry expires.
-                return (_refTokenCache.Get(token) as bool?) ?? false;
+                return (_refTokenCache.Get(cacheKey) as bool?) ?? false;
             }
 
             var issuerUri = _httpsOnly ? _issuerUriHttps : _issuerUriHttp;
@@ -441,7 +446,7 @@ namespace Dravonor.Synapse.Shared.Security
             }
             // Add does nothing if the key already exists, so a concurrent first check for the same
             // token keeps whichever result was stored first.
-            _refTokenCache.Add(token, success, DateTime.Now.AddMinutes(ExpireAfter));
+            _refTokenCache.Add(cacheKey, success, DateTime.Now.AddMinutes(ExpireAfter));
 
             return success;
         }
