@@ -41,11 +41,11 @@ namespace Dravonor.Synapse.Shared.Stream
 
         public override int Read(byte[] array, int offset, int count)
         {
-            // Once the timer has fired, every later Read reports end of stream, which makes a
-            // consumer stop as if the upload had finished.
+            // Once the timer has fired, every later Read throws, so a consumer cannot mistake a
+            // timed-out upload for a finished one.
             if (CancellationToken.IsCancellationRequested)
             {
-                return 0;
+                throw new OperationCanceledException(CancellationToken.Token);
             }
 
             Uploaded += count;
@@ -73,9 +73,9 @@ namespace Dravonor.Synapse.Shared.Stream
             {
                 timer?.Dispose();
                 timer = null;
-            }
 
-            CancellationToken?.Cancel();
+                CancellationToken?.Cancel();
+            }
         }
 
         /// <summary>
