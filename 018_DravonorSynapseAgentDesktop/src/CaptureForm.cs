@@ -257,10 +257,10 @@ namespace Dravonor.Synapse.Agent.Desktop
                 Area = r;
                 Captured = true;
                 Rectangle a = r;
-                // Area keeps desktop coordinates. The rectangle passed to CaptureRegion is clamped
-                // to 0 because it indexes DesktopImage, whose origin is 0,0.
-                if (a.Left < 0) { a.X = 0; }
-                if (a.Top < 0) { a.Y = 0; }
+                // Area keeps desktop coordinates. The rectangle passed to CaptureRegion is moved
+                // to 0,0 because it indexes DesktopImage, whose origin is 0,0.
+                a.X = 0;
+                a.Y = 0;
                 CaptureRegion(a);
                 Close();
             }
@@ -642,7 +642,7 @@ namespace Dravonor.Synapse.Agent.Desktop
                         }
                     }
                     // selection on single monitor only
-                    else
+                    else if (intersectionToolBox.Count == 1)
                     {
                         if (localSortedSelectionArea.Y < monitors[intersectionToolBox[0].index].MonitorArea.Top + this.ToolBox.Bounds.Height + 5)
                         {
@@ -658,6 +658,7 @@ namespace Dravonor.Synapse.Agent.Desktop
                         }
                     }
 
+                    toolBoxPosition.X -= this.Bounds.Left;
                     this.ToolBox.Location = toolBoxPosition;
                     return;
                 }
@@ -669,12 +670,12 @@ namespace Dravonor.Synapse.Agent.Desktop
                 // toolbox too close to selection top
                 if (localSortedSelectionArea.Y < monitors[intersectionList[0].index].MonitorArea.Top + this.ToolBox.Bounds.Height + 5)
                 {
-                    toolBoxPosition = new Point((localSortedSelectionArea.X + (localSortedSelectionArea.Width / 2)) - (this.ToolBox.Width / 2), Area.Y + 5);
+                    toolBoxPosition = new Point((Area.X + (localSortedSelectionArea.Width / 2)) - (this.ToolBox.Width / 2), Area.Y + 5);
                 }
                 // toolbox above selection
                 else
                 {
-                    toolBoxPosition = new Point((localSortedSelectionArea.X + (localSortedSelectionArea.Width / 2)) - (this.ToolBox.Width / 2), Area.Y - this.ToolBox.Height - 5);
+                    toolBoxPosition = new Point((Area.X + (localSortedSelectionArea.Width / 2)) - (this.ToolBox.Width / 2), Area.Y - this.ToolBox.Height - 5);
                 }
             }
             else
@@ -714,11 +715,11 @@ namespace Dravonor.Synapse.Agent.Desktop
                     else { return 1; }
                 });
 
-                // A monitor to the left of the primary one has a negative Left. Subtracting it
-                // converts the X position back to client coordinates.
-                if (monitors[0].WorkArea.Left < 0)
+                // The form's left edge is not zero when a monitor lies left of the primary one.
+                // Subtracting it converts the X position back to client coordinates.
+                if (this.Bounds.Left != 0)
                 {
-                    toolBoxPosition.X -= monitors[0].WorkArea.Left;
+                    toolBoxPosition.X -= this.Bounds.Left;
                 }
 
                 int overlapBottom = 0;
