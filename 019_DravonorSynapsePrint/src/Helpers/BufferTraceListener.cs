@@ -121,11 +121,14 @@ namespace Dravonor.Synapse.Print.Helpers
             {
                 Console.Write(category + ": " + message);
 
-                buffer.Append(DateTime.Now);
-                buffer.Append(" ");
-                buffer.Append(category);
-                buffer.Append(": ");
-                buffer.Append(message);
+                lock (bufferLock)
+                {
+                    buffer.Append(DateTime.Now);
+                    buffer.Append(" ");
+                    buffer.Append(category);
+                    buffer.Append(": ");
+                    buffer.Append(message);
+                }
             }
         }
 
@@ -140,8 +143,8 @@ namespace Dravonor.Synapse.Print.Helpers
                     buffer.Append(DateTime.Now);
                     buffer.Append(": ");
                     buffer.Append(message);
+                    buffer.Append("\r\n");
                 }
-                buffer.Append("\r\n");
             }
         }
 
@@ -158,8 +161,8 @@ namespace Dravonor.Synapse.Print.Helpers
                     buffer.Append(eventType);
                     buffer.Append(": ");
                     buffer.Append(message);
+                    buffer.Append("\r\n");
                 }
-                buffer.Append("\r\n");
             }
         }
 
@@ -176,8 +179,8 @@ namespace Dravonor.Synapse.Print.Helpers
                     buffer.Append(category);
                     buffer.Append(": ");
                     buffer.Append(message);
+                    buffer.Append("\r\n");
                 }
-                buffer.Append("\r\n");
             }
         }
 
