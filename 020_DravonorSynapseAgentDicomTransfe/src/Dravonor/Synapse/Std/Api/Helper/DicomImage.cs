@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace Dravonor.Synapse.Std.Api.Helper
@@ -151,7 +152,7 @@ namespace Dravonor.Synapse.Std.Api.Helper
         }
 
         /// <summary>
-        /// Assigns split fields to the properties in the order reflection returns them, one field
+        /// Assigns split fields to the properties in declaration order, one field
         /// per property.
         /// </summary>
         public static DicomImage Parse(string str)
@@ -162,11 +163,16 @@ namespace Dravonor.Synapse.Std.Api.Helper
             // ignored.
             string[] elem = str.Split('|');
 
-            foreach (var field in typeof(DicomImage).GetProperties())
+            foreach (var field in typeof(DicomImage).GetProperties().OrderBy(p => p.MetadataToken))
             {
-                // Each value is a string, so the DateTime? and int properties throw
-                // ArgumentException when assigned.
-                field.SetValue(u, elem[i++]);
+                // Each value is converted to the property's type; an empty field leaves a
+                // nullable property null.
+                string value = elem[i++];
+                Type t = Nullable.GetUnderlyingType(field.PropertyType);
+                if (t != null && value.Length == 0)
+                    field.SetValue(u, null);
+                else
+                    field.SetValue(u, Convert.ChangeType(value, t ?? field.PropertyType));
             }
             return u;
         }
