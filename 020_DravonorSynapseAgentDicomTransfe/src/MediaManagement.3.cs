@@ -384,9 +384,8 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
 
                         // Image requests are rewritten to ask for a byte range: offset (default 0
                         // when blank) and imagelength. For example, offset 1024 and length 524288
-                        // are formatted into the download URL. uint.Parse throws on non-numeric or
-                        // negative text. That exception is not caught here, and because the method
-                        // is async void, it escapes the method.
+                        // are formatted into the download URL. Non-numeric or negative text is
+                        // treated as an invalid URL.
                         if (!txtFile)
                         {
                             // Remap the returned url to request just the bytes of the image pixel data.
@@ -402,14 +401,32 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                                 
                                 goto cleanup_2;
                             }
-                            imageLength = uint.Parse(imageLengthStr);
+                            if (!uint.TryParse(imageLengthStr, out imageLength))
+                            {
+                                errorMsg = String.Format(STR_URL_INVALID);
+
+                                AppendCurrentFilesetItemInfo(ref m_objs[currentIndex], ref studyInfo, ref errorMsg);
+                                
+                                LogMessage(errorMsg);
+                                
+                                goto cleanup_2;
+                            }
                             offsetStr = m_objs[currentIndex].offset;
                             offsetStr = offsetStr.Trim();
                             if ("" == offsetStr)
                             {
                                 offsetStr = "0";
                             }
-                            offset = uint.Parse(offsetStr);
+                            if (!uint.TryParse(offsetStr, out offset))
+                            {
+                                errorMsg = String.Format(STR_URL_INVALID);
+
+                                AppendCurrentFilesetItemInfo(ref m_objs[currentIndex], ref studyInfo, ref errorMsg);
+                                
+                                LogMessage(errorMsg);
+                                
+                                goto cleanup_2;
+                            }
                             requestUrl = String.Format(STR_DOWNLOAD_SYNAPSE_DICOM_OBJ_URL, requestUrl, offset, imageLength);
                         }
                     }
