@@ -89,7 +89,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
         /// {5}, and the frame form adds a further value at the last index.
         /// </summary>
         public const string STR_WADO_ANON_PIXEL_URL = "{0}://{1}/api/std/wado/GetAnonPixels/{2}/{3}/{4}";
-        public const string STR_WADO_ANON_PIXEL_URL_FRAME_NBR = "{0}://{1}/api/std/wado/GetAnonPixels/{2}/{3}/{4}&frameNumber={5}";
+        public const string STR_WADO_ANON_PIXEL_URL_FRAME_NBR = "{0}://{1}/api/std/wado/GetAnonPixels/{2}/{3}/{4}?frameNumber={5}";
         public const string STR_WADO_ANON_PIXEL_URL_XFER_SYNTAX = "{0}://{1}/api/std/wado/GetAnonPixels/{2}/{3}/{4}?transferSyntax={5}";
         public const string STR_WADO_ANON_PIXEL_URL_XFER_SYNTAX_FRAME_NBR = "{0}://{1}/api/std/wado/GetAnonPixels/{2}/{3}/{4}?transferSyntax={5}&frameNumber={6}";
 
