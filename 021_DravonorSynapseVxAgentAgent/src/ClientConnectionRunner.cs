@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Text;
@@ -194,7 +195,14 @@ namespace Dravonor.Synapse.VxAgent.Agent
     /// </summary>
     public void ClosePipe()
     {
-      PipeStream.Flush();
+      try
+      {
+        PipeStream.Flush();
+      }
+      catch (IOException)
+      {
+        // the client may already have disconnected, leaving the pipe broken; close it anyway
+      }
       PipeStream.Close();
     }
 
