@@ -113,6 +113,7 @@ namespace Dravonor.Synapse.VxAgent.Agent
 
 				var connectionTasks = new Task[0];
 				var connectionTasksLock = new object();
+				CancellationTokenSource currentConnectCancellationTokenSource = null;
 
 				// Updates are dropped unless a connection is up and this connection has not been
 				// canceled; a failed emit is logged and not rethrown, so one bad update does not
@@ -135,9 +136,15 @@ namespace Dravonor.Synapse.VxAgent.Agent
 					var commandProcessorTask = commandProcessor.Start(cancellationToken);
 
 					// This can run more than once per client if the socket reconnects by itself
-					// (up to 5 attempts), so each run starts a fresh set of collectors and
-					// replaces connectionTasks.
+					// (up to 5 attempts), so each run stops the previous set of collectors,
+					// starts a fresh set and adds its tasks to connectionTasks.
 					socketIoClient.OnConnect += MakeEventHandler(eventArgs => {
+						var connectCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+						lock (connectionTasksLock) {
+							currentConnectCancellationTokenSource?.Cancel();
+							currentConnectCancellationTokenSource = connectCancellationTokenSource;
+						}
+						var connectCancellationToken = connectCancellationTokenSource.Token;
 						SuspendConnectionInfoLogging = false;
 						Log.Info($"{LoggingId} SocketIoClient connected");
 
@@ -152,11 +159,11 @@ namespace Dravonor.Synapse.VxAgent.Agent
 						}
 						.Select(ci => {
 							var runner = new PeriodicCollectionRunner(ci.collectorConfig, systemModelCumulativeUpdate.Add, ci.collector.DoCollection);
-							return runner.Start(cancellationToken);
+							return runner.Start(connectCancellationToken);
 						})
 						.ToList();
 
-						Task processUpdatesTask = systemModelCumulativeUpdate.RunProcessor(OnEmitVxClientUpdate, cancellationToken);
+						Task processUpdatesTask = systemModelCumulativeUpdate.RunProcessor(OnEmitVxClientUpdate, connectCancellationToken);
 						connectionUpdateTasks.Add(processUpdatesTask);
 
 						if (config.Collectors.ClientStatus.Enabled) {
@@ -164,12 +171,12 @@ namespace Dravonor.Synapse.VxAgent.Agent
 							// period the default is 15000 ms.
 							int collectionPeriodMs = !config.Collectors.ClientStatus.Period.HasValue ? 15000 : Convert.ToInt32(Math.Round(config.Collectors.ClientStatus.Period.Value * 1000));
 							var runner = new PeriodicCallbackRunner(collectionPeriodMs, vacServer.EmitClientStatusUpdate);
-							var clientStatusUpdateTask = runner.Start(cancellationToken);
+							var clientStatusUpdateTask = runner.Start(connectCancellationToken);
 							connectionUpdateTasks.Add(clientStatusUpdateTask);
 						}
 
 						lock (connectionTasksLock) {
-							connectionTasks = connectionUpdateTasks.ToArray();
+							connectionTasks = connectionTasks.Concat(connectionUpdateTasks).ToArray();
 						}
 					});
 
@@ -256,7 +263,7 @@ namespace Dravonor.Synapse.VxAgent.Agent
 					}
 
 					// The array is swapped under the lock because OnConnect can fire again on an
-					// automatic reconnect and replace it; the snapshot holds the tasks to wait
+					// automatic reconnect and add to it; the snapshot holds the tasks to wait
 					// for, and an empty array is left behind.
 					Task[] connectionTasksSnapshot;
 					lock (connectionTasksLock) {
