@@ -43,7 +43,7 @@ namespace Dravonor.Synapse.VxAgent.Agent {
 			}
 
 			public void SetItem(string path, uint value) {
-				SetItem(path, (object) value, RegistryValueKind.DWord);
+				SetItem(path, (object) unchecked((int) value), RegistryValueKind.DWord);
 			}
 
 			public void SetItem(string path, long value) {
@@ -51,7 +51,7 @@ namespace Dravonor.Synapse.VxAgent.Agent {
 			}
 
 			public void SetItem(string path, ulong value) {
-				SetItem(path, (object) value, RegistryValueKind.QWord);
+				SetItem(path, (object) unchecked((long) value), RegistryValueKind.QWord);
 			}
 
 			public void SetItem(string path, bool value) {
