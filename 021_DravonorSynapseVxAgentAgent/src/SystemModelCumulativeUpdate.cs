@@ -71,6 +71,7 @@ namespace Dravonor.Synapse.VxAgent.Agent
 					{
 						JToken nextUpdate;
 						CancellationToken? updateAvailableCancellationToken;
+						CancellationTokenSource linkedSource = null;
 
 						// An `lock` statement is used here to prevent race conditions on:
 						// - CurrentUpdate
@@ -87,7 +88,8 @@ namespace Dravonor.Synapse.VxAgent.Agent
 							// now.
 							if (UpdateAvailableCancellationTokenSource != null)
 							{
-								updateAvailableCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, UpdateAvailableCancellationTokenSource.Token).Token;
+								linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, UpdateAvailableCancellationTokenSource.Token);
+								updateAvailableCancellationToken = linkedSource.Token;
 							}
 							else
 							{
@@ -99,10 +101,13 @@ namespace Dravonor.Synapse.VxAgent.Agent
 						if (updateAvailableCancellationToken != null)
 						{
 							Log.DebugDetail(Log.DetailCategory.SystemModelUpdate, $"{LoggingId} waiting for update");
-							await TaskUtil.WhenCompletedOrCanceled(
-								Task.Delay(
-									-1,
-									(CancellationToken)updateAvailableCancellationToken));
+							using (linkedSource)
+							{
+								await TaskUtil.WhenCompletedOrCanceled(
+									Task.Delay(
+										-1,
+										(CancellationToken)updateAvailableCancellationToken));
+							}
 							// After waking, the loop re-reads CurrentUpdate under the lock.
 							continue;
 						}
