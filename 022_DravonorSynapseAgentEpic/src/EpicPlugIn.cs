@@ -405,6 +405,7 @@ namespace Dravonor.Synapse.Agent.Epic
                     }
                     catch (Exception ex)
                     {
+                        writerError = true;
                         Trace.TraceError($"Error initiallizing Epic, {ex}");
                     }
                 }
