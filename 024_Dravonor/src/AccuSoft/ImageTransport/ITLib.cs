@@ -138,7 +138,12 @@ namespace AccuSoft.ImageTransport
                 // clear the value
                 DCElemValuesRemoveAll(ref elem);
                 // add the new value string
-                DCElemValueAddString(ref elem, modality);
+                status = DCElemValueAddString(ref elem, modality);
+                if (status != ITLib.ELEM_ERR_NONE)
+                {
+                    DCElemListDestroy(ref elemList);
+                    return false;
+                }
 
                 // write output file
                 status = DCDirImageWrite(ref elemList, ref dirMetaInfo, filename_out);
@@ -196,7 +201,12 @@ namespace AccuSoft.ImageTransport
                 // clear the value
                 DCElemValuesRemoveAll(ref elemStudyUID);
                 // add the new value string StudyInstanceUID
-                DCElemValueAddString(ref elemStudyUID, studyUID);
+                status = DCElemValueAddString(ref elemStudyUID, studyUID);
+                if (status != ITLib.ELEM_ERR_NONE)
+                {
+                    DCElemListDestroy(ref elemList);
+                    return false;
+                }
 
                 // Change the AccessionNumber tag (0008,0050) to new accession number
                 const uint AccessionNumber_Tag = 0x00080050;
@@ -213,7 +223,12 @@ namespace AccuSoft.ImageTransport
                 // clear the value
                 DCElemValuesRemoveAll(ref elemAccessionNumber);
                 // add the new value string AccessionNumber
-                DCElemValueAddString(ref elemAccessionNumber, accessionNumber);
+                status = DCElemValueAddString(ref elemAccessionNumber, accessionNumber);
+                if (status != ITLib.ELEM_ERR_NONE)
+                {
+                    DCElemListDestroy(ref elemList);
+                    return false;
+                }
 
                 // write output file
                 status = DCDirImageWrite(ref elemList, ref dirMetaInfo, filename_out);
