@@ -39,9 +39,9 @@ namespace Dravonor.Synapse.Agent.CV
         /// <returns></returns>
         public static CacheManager GetInstance(IAgent agent, string cacheDir, string clientName)
         {
-            // The lock covers only the if statement; the increment and the return run after it is
-            // released.
+            // The lock covers the check, the increment and the return.
             lock(cacheLock)
+            {
             if (cacheMgr == null)
             {
                 try
@@ -58,6 +58,7 @@ namespace Dravonor.Synapse.Agent.CV
             }
             referenceCount++;
             return cacheMgr;
+            }
         }
 
         #endregion
