@@ -155,6 +155,10 @@ namespace Dravonor.Synapse.Agent.CV
                                         // first boundary.
                                         if (SearchBytesFromStart(incomingData, _http) == -1)
                                         {
+                                            if (bytesRead == 0)
+                                            {
+                                                break;
+                                            }
                                             continue;
                                         }
                                         readerState = FileReaderState.WaitingForContentLength;
@@ -183,6 +187,10 @@ namespace Dravonor.Synapse.Agent.CV
 
                                         if (crlfStart == -1)
                                         {
+                                            if (bytesRead == 0)
+                                            {
+                                                throw new Exception("Stream ended before the part header was complete");
+                                            }
                                             continue;
                                         }
 
@@ -204,6 +212,10 @@ namespace Dravonor.Synapse.Agent.CV
 
                                         if (headerEnd == -1)
                                         {
+                                            if (bytesRead == 0)
+                                            {
+                                                throw new Exception("Stream ended before the part header was complete");
+                                            }
                                             continue;
                                         }
 
@@ -215,11 +227,14 @@ namespace Dravonor.Synapse.Agent.CV
 
                                     if (readerState == FileReaderState.WaitingForFileBytes)
                                     {
-                                        // If the stream ends before all bytes arrive, this
-                                        // continues forever while incomingData stays non-empty and
-                                        // bytesRead is 0.
+                                        // If the stream ends before all bytes arrive, the attempt
+                                        // fails and is retried.
                                         if (incomingData.Count < fileBytesToRead)
                                         {
+                                            if (bytesRead == 0)
+                                            {
+                                                throw new Exception("Stream ended before file data was complete");
+                                            }
                                             continue;
                                         }
 
@@ -256,6 +271,10 @@ namespace Dravonor.Synapse.Agent.CV
                                         {
                                             incomingData.RemoveRange(finalCrlf, _crlf.Length);
                                             readerState = FileReaderState.WaitingForHttp;
+                                        }
+                                        else if (bytesRead == 0)
+                                        {
+                                            break;
                                         }
                                     }
                                 }
@@ -298,13 +317,13 @@ namespace Dravonor.Synapse.Agent.CV
                 count++;
             }
 
-            // Files are appended to the caller's list first, so on failure the delete below also
-            // clears files the caller had passed in.
-            filesLoaded.AddRange(localFilesLoaded);
+            // On failure only this call's files are deleted, so files the caller had passed in
+            // are kept.
             if (!success)
             {
-                DeleteFilesDownloaded(filesLoaded);
+                DeleteFilesDownloaded(localFilesLoaded);
             }
+            filesLoaded.AddRange(localFilesLoaded);
 
             return result;
         }
