@@ -457,9 +457,18 @@ namespace Dravonor.Synapse.Agent.CV.Helpers
         protected static void SetStudyPatientInfoEx(PatientInfoData patientInfo)
         {
             // This updates only the fields that patient info carries. Name, birth date, accession
-            // number and the study fields keep their previous values.
+            // number and the study fields keep their previous values for the same patient and are
+            // cleared when the patient changes.
             lock (studyPatientInfoLock)
             {
+                if (studyPatientIdStatic != patientInfo.InternalPatientID)
+                {
+                    studyPatientNameStatic = null;
+                    studyPatientDOBStatic = null;
+                    studyAccessionNumberStatic = null;
+                    studyStudyTimeStamp = null;
+                    studyProcedureDescription = null;
+                }
                 studyPatientIdStatic = patientInfo.InternalPatientID;
                 studyPatientGender = patientInfo.Gender;
                 studyPatientFirstNameStatic = patientInfo.FirstName;
