@@ -442,6 +442,7 @@ namespace Dravonor.Synapse.Agent.CV.Invia
         // ウィンドウ起動:③
         private void OnWaitForWindowLaunch(Process applicationProcess, bool isPriorStudy)
         {
+            bool aborted = false;
             try
             {
                 this.DicomWebRetrieveProcessState = DicomWebRetrieveState.WaitOnWindowLaunch;
@@ -477,20 +478,25 @@ namespace Dravonor.Synapse.Agent.CV.Invia
             }
             catch (Exception ex)
             {
+                aborted = ex is ThreadAbortException;
                 Trace.TraceError("Interruption occurred in Invia 4DM OnWaitForWindowLaunch(). " + ex?.ToString());
                 SendMessageToViewer("Interruption occurred on Invia 4DM OnWaitForWindowLaunch(): " + ex.Message);
             }
             finally
             {
-                // This runs even after an interruption. The state returns to Completed,
-                // "Downloaded" is reported, and the next queued request is tried.
-                this.DicomWebRetrieveProcessState = DicomWebRetrieveState.Completed;
+                // This runs after an error but not after an abort, whose caller finishes the
+                // stop itself. The state returns to Completed, "Downloaded" is reported, and the
+                // next queued request is tried.
+                if (!aborted)
+                {
+                    this.DicomWebRetrieveProcessState = DicomWebRetrieveState.Completed;
 
-                // inform the RIS that the study files have been downloaded
-                string inviaAppName = isPriorStudy ? "Dcm.ExternalIntegration.INVIA4DMIntegrationPriorStudyDownloadStatus" : "Dcm.ExternalIntegration.INVIA4DMIntegrationCurrentStudyDownloadStatus";
-                Agent.MessageHandler.SendMessageAsync("Downloaded", inviaAppName);
+                    // inform the RIS that the study files have been downloaded
+                    string inviaAppName = isPriorStudy ? "Dcm.ExternalIntegration.INVIA4DMIntegrationPriorStudyDownloadStatus" : "Dcm.ExternalIntegration.INVIA4DMIntegrationCurrentStudyDownloadStatus";
+                    Agent.MessageHandler.SendMessageAsync("Downloaded", inviaAppName);
 
-                this.LaunchInviaFromQueue();
+                    this.LaunchInviaFromQueue();
+                }
             }
         }
 
