@@ -433,15 +433,15 @@ namespace Dravonor.Synapse.Agent.CV
                         {
                             gotFileHandle = true;
                             // When creating new Composite Images with the new modality
-                            if (this.newModality != null)
+                            if (this.newModality != null && !UpdateDICOMModality(sendFilePath, this.newModality))
                             {
-                                UpdateDICOMModality(sendFilePath, this.newModality);
+                                throw new IOException("Failed to update the modality in " + sendFilePath);
                             }
 
                             // Setting studyUID and Accession Numbers to the studyUID and accession number that Fv originally used before linking with 3p app.
-                            if ( StudyUID != null)
+                            if ( StudyUID != null && !UpdateStudyUIDandAccession(sendFilePath, StudyUID, AccessionNumber))
                             {
-                                UpdateStudyUIDandAccession(sendFilePath, StudyUID, AccessionNumber);
+                                throw new IOException("Failed to update the studyUID and accessionNumber in " + sendFilePath);
                             }
 
                             uploadMgr.AddImage(appName, sendFilePath, false);
@@ -564,7 +564,7 @@ namespace Dravonor.Synapse.Agent.CV
             {
                 // The stream is not in a using block, so an exception in Seek or Read leaves the
                 // file open.
-                FileStream fsIn = new FileStream(inFile, FileMode.Open);
+                FileStream fsIn = new FileStream(inFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 // DICOM Part 10 files have a 128-byte preamble followed by the four bytes "DICM".
                 fsIn.Seek(128, SeekOrigin.Begin);
                 byte[] headerCheck = new byte[4];
