@@ -173,9 +173,8 @@ namespace Dravonor.Synapse.Agent.CV.TomTec
                         return;
                     }
 
-                    // Paths are inserted without quotes, so a path containing spaces would be
-                    // split into separate arguments.
-                    string args = $@"/file {ttArgsXMLPath} /mmtexport {exchangeFolderPath}";
+                    // Paths are quoted, so a path containing spaces stays a single argument.
+                    string args = $@"/file ""{ttArgsXMLPath}"" /mmtexport ""{exchangeFolderPath}""";
 
                     //Start file watching
                     this.fileWatcher.StartFileWatching();
