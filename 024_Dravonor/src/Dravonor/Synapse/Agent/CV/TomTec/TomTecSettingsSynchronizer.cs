@@ -63,18 +63,19 @@ namespace Dravonor.Synapse.Agent.CV.TomTec
         /// <param name="instanceName">Instance name of the plugin that has been updated</param>
         public static void Update(string contractName, string instanceName)
         {
-            IPlugInConfigurationSync plugIn;
+            List<IPlugInConfigurationSync> plugIns;
 
             lock (listAccess)
             {
-                // Only the first match is updated. An entry with an empty instance name matches
+                // Every match is updated. An entry with an empty instance name matches
                 // every instance of the contract.
-                plugIn = list.FirstOr(obj => obj.ContractName.Equals(contractName) && (obj.InstanceName.Equals(instanceName) || string.IsNullOrEmpty(obj.InstanceName)), new PlugInSettingUpdate(null, "")).PlugIn;
+                plugIns = list.Where(obj => obj.ContractName.Equals(contractName) && (obj.InstanceName.Equals(instanceName) || string.IsNullOrEmpty(obj.InstanceName))).Select(obj => obj.PlugIn).ToList();
             }
 
             // Called outside the lock so a slow update does not block Register or Unregister.
-            if (plugIn != null)
-                plugIn.Update();
+            foreach (IPlugInConfigurationSync plugIn in plugIns)
+                if (plugIn != null)
+                    plugIn.Update();
         }
 
         /// <summary>
