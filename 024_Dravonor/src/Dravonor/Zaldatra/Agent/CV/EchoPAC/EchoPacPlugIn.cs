@@ -634,9 +634,8 @@ namespace Dravonor.Synapse.Agent.CV.EchoPAC
             {
                 Trace.TraceInformation("KillEchoPAC() trying to remove EchoPacStarter from memory.");
                 ApplicationProcess.Kill(); //force application to close
-                // MainModule is read after Kill, so this log line may throw if the process has
-                // already gone.
-                Trace.TraceInformation("KillEchoPAC() has removed " + ApplicationProcess.MainModule.ModuleName + " from memory.");
+                // The process is not queried after Kill, because it may already have gone.
+                Trace.TraceInformation("KillEchoPAC() has removed EchoPacStarter from memory.");
             }
             else
             {
