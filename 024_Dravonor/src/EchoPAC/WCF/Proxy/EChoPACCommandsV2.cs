@@ -113,9 +113,9 @@ namespace EchoPAC.WCF.Proxy
             try
             {
                 Trace.TraceInformation("EchoPAC.WCF.ProxyV2: Disposing...");
-                // Cleared first so a heartbeat tick or callback arriving during teardown does not
-                // reach this half-disposed instance.
-                singleton = null;
+                // Cleared first, if this instance is still the singleton, so a heartbeat tick or
+                // callback arriving during teardown does not reach this half-disposed instance.
+                Interlocked.CompareExchange(ref singleton, null, this);
 
                 #region Heartbeat timer
 
@@ -469,8 +469,7 @@ namespace EchoPAC.WCF.Proxy
             ClearConnection();
 
             // Set before the new objects exist, so a throw during creation leaves the next
-            // ClearConnection skipping Close. It stays set after success as well, since nothing
-            // here resets it.
+            // ClearConnection skipping Close. It is reset once the new objects have been built.
             faulted = true;
 
             bool success = false;
@@ -479,6 +478,7 @@ namespace EchoPAC.WCF.Proxy
                 asyncCallbackHandler = new AsyncCallbackClassV2();
                 asyncCallbackContext = new InstanceContext(asyncCallbackHandler);
                 asyncProxy = new WcfPackageServiceAsyncClient(asyncCallbackContext);
+                faulted = false;
 
                 asyncCallbackContext.Faulted += onFault;
 
@@ -541,16 +541,17 @@ namespace EchoPAC.WCF.Proxy
                 }
                 else if (eventName.Equals(EchopacCommandsV2.eWCF_EVENT_NOTIFICATION, StringComparison.OrdinalIgnoreCase))
                 {
-                    // objID carries the "ID::" prefix at this point, so it matches the
-                    // notification names only if obj's text itself starts that way.
-                    if (objID.Equals(EchopacCommandsV2.eWCF_NOTIFICATION_RUNSTATE, StringComparison.OrdinalIgnoreCase))
+                    // objID carries the "ID::" prefix at this point, so the notification names
+                    // are matched against obj's own text.
+                    String notificationID = (obj == null) ? "" : obj.ToString();
+                    if (notificationID.Equals(EchopacCommandsV2.eWCF_NOTIFICATION_RUNSTATE, StringComparison.OrdinalIgnoreCase))
                     {
                         if (singleton != null)
                         {
                             singleton.lastState = datastr;
                         }
                     }
-                    else if (objID.Equals(EchopacCommandsV2.eWCF_NOTIFICATION_ERROR, StringComparison.OrdinalIgnoreCase))
+                    else if (notificationID.Equals(EchopacCommandsV2.eWCF_NOTIFICATION_ERROR, StringComparison.OrdinalIgnoreCase))
                     {
                         if (singleton != null)
                         {
