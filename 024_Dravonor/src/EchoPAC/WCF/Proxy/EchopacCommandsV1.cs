@@ -88,7 +88,7 @@ namespace EchoPAC.WCF.Proxy
                 Trace.TraceInformation("EchoPAC.WCF.ProxyV1: Disposing...");
                 // singleton is cleared first so callbacks and timer ticks still in flight no
                 // longer reach this instance while it tears down.
-                singleton = null;
+                Interlocked.CompareExchange(ref singleton, null, this);
                 SetHeartbeat(0);
                 heartbeatTimer?.Dispose();
                 heartbeatTimer = null;
@@ -374,7 +374,7 @@ namespace EchoPAC.WCF.Proxy
         private bool CreateConnection()
         {
             ClearConnection();
-            faulted = true;
+            faulted = false;
             bool retVal = false;
 
             try
@@ -595,14 +595,14 @@ namespace EchoPAC.WCF.Proxy
                 }
                 else if (eventName.Equals(eWCF_EVENT_NOTIFICATION, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (IDAsString.Equals(eWCF_NOTIFICATION_RUNSTATE, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(obj?.ToString(), eWCF_NOTIFICATION_RUNSTATE, StringComparison.OrdinalIgnoreCase))
                     {
                         if (singleton != null)
                         {
                             singleton.lastState = DataAsString;
                         }
                     }
-                    else if (IDAsString.Equals(eWCF_NOTIFICATION_ERROR, StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(obj?.ToString(), eWCF_NOTIFICATION_ERROR, StringComparison.OrdinalIgnoreCase))
                     {
                         if (singleton != null)
                         {
