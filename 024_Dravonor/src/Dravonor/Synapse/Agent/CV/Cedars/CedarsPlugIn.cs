@@ -170,9 +170,9 @@ namespace Dravonor.Synapse.Agent.CV.Cedars
                     var arguments = argsOptions
                                     + " -noarg -xmlresults" +
                                     geom
-                                    + " -indir " + cachePath
-                                    + " -resultdir " + exchangeFolderPath
-                                    + " -savedir " + exchangeFolderPath + language;
+                                    + " -indir \"" + cachePath + "\""
+                                    + " -resultdir \"" + exchangeFolderPath + "\""
+                                    + " -savedir \"" + exchangeFolderPath + "\"" + language;
                     // Watching starts before the process so early result files are seen.
                     fileWatcher.StartFileWatching(null, null);
 

@@ -140,8 +140,8 @@ namespace Dravonor.Synapse.Agent.CV.Pie
                             argument += image.Value.FrameNumber.ToString() + " ";
                         }
                     }
-                    argument += " /SET:ExportDefaultPath=" + exchangeFolderPath;
-                    argument += " /SET:NumericalResultsDefaultSavePath=" + exchangeFolderPath;
+                    argument += " /SET:ExportDefaultPath=\"" + exchangeFolderPath + "\"";
+                    argument += " /SET:NumericalResultsDefaultSavePath=\"" + exchangeFolderPath + "\"";
                     //Set the destroy the app flag to false and start the fileWatching.
                     fileWatcher.StartFileWatching(null, null);
                     ProcessStartInfo processInfo = new ProcessStartInfo(appPath, argument);
