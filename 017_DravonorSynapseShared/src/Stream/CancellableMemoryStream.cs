@@ -39,11 +39,11 @@ namespace Dravonor.Synapse.Shared.Stream
 
         public override int Read(byte[] array, int offset, int count)
         {
-            // Once the timer has fired, every later Read reports end of stream, so the consumer
-            // stops as if the data had run out.
+            // Once the timer has fired, every later Read throws, so a consumer cannot mistake a
+            // timed-out upload for a finished one.
             if (CancellationToken.IsCancellationRequested)
             {
-                return 0;
+                throw new OperationCanceledException(CancellationToken.Token);
             }
 
             Uploaded += count;
@@ -71,9 +71,9 @@ namespace Dravonor.Synapse.Shared.Stream
             {
                 timer?.Dispose();
                 timer = null;
-            }
 
-            CancellationToken?.Cancel();
+                CancellationToken?.Cancel();
+            }
         }
 
         /// <summary>
