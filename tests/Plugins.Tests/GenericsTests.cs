@@ -101,6 +101,22 @@ namespace Plugins.Tests
         }
 
         [Fact]
+        public void FileWriter_ManualCloseWithOnlyAnOpenTemplate_IsAcknowledged()
+        {
+            var settings = Example<FileWriterSettings>("FileWriter");
+            settings.Applications[0].OpenStudyTemplate.Path = TempFile();
+            settings.Applications[0].CloseStudyTemplate.RazorTemplate = "";
+            settings.Applications[0].ManualInvocation = true;
+            var agent = new FakeAgent();
+            agent.Settings("FileWriter", typeof(FileWriterSettings), settings);
+
+            Load(agent, "FileWriter", "Reports");
+            agent.Listeners["Dcm.ExternalIntegration.InvokePlugIn"]("{\"InstanceName\":\"Reports\",\"Action\":\"CloseStudy\",\"Studies\":[{\"AccessionNumber\":\"" + Acc + "\"}]}");
+
+            Assert.Contains("\"Action\":\"CloseStudy\"", agent.WaitFor("Dcm.ExternalIntegration.InvokePlugIn_ACK"));
+        }
+
+        [Fact]
         public void TemplateThatDoesNotCompile_IsReported_AndTheOthersStillRun()
         {
             var settings = Example<FileWriterSettings>("FileWriter");
