@@ -59,6 +59,22 @@ namespace Agent.Tests
         }
 
         /// <summary>
+        /// A sign-on the user cancelled leaves the sign-on client able to try again: the next refresh goes to
+        /// the server (none listens here) instead of ending at once as cancelled.
+        /// </summary>
+        [Fact]
+        public async Task SignOnClientTriesAgainAfterACancel()
+        {
+            var client = new Dravonor.Synapse.SSO.Client.SSOClient("http://127.0.0.1:9/SynapseSignOn/sts", "https://localhost/dravonor.synapse.sso.client", "desktopagentoidc", "", "openid", "Test");
+            client.Cancel();
+            var refresh = await client.RefreshTokenAsync("refresh-token");
+            await client.TerminateAsync();
+
+            Assert.False(refresh.Succeeded);
+            Assert.False(refresh.Canceled);
+        }
+
+        /// <summary>
         /// The user's data source is kept while its host is on the machine's list, and falls back
         /// to the machine code base once no list knows it.
         /// </summary>
