@@ -208,6 +208,12 @@ namespace Agent.Tests
                 for (var i = 0; i < 60 && !File.ReadAllText(log).Contains("\n"); i++) await Task.Delay(500);
             }
             Assert.StartsWith("--new-window " + DataSource + "/dcm/?desktopSession=AgentTests-desktop&vx=false", File.ReadAllText(log));
+
+            // A page on another port, its path escaped, keeps both.
+            File.WriteAllText(log, "");
+            new WebLauncher(agent) { DesktopSessionId = "AgentTests-desktop" }.Browse(DataSource + ":8080/dcm/a%20b/?study=1", Dravonor.Synapse.Agent.PlugIn.Helper.Browsers.Chrome);
+            for (var i = 0; i < 60 && !File.ReadAllText(log).Contains("\n"); i++) await Task.Delay(500);
+            Assert.StartsWith("--new-window " + DataSource + ":8080/dcm/a%20b/?desktopSession=AgentTests-desktop&study=1", File.ReadAllText(log));
         }
 
         /// <summary>
