@@ -210,6 +210,68 @@ namespace PowerScribeCV.Tests
             return agent;
         }
 
+        /// <summary>A result file gone by the time of its upload fails that upload alone: the next one still goes out.</summary>
+        [Fact]
+        public void AnUploadOfAMissingFileDoesNotHoldUpTheNext()
+        {
+            var uploads = UploadManager.Instance(Agent("TomTec", typeof(TomTecSettings), new TomTecSettings()).Agent.Object, host, "http");
+            try
+            {
+                var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+                var folder = $"http://{host}/api/dcm/storage/GPI/UploadTest/Input/";
+                Assert.Throws<FileNotFoundException>(() => uploads.AddFile("UploadTest", file, folder + "missing.xml"));
+                File.WriteAllText(file, "<Result/>");
+                Assert.True(System.Threading.Tasks.Task.Run(() => uploads.AddFile("UploadTest", file, folder + "result.xml")).Wait(TimeSpan.FromSeconds(30)));
+                Assert.True(File.Exists(Path.Combine(ResultFolder("UploadTest"), "result.xml")));
+            }
+            finally
+            {
+                UploadManager.ReleaseManager();
+            }
+        }
+
+        /// <summary>An image download whose response ends inside a part fails after its retries instead of hanging.</summary>
+        [Fact]
+        public void ADownloadThatEndsEarlyFails()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var wado = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(wado);
+            listener.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                var body = System.Text.Encoding.ASCII.GetBytes("--HTTPBoundary\r\nContent-Type: application/dicom\r\nContent-Length: 100\r\n\r\n0123456789");
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            var agent = Agent("TomTec", typeof(TomTecSettings), new TomTecSettings());
+            Mock.Get(agent.Agent.Object.EnterpriseSession).Setup(s => s.Locations).Returns(new ReadOnlyDictionary<string, Discovery>(new Dictionary<string, Discovery>
+            {
+                ["Viewer Service"] = new Discovery { HttpPath = $"http://{host}/ViewerService" },
+                ["Wado-RS"] = new Discovery { HttpPath = wado + "wado-rs" },
+            }));
+            var cache = CacheManager.GetInstance(agent.Agent.Object, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), "test");
+            try
+            {
+                List<string> files;
+                var download = System.Threading.Tasks.Task.Run(() => cache.GetImageFile(Study, Study + ".1", Study + ".1.1", "1.2.840.10008.5.1.4.1.1.6.1", System.Threading.CancellationToken.None, "test", out files));
+                Assert.True(download.Wait(TimeSpan.FromSeconds(30)));
+                Assert.False(download.Result);
+            }
+            finally
+            {
+                cache.ReleaseManager();
+                listener.Stop();
+            }
+        }
+
         /// <summary>The agent as the plug-ins see it, its session pointed at the stand-in.</summary>
         private FakeAgent Agent(string contract, Type settingsType, object settings, string uploadHost = null)
         {
