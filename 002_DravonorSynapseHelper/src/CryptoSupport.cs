@@ -23,8 +23,7 @@ namespace Dravonor.Synapse.Helper
         {
             byte[] dataBytes = System.Text.Encoding.UTF8.GetBytes(dataString);
             byte[] encryptedBytes = publicKey.Encrypt(dataBytes, true);
-            string encryptedBase64Str = Convert.ToBase64String(encryptedBytes);
-            return encryptedBase64Str;
+            return Convert.ToBase64String(encryptedBytes);
         }
 
         /// <summary>
@@ -266,9 +265,7 @@ namespace Dravonor.Synapse.Helper
                 }
 
                 // convert the stream into a base64 string
-                string encodedKey = Convert.ToBase64String(stream.GetBuffer(), 0, (int)stream.Length);
-
-                return encodedKey;
+                return Convert.ToBase64String(stream.GetBuffer(), 0, (int)stream.Length);
             }
         }
 

@@ -184,9 +184,7 @@ namespace Dravonor.Synapse.Helper
                 xmlStr = System.Text.Encoding.UTF8.GetString(encodedBytes);
             }
 
-            T theObject = ReadFromXMLString<T>(xmlStr);
-
-            return theObject;
+            return ReadFromXMLString<T>(xmlStr);
         }
 
         public static string WriteToBlockedEncodedXmlString(object theObject, bool doubleEncode = false, int? blockWidth = null)
@@ -214,18 +212,14 @@ namespace Dravonor.Synapse.Helper
             string encodedXmlStr = Convert.ToBase64String(xmlStrBytes);
 
             // Width must be at least 1 or BlockFormat throws; the default of 64 matches PEM lines.
-            string pemEncodedXmlStr = TextSupport.PemFormat(encodedXmlStr, prologLine, epilogLine, lineLength);
-
-            return pemEncodedXmlStr;
+            return TextSupport.PemFormat(encodedXmlStr, prologLine, epilogLine, lineLength);
         }
 
         public static T ReadFromPEMEncodedXMLString<T>(string pemEncodedXmlStr)
         {
             string encodedXmlStr = TextSupport.RemovePemFormat(pemEncodedXmlStr);
             string xmlStr = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encodedXmlStr));
-            T theObject = ReadFromXMLString<T>(xmlStr);
-
-            return theObject;
+            return ReadFromXMLString<T>(xmlStr);
         }
 
         public static string XMLDocumentToXmlString(XmlDocument xmlDoc, bool formatted = false, int numOfIndentChars = 6)

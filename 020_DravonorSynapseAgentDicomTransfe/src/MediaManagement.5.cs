@@ -40,7 +40,6 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
             bRemoteFolderNotFound = false;
             string strMessage = "";
 
-            string strSystemPath = Environment.SystemDirectory;
             string strRootPath = Path.GetPathRoot(Environment.SystemDirectory);
             // Uses the root of the system drive. For example, "C:\\" plus the folder name,
             // regardless of the working directory.

@@ -346,8 +346,6 @@ namespace Dravonor.Synapse.XAML.MessageBox
 
                 Point cursorPosition = new Point(newCursorPosition.x, newCursorPosition.y);
 
-                Point currentWindowLocation = Form.Location;
-
                 // The first move after a press only captures the origin, so the window does not
                 // jump on that event.
                 if (startMoving)

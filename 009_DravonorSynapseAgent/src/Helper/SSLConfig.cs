@@ -35,9 +35,7 @@ namespace Dravonor.Synapse.Agent.Helper
 					}
 				}
 
-				String exePath = Path.Combine(installedPath, "HttpServiceConfig.exe");
-
-				return exePath;
+				return Path.Combine(installedPath, "HttpServiceConfig.exe");
 			}
 		}
 

@@ -42,9 +42,7 @@ namespace Dravonor.Synapse.Shared.Extensions
                 }
             }
 
-            string output = Encoding.ASCII.GetString(bytes);
-
-            return output;
+            return Encoding.ASCII.GetString(bytes);
         }
 
         /// <summary>
@@ -82,9 +80,7 @@ namespace Dravonor.Synapse.Shared.Extensions
                 }
             }
 
-            string output = Encoding.ASCII.GetString(bytes);
-
-            return output;
+            return Encoding.ASCII.GetString(bytes);
         }
 
         /// <summary>

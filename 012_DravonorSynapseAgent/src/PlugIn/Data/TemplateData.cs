@@ -199,8 +199,7 @@ namespace Dravonor.Synapse.Agent.PlugIn.Data
         /// <returns>Plain text of given decrypted string</returns>
         public string Decrypt3DES(string input, string password)
         {
-            string result = EpicCrypto.Epic3DESDecrypt(input, password, false);
-            return result;
+            return EpicCrypto.Epic3DESDecrypt(input, password, false);
         }
 
         public string DecryptAES(string input, string password)

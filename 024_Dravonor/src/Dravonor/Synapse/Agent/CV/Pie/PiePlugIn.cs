@@ -125,7 +125,6 @@ namespace Dravonor.Synapse.Agent.CV.Pie
                     return;
                 }
 
-                LaunchIntegrationData integrationData = analysisParam.Item1;
                 Dictionary<string, LaunchIntegrationImage> integrationImages = analysisParam.Item2;
                 if (canStartApplication)
                 {
