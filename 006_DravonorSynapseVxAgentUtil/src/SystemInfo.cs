@@ -100,20 +100,20 @@ namespace Dravonor.Synapse.VxAgent.Util
         /// <see cref="https://www.tenforums.com/general-support/132934-how-identify-windows-version.html"/>
         public static string GetOsName()
         {
-            string value1 = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName", null) as string;
-            string value2 = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "DisplayVersion", null) as string;
-            string value3 = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "CurrentBuildNumber", null) as string;
+            string productName = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName", null) as string;
+            string displayVersion = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "DisplayVersion", null) as string;
+            string currentBuildNumber = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "CurrentBuildNumber", null) as string;
 
-            if (value1 == null)
+            if (productName == null)
             {
                 return (null);
             }
 
-            string value = value1;
-            if (value3 != null)
+            string value = productName;
+            if (currentBuildNumber != null)
             {
                 int buildNum;
-                if (Int32.TryParse(value3, out buildNum))
+                if (Int32.TryParse(currentBuildNumber, out buildNum))
                 {
                     // Builds 22000 to 22999 have their standalone "10" token rewritten to "11";
                     // builds from 23000 up get "11 or later". A build string that does not parse
@@ -133,9 +133,9 @@ namespace Dravonor.Synapse.VxAgent.Util
 
             // Order of the result: product name, then ", " and the display version, then the build
             // in parentheses, e.g. "Windows 11 Pro, 23H2 (22631.2861)".
-            if (value2 != null)
+            if (displayVersion != null)
             {
-                value = value + ", " + value2;
+                value = value + ", " + displayVersion;
             }
 
             String osBuildNumber = GetOsBuildNumber();

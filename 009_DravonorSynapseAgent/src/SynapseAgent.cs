@@ -2611,7 +2611,7 @@ namespace Dravonor.Synapse.Agent
             var oldLocallyLoadable = new Dictionary<string, bool>(enterpriseSessionInternal.LocallyEnabledPlugIns);
             EnableMenus(false);
 
-            Action<Task> restartInformation = (ttt) =>
+            Action<Task> restartInformation = (task) =>
             {
                 EnableMenus(true);
             };

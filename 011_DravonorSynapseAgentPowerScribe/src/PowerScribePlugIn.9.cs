@@ -158,13 +158,13 @@ namespace Dravonor.Synapse.Agent.PowerScribe
         {
             bool result = false;
 
-            RegistryKey pluginEnabled2013 = Registry.CurrentUser.OpenSubKey(RegistryKeys.PlugIns);
+            RegistryKey plugInsKey = Registry.CurrentUser.OpenSubKey(RegistryKeys.PlugIns);
 
-            if (pluginEnabled2013 != null)
+            if (plugInsKey != null)
             {
-                using (pluginEnabled2013)
+                using (plugInsKey)
                 {
-                    RegistryKey plugInName = pluginEnabled2013.OpenSubKey(Name);
+                    RegistryKey plugInName = plugInsKey.OpenSubKey(Name);
 
                     if (plugInName != null)
                     {
@@ -176,7 +176,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                         }
                     }
 
-                    pluginEnabled2013.Close();
+                    plugInsKey.Close();
                 }
             }
 
@@ -550,7 +550,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     return false;
                 }
 
-                Dictionary<string, string> resingStrings = new Dictionary<string, string>();
+                Dictionary<string, string> customFieldValues = new Dictionary<string, string>();
 
                 foreach (var item in Templates)
                 {
@@ -563,7 +563,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                             // A second template with the same name for the same action makes Add
                             // throw. The outer catch then reports the error, and no fields are
                             // set.
-                            resingStrings.Add(item.Name, mergedData);
+                            customFieldValues.Add(item.Name, mergedData);
                         }
                         else
                         {
@@ -572,7 +572,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                     }
                 }
 
-                if (resingStrings.Any())
+                if (customFieldValues.Any())
                 {
                     // Both lists are lower-cased and split on commas, so matching ignores case but
                     // not spaces around the commas.
@@ -625,24 +625,24 @@ namespace Dravonor.Synapse.Agent.PowerScribe
 
                             try
                             {
-                                var awaiter = radPortal.SearchByAccession(null, accessionNumbers, "ReportId");
+                                var searchTask = radPortal.SearchByAccession(null, accessionNumbers, "ReportId");
 
                                 // GetResult blocks this thread until the search completes.
-                                OrderData[] data2 = awaiter.GetAwaiter().GetResult();
+                                OrderData[] orders = searchTask.GetAwaiter().GetResult();
                                 try
                                 {
-                                    if (awaiter.Status == TaskStatus.RanToCompletion)
+                                    if (searchTask.Status == TaskStatus.RanToCompletion)
                                     {
-                                        if (data2.Count() > 0 && !string.IsNullOrEmpty(AccessionNumbers))
+                                        if (orders.Count() > 0 && !string.IsNullOrEmpty(AccessionNumbers))
                                         {
                                             // Only the first search result is used, and its
                                             // ReportID must convert to a positive integer.
-                                            reportId = Convert.ToInt32(data2[0].ReportID);
+                                            reportId = Convert.ToInt32(orders[0].ReportID);
                                             if (reportId > 0)
                                             {
                                                 Trace.TraceInformation("radPortal.SearchByAccession(null, " + accessionNumbers + ", \"ReportId\") returned: " + reportId.ToString());
 
-                                                foreach (var item in resingStrings)
+                                                foreach (var item in customFieldValues)
                                                 {
                                                     Trace.TraceInformation("Attempting to set {0} custom field \"{1}\" to \r\n{2}.", accessionNumbers, item.Key, item.Value);
 
@@ -650,16 +650,16 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                                                     {
                                                         // Each field is written on its own. A fault on one
                                                         // is reported and the loop goes on with the rest.
-                                                        radPortal.SetReportCustomFieldByName(data2[0].ReportID, item.Key, item.Value, false);
+                                                        radPortal.SetReportCustomFieldByName(orders[0].ReportID, item.Key, item.Value, false);
                                                         result = true;
 
                                                         Trace.TraceInformation("Custom field \"{0}\" set.", item.Key);
                                                     }
-                                                    catch (FaultException exception3)
+                                                    catch (FaultException faultException)
                                                     {
-                                                        Agent.MessageBox.ShowAsync(exception3.Reason.ToString(), Agent.I18N.Translate("RadPortalTransactionErrorTitle", "RadPortal transaction error"), MessageBox.Buttons.OK, MessageBox.Icons.Error, MessageBox.Styles.TopMost);
+                                                        Agent.MessageBox.ShowAsync(faultException.Reason.ToString(), Agent.I18N.Translate("RadPortalTransactionErrorTitle", "RadPortal transaction error"), MessageBox.Buttons.OK, MessageBox.Icons.Error, MessageBox.Styles.TopMost);
 
-                                                        Trace.TraceError("Custom field \"{0}\" could not be set for {1}. {2}", item.Key, accessionNumbers, exception3.ToString());
+                                                        Trace.TraceError("Custom field \"{0}\" could not be set for {1}. {2}", item.Key, accessionNumbers, faultException.ToString());
                                                     }
                                                 }
                                             }
@@ -669,23 +669,23 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                                             }
                                         }
                                     }
-                                    else if (awaiter.Exception != null)
+                                    else if (searchTask.Exception != null)
                                     {
                                         // Single() expects exactly one inner exception.
-                                        Exception exception2 = awaiter.Exception.InnerExceptions != null ? awaiter.Exception.InnerExceptions.Single() : null;
-                                        if (exception2 != null && exception2.GetType().Name.Equals("FaultException", StringComparison.InvariantCultureIgnoreCase))
+                                        Exception innerException = searchTask.Exception.InnerExceptions != null ? searchTask.Exception.InnerExceptions.Single() : null;
+                                        if (innerException != null && innerException.GetType().Name.Equals("FaultException", StringComparison.InvariantCultureIgnoreCase))
                                         {
-                                            FaultException exception = (FaultException)exception2;
+                                            FaultException exception = (FaultException)innerException;
 
                                             Agent.MessageBox.ShowAsync(exception.Reason.ToString(), Agent.I18N.Translate("RadPortalTransactionErrorTitle", "RadPortal transaction error"), MessageBox.Buttons.OK, MessageBox.Icons.Error, MessageBox.Styles.TopMost);
 
-                                            Trace.TraceError("RadWheare transaction error: " + awaiter.Exception.ToString());
+                                            Trace.TraceError("RadWheare transaction error: " + searchTask.Exception.ToString());
                                         }
                                         else
                                         {
-                                            Trace.TraceError(awaiter.Exception.ToString());
+                                            Trace.TraceError(searchTask.Exception.ToString());
 
-                                            Agent.MessageBox.ShowAsync(awaiter.Exception.InnerExceptions != null ? string.Join("\r\n", awaiter.Exception.InnerExceptions.Select(ex => ex.Message).ToArray()) : awaiter.Exception.Message, Agent.I18N.Translate("RadPortalTransactionErrorTitle", "RadPortal transaction error"), MessageBox.Buttons.OK, MessageBox.Icons.Error, MessageBox.Styles.TopMost);
+                                            Agent.MessageBox.ShowAsync(searchTask.Exception.InnerExceptions != null ? string.Join("\r\n", searchTask.Exception.InnerExceptions.Select(ex => ex.Message).ToArray()) : searchTask.Exception.Message, Agent.I18N.Translate("RadPortalTransactionErrorTitle", "RadPortal transaction error"), MessageBox.Buttons.OK, MessageBox.Icons.Error, MessageBox.Styles.TopMost);
                                         }
                                     }
                                 }

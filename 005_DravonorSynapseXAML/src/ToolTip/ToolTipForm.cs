@@ -376,13 +376,13 @@ namespace Dravonor.Synapse.XAML.ToolTip
             Dravonor.Synapse.Win32.Rect monitor = XamlTools.GetMonitorRect(rect);
             // The tray counts as horizontal when its rectangle is wider than it is tall.
             bool horiz = rect.Right - rect.Left > rect.Bottom - rect.Top;
-            // For a horizontal tray, fl is true when it sits at the monitor's top edge; for a
-            // vertical tray, when it sits at the left edge. The bubble is placed on the side of
-            // the tray that faces the screen.
-            bool fl = horiz ? rect.Top == monitor.Top : rect.Left == monitor.Left;
+            // For a horizontal tray, atTopOrLeftEdge is true when it sits at the monitor's top
+            // edge; for a vertical tray, when it sits at the left edge. The bubble is placed on
+            // the side of the tray that faces the screen.
+            bool atTopOrLeftEdge = horiz ? rect.Top == monitor.Top : rect.Left == monitor.Left;
             if (horiz)
             {
-                if (fl)
+                if (atTopOrLeftEdge)
                 {
                     this.Location = new System.Drawing.Point(rect.Right - this.Width, rect.Bottom);
                 }
@@ -393,7 +393,7 @@ namespace Dravonor.Synapse.XAML.ToolTip
             }
             else
             {
-                if (fl)
+                if (atTopOrLeftEdge)
                 {
                     // For a vertical tray the bubble's bottom edge is kept 40 pixels above the
                     // tray's bottom edge.

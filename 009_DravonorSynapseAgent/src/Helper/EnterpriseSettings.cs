@@ -263,10 +263,10 @@ namespace Dravonor.Synapse.Agent.Helper
       // LoginClientWithAgentUser is checked with ContainsKey.
       if (values != null)
       {
-        var _temp = (string)values["DesktopAgentLocalCommunication"];
-        if (string.Equals(_temp, "Never", StringComparison.OrdinalIgnoreCase))
+        var localCommunication = (string)values["DesktopAgentLocalCommunication"];
+        if (string.Equals(localCommunication, "Never", StringComparison.OrdinalIgnoreCase))
           LocalCommunicationSetting = LocalCommunicationSetting.Disabled;
-        else if (string.Equals(_temp, "Always", StringComparison.OrdinalIgnoreCase))
+        else if (string.Equals(localCommunication, "Always", StringComparison.OrdinalIgnoreCase))
           LocalCommunicationSetting = LocalCommunicationSetting.Always;
         else
           LocalCommunicationSetting = LocalCommunicationSetting.Optional;

@@ -299,8 +299,8 @@ namespace EchoPAC.WCF.Proxy
                 }
                 // Each attempt waits at most 1000 ms for a reply. A false result means the send
                 // failed or no reply came, and a fresh proxy is made for the next attempt.
-                bool bExceptionThrown = await EchoPACGetParamAsync((int)eWCF_MSGID.CHECKCONNECTION, "EPPCState", "RunState", 1000);
-                if (!ct.IsCancellationRequested && !bExceptionThrown)
+                bool connected = await EchoPACGetParamAsync((int)eWCF_MSGID.CHECKCONNECTION, "EPPCState", "RunState", 1000);
+                if (!ct.IsCancellationRequested && !connected)
                 {
                     asyncProxy = new WcfPackageServiceAsyncClient(asyncCallbackContext);
                 }
