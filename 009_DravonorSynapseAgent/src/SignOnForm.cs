@@ -16,7 +16,6 @@ namespace Dravonor.Synapse.Agent
     /// <summary>
     /// SignOn Panel hosting form.
     /// </summary>
-    //AB#7803-Added Partial keyword
     public partial class SignOnForm : Form
     {
         private IAgentInternalEx agent;
@@ -117,7 +116,7 @@ namespace Dravonor.Synapse.Agent
                 signOn.InvalidCredentials.Visibility = Visibility.Visible;
             }
 
-            // AB#7803  Fixed the popup issue below : Used translation for title
+            // The title is translated.
             Text = agent.I18N.Translate("SignOnFormTitle", Resources.SignOnFormTitle);
 
             // The form is borderless and top-most, so it is activated explicitly to take keyboard
@@ -204,7 +203,6 @@ namespace Dravonor.Synapse.Agent
     /// <summary>
     /// Interaction logic for SignOnElement.xaml
     /// </summary>
-    //AB#7803-Added Partial keyword
     public partial class SignOnElement : System.Windows.Controls.UserControl
     {
         /// <summary>
@@ -258,7 +256,6 @@ namespace Dravonor.Synapse.Agent
         /// <param name="agent">The agent.</param>
         public SignOnElement(Form parentForm, IAgent agent)
         {
-            var logo = Properties.Resources.Logo;
             this.agent = agent as IAgentInternalEx;
             InitializeComponent();
             LogoImage.Source = Win32.BitmapExtensions.ToImageSource(Properties.Resources.Logo);
@@ -268,7 +265,7 @@ namespace Dravonor.Synapse.Agent
             Password.PasswordChanged += new RoutedEventHandler(OnPasswordChangedEventHandler);
 
             // Version label
-            // 23102 - Remove the redundant 4th position
+            // Remove the redundant 4th position
             VersionLabel.Content = String.Join(".", fileInfo.Value.FileVersion.Split('.'), 0, 3);
             DesktopAgentLabel.Content = agent.I18N.Translate("DesktopAgentLabel", Properties.Resources.DesktopAgentLabel);
 
@@ -400,7 +397,6 @@ namespace Dravonor.Synapse.Agent
                 // the form moves with it.
                 Win32.Cursor.GetCursorPos(ref point);
                 System.Drawing.Point mouseForm = new System.Drawing.Point(point.x, point.y);
-                System.Drawing.Point tl = Form.Location;
                 // When we first start moving record the original
                 // location and the cursor position
                 if (startMoving)

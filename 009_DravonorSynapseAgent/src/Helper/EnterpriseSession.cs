@@ -909,7 +909,7 @@ namespace Dravonor.Synapse.Agent.Helper
                     string msg      = agent.I18N.Translate("VersionErrorMessage", Resources.VersionErrorMessage);
                     string caption  = agent.I18N.Translate("VersionErrorMessageTitle", Resources.VersionErrorMessageTitle);
 
-                    // TRC Issue #6184 : These error message should not be displayed on background thread!
+                    // These error messages must not be shown on a background thread.
                     if (true == displayErrorMessage)
                     {
                         agent.MessageBox.Show(msg, caption, MessageBox.Buttons.OK, MessageBox.Icons.Warning, MessageBox.Styles.ApplicationModal);
@@ -927,7 +927,7 @@ namespace Dravonor.Synapse.Agent.Helper
                         string msg      = agent.I18N.Translate("VersionErrorMessage", Resources.VersionErrorMessage);
                         string caption  = agent.I18N.Translate("VersionErrorMessageTitle", Resources.VersionErrorMessageTitle);
 
-                        // TRC Issue #6184 : These error message should not be displayed on background thread!
+                        // These error messages must not be shown on a background thread.
                         if (true == displayErrorMessage)
                         {
                             agent.MessageBox.Show(msg, caption, MessageBox.Buttons.OK, MessageBox.Icons.Warning, MessageBox.Styles.ApplicationModal);

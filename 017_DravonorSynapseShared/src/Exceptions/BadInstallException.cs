@@ -8,7 +8,7 @@ namespace Dravonor.Synapse.Shared.Exceptions
     /// <remarks>
     /// <para>
     /// A BadInstallException exception indicates that the bits on the run server are in an invalid state
-    /// This is the synchronous version of the BadInstall exception, see TFS #35587
+    /// This is the synchronous version of the BadInstall exception
     /// Detaild exception message looks like this:
     /// </para>
     /// </remarks>

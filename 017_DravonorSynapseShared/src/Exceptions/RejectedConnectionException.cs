@@ -8,7 +8,7 @@ namespace Dravonor.Synapse.Shared.Exceptions
     /// <remarks>
     /// <para>
     /// A RejectedConnectionException exception indicates that the server rejected the connection
-    /// This is the synchronous version of the cancelled exception, see TFS #40674
+    /// This is the synchronous version of the cancelled exception
     /// New Exceptions can be made for more complex user profile issues in the future
     /// Detaild exception message looks like this:
     /// </para>

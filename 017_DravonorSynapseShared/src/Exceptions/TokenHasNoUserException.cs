@@ -8,7 +8,7 @@ namespace Dravonor.Synapse.Shared.Exceptions
     /// <remarks>
     /// <para>
     /// A TokenHasNoUserException exception indicates that the token token submitted has no corresponding user in the database.
-    /// This is the synchronous version of the TokenHasNoUserException exception, see TFS #36435
+    /// This is the synchronous version of the TokenHasNoUserException exception
     /// Detaild exception message looks like this:
     /// </para>
     /// </remarks>

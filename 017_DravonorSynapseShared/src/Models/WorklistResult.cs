@@ -2,7 +2,7 @@ namespace Dravonor.Synapse.Shared.Models
 {
     /// <summary>
     /// Represents a result that could be used in RIB Native synchronous methods.
-    /// All methods in the RIB Native use synchronous communication model see TFS #32943.
+    /// All methods in the RIB Native use synchronous communication model.
     /// </summary>
     public class WorklistResult
     {
