@@ -92,25 +92,19 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
         string GetHost()
         {
             dynamic oEnterpriseSession = null;
-            string strHost = "";
 
             oEnterpriseSession = m_oAgent.EnterpriseSession;
 
-            strHost = oEnterpriseSession.ServerName;
-
-            return strHost;
+            return oEnterpriseSession.ServerName;
         }
 
         string GetScheme()
         {
             dynamic oEnterpriseSession = null;
-            string strScheme = "";
 
             oEnterpriseSession = m_oAgent.EnterpriseSession;
 
-            strScheme = oEnterpriseSession.Scheme;
-
-            return strScheme;
+            return oEnterpriseSession.Scheme;
         }
 
         string GetRetrieveURL()
@@ -412,7 +406,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
 
             // The prefix test has no trailing dot, so any UID that merely starts with these digits
             // is also treated as decorated.
-            if (sSopInstanceUid.StartsWith("1.2.840.113845.99"))
+            if (sSopInstanceUid.StartsWith(UidPrefixes.SynapseMultiframePrefix))
             {
                 int i = sSopInstanceUid.LastIndexOf('.');
                 // UInt64.Parse throws if the last component is empty or not numeric, and the +1
@@ -422,7 +416,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
             }
             else
             {
-                sDecoratedSopInstanceUid = "1.2.840.113845.99" + "." + sSopInstanceUid + "." + "1";
+                sDecoratedSopInstanceUid = UidPrefixes.SynapseMultiframePrefix + "." + sSopInstanceUid + "." + "1";
             }
 
             return sDecoratedSopInstanceUid;
@@ -436,7 +430,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
         public static Boolean ExtractSopInstanceUidWithFrameNumber(string sDecoratedSopInstanceUid,
             ref string sSopInstanceUid, ref UInt64 nFrameNumber)
         {
-            if (sDecoratedSopInstanceUid.StartsWith("1.2.840.113845.99"))
+            if (sDecoratedSopInstanceUid.StartsWith(UidPrefixes.SynapseMultiframePrefix))
             {
                 int i = sDecoratedSopInstanceUid.LastIndexOf('.');
                 // The frame comes from the last component exactly as written. It is not reduced by
@@ -444,8 +438,8 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                 UInt64 nFrameUid = UInt64.Parse(sDecoratedSopInstanceUid.Substring(i + 1));
                 // The start index skips the root and its dot. If the last dot is at or before that
                 // point, the length is negative and Substring throws.
-                sSopInstanceUid = sDecoratedSopInstanceUid.Substring("1.2.840.113845.99".Length + 1,
-                        i - ("1.2.840.113845.99".Length + 1));
+                sSopInstanceUid = sDecoratedSopInstanceUid.Substring(UidPrefixes.SynapseMultiframePrefix.Length + 1,
+                        i - (UidPrefixes.SynapseMultiframePrefix.Length + 1));
                 nFrameNumber = nFrameUid;
                 return true;
             }
@@ -464,7 +458,7 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
         /// </summary>
         public static Boolean IsDecoratedSopInstanceUid(string sDecoratedSopInstanceUid)
         {
-            return sDecoratedSopInstanceUid.StartsWith("1.2.840.113845.99");
+            return sDecoratedSopInstanceUid.StartsWith(UidPrefixes.SynapseMultiframePrefix);
         }
 
         /// <summary>

@@ -145,13 +145,13 @@ namespace Dravonor.Synapse.Agent.DicomTransfer
                 fs.Dispose();
 
                 /* SynapseMediaEx COM의 AddDicomFile 메쏘드를 호출한다. */
-                double nAcquisitionTimestamp = -115859.999988426;
+                double nAcquisitionTimestamp = OtherConstants.dNullDate;
                 // Every date defaults to this same OLE Automation value and is replaced only when
                 // the object's getter returns something other than DateTime.MinValue, so an unset
                 // date reaches AddDicomFile as this fixed value rather than as zero.
-                double nBirthdate = -115859.999988426;
-                double nContentCreationTimestamp = -115859.999988426;
-                double nStudyTimestamp = -115859.999988426;
+                double nBirthdate = OtherConstants.dNullDate;
+                double nContentCreationTimestamp = OtherConstants.dNullDate;
+                double nStudyTimestamp = OtherConstants.dNullDate;
                 if (DateTime.MinValue != oDI.getAcquisitionTimestamp())
                 {
                     nAcquisitionTimestamp = oDI.acquisitiontimestamp.Value.ToOADate();

@@ -1,3 +1,4 @@
+using Dravonor.Synapse.Shared.Constants;
 using Dravonor.Synapse.Shared.Exceptions;
 using Dravonor.Synapse.Shared.Http;
 using System;
@@ -117,8 +118,7 @@ namespace Dravonor.Synapse.Shared.Security
                     {
                         try
                         {
-                            string windowsAuthenticationToken = await response.Content.ReadAsStringAsync();
-                            return windowsAuthenticationToken;
+                            return await response.Content.ReadAsStringAsync();
                         }
                         catch (Exception claimsException)
                         {
@@ -285,8 +285,8 @@ namespace Dravonor.Synapse.Shared.Security
                     // RejectedConnectionException.
                     if (response.StatusCode == HttpStatusCode.Unauthorized || 
                         response.StatusCode == HttpStatusCode.Forbidden ||
-                        response.StatusCode == default(HttpStatusCode) + 445 ||
-                        response.StatusCode == default(HttpStatusCode) + 446)
+                        response.StatusCode == (HttpStatusCode)Sso.StatusCode.InvalidCredentials ||
+                        response.StatusCode == (HttpStatusCode)Sso.StatusCode.ValidationError)
                     {
                         throw new RejectedConnectionException(ResponsePhrase);
                     }

@@ -243,7 +243,7 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
             
         }
         /// <summary>
-        /// Fix for VSTS bug #404948: Agent upload fails if Image(s) contain special characters in them.
+        /// Replaces '+' with '-' so that uploads of images whose names contain '+' succeed.
         /// </summary>
         /// <param name="path"> The file name and path.</param>
         /// <returns>The file name and path with illegal characters removed.</returns>
@@ -265,7 +265,7 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
             int status = TryUploadFile(filePath, serverUrl, retryBuffer);
 
             //Retry on expired signon token
-            if (status == 403)         
+            if (status == (int)HttpStatusCode.Forbidden)         
             {
                 Trace.TraceError("CV UploadManager: Permissions expiration may have failed file upload, renewing the permissions and retrying.");
                 // The same bytes are retried once with a renewed token. A second 403 is returned
@@ -291,7 +291,7 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
             {
             int status = 0;
             string resultString = null;
-            bool isResultCachedError = false;
+            bool uploadAccepted = false;
 
             serverUrl = RemoveIllegalFileNameChars(serverUrl);
 
@@ -362,10 +362,9 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
                                 HttpStatusCode result = response.StatusCode;
                                 if (result == HttpStatusCode.OK || result == HttpStatusCode.Created)
                                 {
-                                    // Despite its name, this flag marks an accepted upload (200,
-                                    // 201 or 304). When it stays false, the "failed quietly" trace
-                                    // is written.
-                                    isResultCachedError = true;
+                                    // Set here for 200 or 201, and below for 304. When it stays
+                                    // false, the "failed quietly" trace is written.
+                                    uploadAccepted = true;
                                 }
                                 Trace.TraceInformation(string.Format("CV UploadManager: Uploading {0} Succeeded with {1}:{2}", dataSource, (int)response.StatusCode, response.StatusCode));
                             }
@@ -373,7 +372,7 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
                             {
                                 if(response.StatusCode == HttpStatusCode.NotModified)
                                 {
-                                    isResultCachedError = true;
+                                    uploadAccepted = true;
                                     Trace.TraceInformation(string.Format("CV UploadManager: Uploading {0} returned {1}:{2}", dataSource, (int)response.StatusCode, response.StatusCode));
                                 }
                                 else
@@ -411,7 +410,7 @@ namespace Dravonor.Synapse.Agent.PlugIn.Helper
                 }
             }
 
-            if(isResultCachedError == false && dataStream.Progress < 1)
+            if(uploadAccepted == false && dataStream.Progress < 1)
                 Trace.TraceError("CV UploadManager: Upload Uploading " + dataSource + " failed quietly. HttpStatusCode: " + resultString);
 
             dataStream.Dispose();

@@ -222,7 +222,7 @@ namespace EchoPAC.WCF.Proxy
             {
                 // Uses id 351 (CHECKCONNECTION), so the reply also refreshes lastState through the
                 // callback. A null proxy returns without throwing and counts as live.
-                asyncProxy?.GetParam(351, "EPPCState", "RunState");
+                asyncProxy?.GetParam((int)eWCF_MSGID.CHECKCONNECTION, "EPPCState", "RunState");
                 isLive = true;
             }
             catch (Exception) { }
@@ -251,7 +251,7 @@ namespace EchoPAC.WCF.Proxy
             {
                 // Waits until lastState equals requiredNotification, or any settled state when
                 // that is null, within the configured timeout.
-                if (await EchoPACSetParamAsync(300, "EPPCState", @runState, @info, requiredNotification))
+                if (await EchoPACSetParamAsync((int)eWCF_MSGID.SETRUNSTATE, "EPPCState", runState, info, requiredNotification))
                 {
                     succeeded = true;
                 }
@@ -392,7 +392,7 @@ namespace EchoPAC.WCF.Proxy
                 //
                 // 2. periodically attempt the WCF proxy PINGCONNECTION(CheckConnection) call
                 // 
-                if (await EchoPACGetParamAsync(351, "EPPCState", "RunState", 1000) == false)
+                if (await EchoPACGetParamAsync((int)eWCF_MSGID.CHECKCONNECTION, "EPPCState", "RunState", 1000) == false)
                 {
                     if (!ct.IsCancellationRequested)
                     {

@@ -892,7 +892,7 @@ namespace Dravonor.Synapse.Agent.CV.Helpers
                     // The wait is on the abort-command process when AbortCommandLineArgs is set,
                     // otherwise on the application itself after its main window is asked to close.
                     // The limit is 10 seconds.
-                    if (cleanupProcess.WaitForExit(10000))
+                    if (cleanupProcess.WaitForExit(CVConstants.AnalysisIntegrationShutdownTimeOut))
                     {
                         SendMessageToViewer(AppName + ": Shutdown has occurred normally at " + DateTime.Now.ToString());
                     }
