@@ -78,7 +78,7 @@ namespace Dravonor.Synapse.Helper
             }
 
             PreRegister<T>();
-            ((CompositionContainer)container).ComposeExportedValue<TT>(param.Item1, param.Item2);
+            container.ComposeExportedValue<TT>(param.Item1, param.Item2);
             container.ComposeParts(new CompositionBatch());
         }
 

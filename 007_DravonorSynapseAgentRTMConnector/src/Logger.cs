@@ -69,7 +69,7 @@ namespace Dravonor.Synapse.Agent.RTMConnector
             {
                 string text = string.Format(template, obj);
                 if (logLevel == Logger.Level.Error && exception != null)
-                    text = text + "\r\n" + string.Format("{0}: {1}", (object)exception.Message, (object)exception.StackTrace);
+                    text = text + "\r\n" + string.Format("{0}: {1}", exception.Message, exception.StackTrace);
                 DateTime now = DateTime.Now;
                 if (now.Day != date.Day)
                 {

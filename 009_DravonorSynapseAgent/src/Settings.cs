@@ -182,7 +182,7 @@ namespace Dravonor.Synapse.Agent
             {
                 page.Page.ResumeLayout();
                 page.Page.PerformLayout();
-                ((PII.IPlugInUserSettingsPage)(object)page.Page).Dirty += new PII.DirtyEventHandler(this.OnSetDirty);
+                ((PII.IPlugInUserSettingsPage)page.Page).Dirty += new PII.DirtyEventHandler(this.OnSetDirty);
             }
 
             // Under PreferHttp the URL permissions are not edited from this dialog.
@@ -494,8 +494,8 @@ namespace Dravonor.Synapse.Agent
                         this.launcher.SelectedBrowser = PlugIn.Helper.Browsers.SynapseVX;
                     }
 
-                    ((Interfaces.IAgentEnterpriseSettings)(object)this.agent.EnterpriseSession.Settings).Browser = this.launcher.SelectedBrowser.ToString();
-                    ((object)this.agent.EnterpriseSession.Settings as Interfaces.IAgentEnterpriseSettings).UseDiagnosticViewer = ((Interfaces.IAgentEnterpriseSettings)(object)this.agent.EnterpriseSession.Settings).Browser.Equals("SynapseVX", StringComparison.CurrentCultureIgnoreCase);
+                    ((Interfaces.IAgentEnterpriseSettings)this.agent.EnterpriseSession.Settings).Browser = this.launcher.SelectedBrowser.ToString();
+                    (this.agent.EnterpriseSession.Settings as Interfaces.IAgentEnterpriseSettings).UseDiagnosticViewer = ((Interfaces.IAgentEnterpriseSettings)this.agent.EnterpriseSession.Settings).Browser.Equals("SynapseVX", StringComparison.CurrentCultureIgnoreCase);
                 }
                 else if (this.browserInitialValue != PlugIn.Helper.Browsers.SynapseVX)
                 {
@@ -512,7 +512,7 @@ namespace Dravonor.Synapse.Agent
                         this.launcher.SelectedBrowser = PlugIn.Helper.Browsers.Edge;
                     }
 
-                    ((Interfaces.IAgentEnterpriseSettings)(object)this.agent.EnterpriseSession.Settings).Browser = this.launcher.SelectedBrowser.ToString();
+                    ((Interfaces.IAgentEnterpriseSettings)this.agent.EnterpriseSession.Settings).Browser = this.launcher.SelectedBrowser.ToString();
                 }
                 // OpenSubKey returns null when the key does not exist. In that case nothing is
                 // written; the key is not created here.
@@ -602,7 +602,7 @@ namespace Dravonor.Synapse.Agent
                     }
                 }
 
-                ((object)this.agent.EnterpriseSession.Settings as EnterpriseSettings).UseWorklistOrchestrator = this.WorklistOrchestratorToggle.On;
+                (this.agent.EnterpriseSession.Settings as EnterpriseSettings).UseWorklistOrchestrator = this.WorklistOrchestratorToggle.On;
             }
 
             // close form

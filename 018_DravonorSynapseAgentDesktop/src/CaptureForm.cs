@@ -725,7 +725,7 @@ namespace Dravonor.Synapse.Agent.Desktop
                 int overlapBottom = 0;
                 foreach (var monitorCapture in intersectionTopToolBox)
                 {
-                    overlapBottom += (int)monitorCapture.rect.Height * monitorCapture.rect.Width;
+                    overlapBottom += monitorCapture.rect.Height * monitorCapture.rect.Width;
                 }
 
                 // If the monitors cover less of the tool box than its full area, part of it would
@@ -970,14 +970,13 @@ namespace Dravonor.Synapse.Agent.Desktop
             // skipped after each row. Example: width 5 gives 15 data bytes, stride 16, so xOffset
             // is 1.
             int xOffset = bitmapData.Stride - bitmap.Width * 3;
-            // This is the number of colour bytes in one row (width × 3), not a height.
-            int heightWidth = bitmap.Width * 3;
+            int rowBytes = bitmap.Width * 3;
 
             int temp = 0;
 
             for (int y = 0; y < bitmap.Height; y++)
             {
-                for (int x = 0; x < heightWidth; x++)
+                for (int x = 0; x < rowBytes; x++)
                 {
                     temp = *PtrFirstPixel - amount;
                     if (temp < 0)

@@ -1,4 +1,3 @@
-using LogAndLib;
 using System;
 using Microsoft.Win32;
 
@@ -34,29 +33,29 @@ namespace Dravonor.Synapse.VxAgent.Agent {
 			#region Overloads with default kind
 
 			public void SetItem(string path, string value) {
-				// Casting to object selects the private overload with an explicit value kind.
-				SetItem(path, (object) value, RegistryValueKind.String);
+				// Each overload passes its value to the private SetItem below with an explicit value kind.
+				SetItem(path, value, RegistryValueKind.String);
 			}
 
 			public void SetItem(string path, int value) {
-				SetItem(path, (object) value, RegistryValueKind.DWord);
+				SetItem(path, value, RegistryValueKind.DWord);
 			}
 
 			public void SetItem(string path, uint value) {
-				SetItem(path, (object) unchecked((int) value), RegistryValueKind.DWord);
+				SetItem(path, unchecked((int) value), RegistryValueKind.DWord);
 			}
 
 			public void SetItem(string path, long value) {
-				SetItem(path, (object) value, RegistryValueKind.QWord);
+				SetItem(path, value, RegistryValueKind.QWord);
 			}
 
 			public void SetItem(string path, ulong value) {
-				SetItem(path, (object) unchecked((long) value), RegistryValueKind.QWord);
+				SetItem(path, unchecked((long) value), RegistryValueKind.QWord);
 			}
 
 			public void SetItem(string path, bool value) {
 				// Booleans are stored as DWord 1 or 0, read back by GetBoolean.
-				SetItem(path, (object) (value ? 1 : 0), RegistryValueKind.DWord);
+				SetItem(path, value ? 1 : 0, RegistryValueKind.DWord);
 			}
 
 			#endregion

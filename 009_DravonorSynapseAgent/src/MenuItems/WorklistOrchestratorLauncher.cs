@@ -79,7 +79,7 @@ namespace Dravonor.Synapse.Agent.MenuItems
                     // Internet Explorer is never used here: that selection falls back to the
                     // native browser, while any other selection passes through.
                     var browser = launcher.SelectedBrowser == Browsers.IE ? Browsers.Default : launcher.SelectedBrowser;
-                    launcher.Launch((string) null, browser, "DCM WLO Service");
+                    launcher.Launch(null, browser, "DCM WLO Service");
                 }
                 ).ContinueWith(t =>
                 {

@@ -527,7 +527,7 @@ namespace Dravonor.Synapse.Agent.PlugIn
             // Small scramble counts barely change the data, so add 7 to them.
             if (key < 7)
             {
-                key = (byte)((int)key + 7);
+                key = (byte)(key + 7);
             }
 
             // create new array to hold scrambled data + iterations
@@ -537,7 +537,7 @@ namespace Dravonor.Synapse.Agent.PlugIn
             Array.Copy(Scramble(e, key), r, e.Length);
 
             // Set the key at the end
-            r[(int)e.Length] = key;
+            r[e.Length] = key;
 
             // encode whole thing
             return Convert.ToBase64String(r);
@@ -554,10 +554,10 @@ namespace Dravonor.Synapse.Agent.PlugIn
 
             // copy from current to new, adjusting scramble chars
             byte[] scrambled = new byte[e.Length - 1];
-            Array.Copy(e, scrambled, (int)e.Length - 1);
+            Array.Copy(e, scrambled, e.Length - 1);
 
             // apply unscramble
-            byte[] unscrambled = Unscramble(scrambled, e[(int)e.Length - 1]);
+            byte[] unscrambled = Unscramble(scrambled, e[e.Length - 1]);
 
             // decrypt data
             return EpicAes128DecryptIv(System.Text.Encoding.UTF8.GetString(unscrambled), typeof(EpicCrypto).Namespace.ToString());
