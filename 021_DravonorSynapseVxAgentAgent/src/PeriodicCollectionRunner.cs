@@ -1,4 +1,3 @@
-using LogAndLib;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Threading;

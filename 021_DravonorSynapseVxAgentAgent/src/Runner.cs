@@ -1,4 +1,3 @@
-using LogAndLib;
 using System;
 using System.Collections.Concurrent;
 using System.Threading;

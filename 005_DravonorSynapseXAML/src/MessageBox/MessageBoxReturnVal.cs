@@ -46,14 +46,6 @@ namespace Dravonor.Synapse.XAML.MessageBox
     }
 
     /// <summary>
-    /// Named by 024 (TomTecPage, as an alias) but no member is used; Show returns a
-    /// System.Windows.Forms.DialogResult.
-    /// </summary>
-    public enum Results
-    {
-    }
-
-    /// <summary>
     /// These are not independent flags. Warning (48) equals Error (16) OR'ed with Question (32), so
     /// icons have to be compared by equality, as MessageBoxDisplay does.
     /// </summary>

@@ -1,7 +1,7 @@
 using Dravonor.Synapse.Agent.Interfaces;
 using Dravonor.Synapse.Shared.Http;
 using Dravonor.Synapse.Shared.Models;
-using TextEncodings = Dravonor.Synapse.Shared.Static;
+using Dravonor.Synapse.Shared.Static;
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -30,9 +30,7 @@ namespace Dravonor.Synapse.Agent.Helper
 
 			// true selects OAEP padding; the result is Base64 encoded so it can be sent as text.
 			byte[] encryptedBytes = GetSsoPublicKeyEncryptionProvider().Encrypt(toEncrypt, true);
-			string encryptedB64String = Convert.ToBase64String(encryptedBytes);
-
-			return encryptedB64String;
+			return Convert.ToBase64String(encryptedBytes);
 		}
 
 		private RSACryptoServiceProvider GetRsaCryptoProvider(JwksKey jwk)
@@ -44,8 +42,8 @@ namespace Dravonor.Synapse.Agent.Helper
 				// JWK "n" and "e" are Base64Url encoded and are decoded before import.
 				rsaProvider.ImportParameters(new RSAParameters()
 				{
-					Exponent = TextEncodings.Base64Url.Decode(jwk.e),
-					Modulus = TextEncodings.Base64Url.Decode(jwk.n),
+					Exponent = Base64Url.Decode(jwk.e),
+					Modulus = Base64Url.Decode(jwk.n),
 				});
 
 				return rsaProvider;

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using XamlMessageBox = Dravonor.Synapse.XAML.MessageBox;
 using XamlMessageBoxButtons = Dravonor.Synapse.XAML.MessageBox.Buttons;
 using XamlMessageBoxIcons = Dravonor.Synapse.XAML.MessageBox.Icons;
-using XamlMessageBoxResults = Dravonor.Synapse.XAML.MessageBox.Results;
 using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Agent.PlugIn.Interfaces;
 using Microsoft.Win32;
