@@ -46,10 +46,7 @@ namespace PowerScribeCV.Tests
 
         public CvLaunchTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            host = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            host = FreeHost();
             server = new HttpServer(int.Parse(host.Split(':')[1]));
             server.Start();
             token = SignOn();
@@ -234,10 +231,7 @@ namespace PowerScribeCV.Tests
         [Fact]
         public void ADownloadThatEndsEarlyFails()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var wado = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            var wado = "http://" + FreeHost() + "/";
             var listener = new HttpListener();
             listener.Prefixes.Add(wado);
             listener.Start();
@@ -270,6 +264,15 @@ namespace PowerScribeCV.Tests
                 cache.ReleaseManager();
                 listener.Stop();
             }
+        }
+
+        private static string FreeHost()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return "127.0.0.1:" + port;
         }
 
         /// <summary>The agent as the plug-ins see it, its session pointed at the stand-in.</summary>
