@@ -77,7 +77,7 @@ namespace Dravonor.Synapse.Agent.CV.TabPages
       // Only an empty or missing registry value is replaced, so a path the user saved earlier
       // overrides the shared AppPath.
       if (string.IsNullOrEmpty(originalPath))
-        originalPath=Program.Text=settings.AppPath;
+        originalPath=Program.Text=settings.AppPath??"";
 
       if (string.IsNullOrEmpty(originalMonitor))
       {

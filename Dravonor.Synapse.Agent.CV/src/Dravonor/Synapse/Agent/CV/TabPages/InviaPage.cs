@@ -75,7 +75,7 @@ namespace Dravonor.Synapse.Agent.CV.TabPages
             // An empty registry path is treated as unset, so a blank entry can never be the
             // starting value; the shared AppPath is used instead.
             if (string.IsNullOrEmpty(originalPath))
-                originalPath = Program.Text = settings.AppPath;
+                originalPath = Program.Text = settings.AppPath ?? "";
 
             if (string.IsNullOrEmpty(originalMonitor))
             {

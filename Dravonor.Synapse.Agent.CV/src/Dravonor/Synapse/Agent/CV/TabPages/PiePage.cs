@@ -70,7 +70,7 @@ namespace Dravonor.Synapse.Agent.CV.TabPages
             }
 
             if (string.IsNullOrEmpty(originalPath))
-                originalPath = Program.Text = settings.AppPath;
+                originalPath = Program.Text = settings.AppPath ?? "";
 
             // "1" keeps the monitor field non-empty, which later validation assumes for an
             // untouched value.

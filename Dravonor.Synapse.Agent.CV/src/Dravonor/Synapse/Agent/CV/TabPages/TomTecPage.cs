@@ -75,7 +75,7 @@ namespace Dravonor.Synapse.Agent.CV.TabPages
             // that it has been launched.
             if (String.IsNullOrEmpty(originalPath))
             {
-                originalPath = Program.Text = settings.AppPath;
+                originalPath = Program.Text = settings.AppPath ?? "";
             }
 
 
