@@ -18,10 +18,13 @@ using Members = System.Collections.Generic.Dictionary<string, System.Func<object
 
 namespace Agent.Tests
 {
+    /// <summary>With ServerConnectionTests, one at a time: both write the machine's registry (HKLM DesktopAgent).</summary>
+    [Collection("Machine")]
     public class AgentTests
     {
-        // CodeBase: the test runner may run a shadow copy that has the agent's file alone.
-        private static readonly string AgentExe = new Uri(typeof(PlugInBroker).Assembly.CodeBase).LocalPath;
+        // The build's folder, not the loaded assembly's: the test runner may run a shadow copy that has the agent's file
+        // alone, and Mono at times gives that copy as the CodeBase too.
+        private static readonly string AgentExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dravonor.Synapse.Agent.exe");
 
         private static string NewFolder()
         {
@@ -49,13 +52,15 @@ namespace Agent.Tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             // Where the machine lists Chrome, -exit opens the uninstall page in it.
             start.EnvironmentVariables["PATH"] = ServerConnectionTests.BrowserPath;
+            string errors;
             using (var process = Process.Start(start))
             {
                 bool ended = process.WaitForExit(60000);
                 if (!ended) { process.Kill(); }
                 Assert.True(ended);
+                errors = process.StandardError.ReadToEnd();
             }
-            Assert.False(Directory.Exists(Path.Combine(home, "Dravonor Medical Systems")));
+            Assert.False(Directory.Exists(Path.Combine(home, "Dravonor Medical Systems")), errors);
         }
 
         /// <summary>
@@ -65,6 +70,8 @@ namespace Agent.Tests
         [Fact]
         public async Task SignOnClientTriesAgainAfterACancel()
         {
+            // No message loop runs here: awaits must not post to a WinForms context made by the sign-on dialog.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             var client = new Dravonor.Synapse.SSO.Client.SSOClient("http://127.0.0.1:9/SynapseSignOn/sts", "https://localhost/dravonor.synapse.sso.client", "desktopagentoidc", "", "openid", "Test");
             client.Cancel();
             var refresh = await client.RefreshTokenAsync("refresh-token");

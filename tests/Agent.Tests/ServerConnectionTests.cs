@@ -32,6 +32,7 @@ namespace Agent.Tests
     /// port 80 (the agent drops the port). The sign-on's discovery policy (SSOClient) allows http on localhost and
     /// 127.0.0.1 only, so the tests that sign on take 127.0.0.1:80 once it is free; the others use 127.0.0.10.
     /// </summary>
+    [Collection("Machine")]
     public class ServerConnectionTests : IDisposable
     {
         private static readonly HttpClient Http = new HttpClient();
