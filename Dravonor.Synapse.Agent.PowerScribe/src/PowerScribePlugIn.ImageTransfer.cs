@@ -212,7 +212,11 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                 
                 try
                 {
-                    requestMsg.Headers.Add(Agent.EnterpriseSession.SignOn.Header.Name, Agent.EnterpriseSession.SignOn.Header.Value);
+                    // The sign-on header goes to the enterprise server only, not to any host the message names.
+                    if (string.Equals(requestMsg.RequestUri.Host, new Uri(Agent.EnterpriseSession.Scheme + "://" + Agent.EnterpriseSession.ServerName).Host, StringComparison.OrdinalIgnoreCase))
+                    {
+                        requestMsg.Headers.Add(Agent.EnterpriseSession.SignOn.Header.Name, Agent.EnterpriseSession.SignOn.Header.Value);
+                    }
 
                     if (isPost)
                     {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Dravonor.Synapse.Agent.Generics;
 using Dravonor.Synapse.Agent.Interfaces;
@@ -80,6 +81,33 @@ namespace Plugins.Tests
 
             Assert.Contains(Acc + "," + Acc2, agent.WaitFor("Dcm.ExternalIntegration.OpenStudies_ACK"));
             Assert.Equal(Rendered, File.ReadAllText(file).Replace("\r\n", "\n"));
+        }
+
+        [Fact]
+        public void FileWriter_KeyImage_SendsTheSignOnHeaderOnlyToTheServerHost()
+        {
+            var port = RtmConnectorTests.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://*:" + port + "/");
+            listener.Start();
+            var seen = new ConcurrentQueue<string>();
+            // Nothing is served: only the headers of the image requests matter.
+            Task.Run(() => { while (listener.IsListening) { var context = listener.GetContext(); seen.Enqueue(context.Request.Url.Host + ":" + context.Request.Headers["X-SignOn"]); context.Response.StatusCode = 404; context.Response.Close(); } });
+            var settings = Example<FileWriterSettings>("FileWriter");
+            settings.Applications[0].KeyImageTemplate = new Template { Path = TempFile(), RazorTemplate = "KEY" };
+            var agent = new FakeAgent();
+            agent.Settings("FileWriter", typeof(FileWriterSettings), settings);
+            agent.Mock.Setup(a => a.EnterpriseSession.Scheme).Returns("http");
+            agent.Mock.Setup(a => a.EnterpriseSession.ServerName).Returns("127.0.0.1:" + port);
+            agent.Mock.Setup(a => a.EnterpriseSession.SignOn.Header.Name).Returns("X-SignOn");
+            agent.Mock.Setup(a => a.EnterpriseSession.SignOn.Header.Value).Returns("session");
+
+            Load(agent, "FileWriter", "Reports");
+            foreach (var host in new[] { "127.0.0.1", "localhost" })
+                agent.Listeners["Dcm.ExternalIntegration.ImageTransfer"]("{\"RequestId\":\"r1\",\"Verb\":\"GET\",\"ImageUrl\":\"http://" + host + ":" + port + "/image.png\",\"ImageData\":{\"FileName\":\"image.png\"}}");
+
+            Assert.Equal(new[] { "127.0.0.1:session", "localhost:" }, seen);
+            listener.Stop();
         }
 
         [Fact]

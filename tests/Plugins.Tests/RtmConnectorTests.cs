@@ -26,7 +26,7 @@ namespace Plugins.Tests
             Registry.CurrentUser.DeleteSubKeyTree(RegistryKeys.PlugIns + "\\RTM Connector - RTM Connector", false);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

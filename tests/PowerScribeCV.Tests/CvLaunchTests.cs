@@ -266,7 +266,7 @@ namespace PowerScribeCV.Tests
             }
         }
 
-        private static string FreeHost()
+        internal static string FreeHost()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

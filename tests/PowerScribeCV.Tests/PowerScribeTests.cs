@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -15,7 +16,9 @@ using System.Net;
 using System.Reflection;
 using Dravonor.Synapse.Agent.PlugIn;
 using Dravonor.Synapse.Helper;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Moq;
 using Xunit;
 
 namespace PowerScribeCV.Tests
@@ -149,6 +152,33 @@ namespace PowerScribeCV.Tests
             Assert.Equal("r1", status["RequestId"]);
             Assert.Equal(true, status["Online"]);
             Assert.Equal("{\"RequestId\":\"z1\",\"Position\":\"TopMost\"}", Assert.Single(agent.Messages("Dcm.DictationAPI.SetZPosition_ACK")));
+        }
+
+        [Fact]
+        public void ImageTransferSendsTheSignOnHeaderOnlyToTheServerHost()
+        {
+            var host = CvLaunchTests.FreeHost();
+            var port = host.Split(':')[1];
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://*:" + port + "/");
+            listener.Start();
+            var seen = new ConcurrentQueue<string>();
+            // Nothing is served: only the headers of the image requests matter.
+            Task.Run(() => { while (listener.IsListening) { var context = listener.GetContext(); seen.Enqueue(context.Request.Url.Host + ":" + context.Request.Headers["X-SignOn"]); context.Response.StatusCode = 404; context.Response.Close(); } });
+            var images = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(client.StartInfo.FileName), "images")).FullName;
+            plugIn.SetInstanceConfig(new PowerScribeInstanceSettings { Name = "PS1", Enabled = true, Modality = "CT", ImageFolder = images, ImageStatusFolder = images });
+            var session = Mock.Get(agent.Agent.Object.EnterpriseSession);
+            session.Setup(s => s.Scheme).Returns("http");
+            session.Setup(s => s.ServerName).Returns(host);
+            session.Setup(s => s.SignOn.Header.Name).Returns("X-SignOn");
+            session.Setup(s => s.SignOn.Header.Value).Returns("session");
+            Open("ACC1");
+
+            foreach (var imageHost in new[] { "127.0.0.1", "localhost" })
+                plugIn.OnImageTransferRequest(JsonConvert.SerializeObject(new InternalKeyImageData { RequestId = "r1", ImageUrl = "http://" + imageHost + ":" + port + "/image.png", ImageData = new ImageData { FileName = "image.png", DICOMData = new DicomData { Accession = "ACC1" } } }));
+
+            Assert.Equal(new[] { "127.0.0.1:session", "localhost:" }, seen);
+            listener.Stop();
         }
 
         [Fact]
