@@ -17,7 +17,7 @@ namespace Dravonor.Synapse.Messaging
     public class Observer : Base, IObserver
     {
         protected IEventLogger _eventLogger;
-        private static List<Listener> _listeners;
+        private static List<Listener> _listeners = new List<Listener>();
         protected bool _disposed = false;
 
         /// <summary>
@@ -31,7 +31,6 @@ namespace Dravonor.Synapse.Messaging
         public Observer(IEventLogger eventLogger)
         {
             _eventLogger = eventLogger;
-            _listeners = new List<Listener>();
         }
 
         protected void OnHubProxyConnectionStateChanged(object sender, ConnectionStateChangedEventArgs e)

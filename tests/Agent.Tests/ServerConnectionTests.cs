@@ -115,6 +115,9 @@ namespace Agent.Tests
             {
                 if (key.GetValue(RegistryValues.DesktopAgent.CodeBase) == null)
                     key.SetValue(RegistryValues.DesktopAgent.CodeBase, "http://127.0.0.1");
+                // An installation that names its sign-on path; the redirect URL stays the client's own.
+                if (key.GetValue("SSOPath") == null)
+                    key.SetValue("SSOPath", "SynapseSignOn/sts/");
                 if (key.GetValue(RegistryValues.DesktopAgent.ClientSecret) == null)
                     key.SetValue(RegistryValues.DesktopAgent.ClientSecret, DataProtection.Protect("desktopagent-secret",
                         Encoding.ASCII.GetBytes(Entropy.ClientSecret.Unscramble(3)), DataProtectionScope.LocalMachine));
@@ -246,6 +249,21 @@ namespace Agent.Tests
                     sent = await Http.GetStringAsync($"{session.Urls["Dcm Api"]}/webclient/{group}");
                 Assert.Contains("AGENT_TEST_RESPONSE", sent);
             }
+        }
+
+        /// <summary>A listener stays registered when a later connection makes another observer.</summary>
+        [Fact]
+        public async Task ListenersOutliveALaterObserver()
+        {
+            var observer = new Observer(null);
+            var heard = new TaskCompletionSource<string>();
+            Action<string> callback = data => heard.TrySetResult(data);
+            observer.Listen("", callback, new HashSet<string> { "AGENT_TEST_OBSERVER" });
+            new Observer(null);
+
+            observer.DispatchInternal("{}", "AGENT_TEST_OBSERVER");
+            Assert.Same(heard.Task, await Task.WhenAny(heard.Task, Task.Delay(10000)));
+            observer.UnListen("", callback);
         }
 
         /// <summary>

@@ -243,9 +243,7 @@ namespace Dravonor.Synapse.Agent.Helper
                 {
                     clientID = (string)agentKey.GetValue( "ClientID", clientID );
                     ssoPath = (string)agentKey.GetValue( "SSOPath", ssoPath );
-                    // This reads the SSOPath value, not a separate redirect value, so when SSOPath
-                    // is set it also replaces the redirect URL.
-                    redirectUrl = (string)agentKey.GetValue( "SSOPath", redirectUrl );
+                    redirectUrl = (string)agentKey.GetValue( "RedirectUrl", redirectUrl );
                     scope = (string)agentKey.GetValue( "Scope", scope );
                     // The client secret is stored machine-scoped, while cached refresh tokens are
                     // stored user-scoped.
