@@ -125,13 +125,12 @@ namespace Dravonor.Synapse.Helper
         /// <returns></returns>
         public static bool VerifyCertificateCanEncryptDecrypt(X509Certificate2 certificate, out string errorMsg)
         {
-            // These casts sit outside the try, so a certificate with no private key, or a key that
-            // is not RSACryptoServiceProvider, throws instead of returning false.
-            RSACryptoServiceProvider rsacPrivate = (RSACryptoServiceProvider)certificate.PrivateKey;
-            RSACryptoServiceProvider rsacPublic = (RSACryptoServiceProvider)certificate.PublicKey.Key;
-
             try
             {
+                // A key that is not RSACryptoServiceProvider fails the cast here and returns false.
+                RSACryptoServiceProvider rsacPrivate = (RSACryptoServiceProvider)certificate.PrivateKey;
+                RSACryptoServiceProvider rsacPublic = (RSACryptoServiceProvider)certificate.PublicKey.Key;
+
                 string cleartext = "Hello from Nebraska!";
                 string encryptedStr = CryptoSupport.Encrypt(cleartext, rsacPublic);
                 string decryptedStr = CryptoSupport.Decrypt(encryptedStr, rsacPrivate, true);
