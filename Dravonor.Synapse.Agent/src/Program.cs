@@ -352,7 +352,7 @@ namespace Dravonor.Synapse.Agent
 									return true;
 								});
 							}
-						}, TaskScheduler.FromCurrentSynchronizationContext()); });
+						}, TaskScheduler.Default); });
 					}
 					break;
 

@@ -39,6 +39,12 @@ namespace Dravonor.Synapse.UI
         private nint keyHookId = IntPtr.Zero;
 
         /// <summary>
+        /// The hook delegates handed to Windows, kept referenced so the garbage collector cannot
+        /// collect them while the hooks are installed
+        /// </summary>
+        private HookProc mouseHookProc, keyHookProc;
+
+        /// <summary>
         /// Menu item currently hovered on
         /// </summary>
         private MenuItem hoveredItem;
@@ -185,8 +191,8 @@ namespace Dravonor.Synapse.UI
                 // Each menu instance installs its own process-wide hooks, so the key and mouse
                 // handlers below run even while the focus or the cursor is elsewhere. The ids are
                 // kept so that the FormClosing handler can unhook them.
-                mouseHookId = Windows.SetWindowsHookEx(14, MouseHook, Windows.GetModuleHandle(curModule.ModuleName), 0);
-                keyHookId = Windows.SetWindowsHookEx(13, KeyHook, Windows.GetModuleHandle(curModule.ModuleName), 0);
+                mouseHookId = Windows.SetWindowsHookEx(14, mouseHookProc = MouseHook, Windows.GetModuleHandle(curModule.ModuleName), 0);
+                keyHookId = Windows.SetWindowsHookEx(13, keyHookProc = KeyHook, Windows.GetModuleHandle(curModule.ModuleName), 0);
             }
 
             // Repositioning needs the final Size, so it must come after the size is set above.

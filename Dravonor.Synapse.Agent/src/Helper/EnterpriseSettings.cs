@@ -72,14 +72,15 @@ namespace Dravonor.Synapse.Agent.Helper
           requestMessage.Headers.AcceptCharset.Add(new StringWithQualityHeaderValue("utf-8"));
           requestMessage.Headers.Add(agent.EnterpriseSession.SignOn.Header.Name, agent.EnterpriseSession.SignOn.Header.Value);
           HttpResponseMessage responseMessage = null;
-          // A failed send is swallowed, which leaves responseMessage null; the method then returns
+          // A failed send is logged and leaves responseMessage null; the method then returns
           // null instead of throwing.
           try
           {
             responseMessage = ((IEnterpriseSessionInternal)agent.EnterpriseSession).HttpClient.SendAsync(requestMessage).GetAwaiter().GetResult();
           }
-          catch (Exception)
+          catch (Exception ex)
           {
+            System.Diagnostics.Trace.TraceError("Error requesting settings.\r\n{0}", ex);
           }
           if (responseMessage != null)
           {
