@@ -310,7 +310,7 @@ namespace Dravonor.Synapse.Agent.Generics
                     try
                     {
                         // The sign-on header goes to the enterprise server only, not to any host the message names.
-                        if (string.Equals(webRequest.RequestUri.Host, new Uri(this.Agent.EnterpriseSession.Scheme + "://" + this.Agent.EnterpriseSession.ServerName).Host, StringComparison.OrdinalIgnoreCase))
+                        if (webRequest.RequestUri.Host.Equals(this.Agent.EnterpriseSession.ServerName, StringComparison.InvariantCultureIgnoreCase))
                             webRequest.Headers.Add(this.Agent.EnterpriseSession.SignOn.Header.Name, this.Agent.EnterpriseSession.SignOn.Header.Value);
                         if (bPostRequest)
                             webRequest.Content = new StringContent(postParams, Encoding.UTF8, "application/json");

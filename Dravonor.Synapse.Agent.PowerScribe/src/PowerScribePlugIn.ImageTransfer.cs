@@ -213,7 +213,7 @@ namespace Dravonor.Synapse.Agent.PowerScribe
                 try
                 {
                     // The sign-on header goes to the enterprise server only, not to any host the message names.
-                    if (string.Equals(requestMsg.RequestUri.Host, new Uri(Agent.EnterpriseSession.Scheme + "://" + Agent.EnterpriseSession.ServerName).Host, StringComparison.OrdinalIgnoreCase))
+                    if (requestMsg.RequestUri.Host.Equals(Agent.EnterpriseSession.ServerName, StringComparison.InvariantCultureIgnoreCase))
                     {
                         requestMsg.Headers.Add(Agent.EnterpriseSession.SignOn.Header.Name, Agent.EnterpriseSession.SignOn.Header.Value);
                     }

@@ -97,8 +97,7 @@ namespace Plugins.Tests
             settings.Applications[0].KeyImageTemplate = new Template { Path = TempFile(), RazorTemplate = "KEY" };
             var agent = new FakeAgent();
             agent.Settings("FileWriter", typeof(FileWriterSettings), settings);
-            agent.Mock.Setup(a => a.EnterpriseSession.Scheme).Returns("http");
-            agent.Mock.Setup(a => a.EnterpriseSession.ServerName).Returns("127.0.0.1:" + port);
+            agent.Mock.Setup(a => a.EnterpriseSession.ServerName).Returns("127.0.0.1");
             agent.Mock.Setup(a => a.EnterpriseSession.SignOn.Header.Name).Returns("X-SignOn");
             agent.Mock.Setup(a => a.EnterpriseSession.SignOn.Header.Value).Returns("session");
 

@@ -168,8 +168,7 @@ namespace PowerScribeCV.Tests
             var images = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(client.StartInfo.FileName), "images")).FullName;
             plugIn.SetInstanceConfig(new PowerScribeInstanceSettings { Name = "PS1", Enabled = true, Modality = "CT", ImageFolder = images, ImageStatusFolder = images });
             var session = Mock.Get(agent.Agent.Object.EnterpriseSession);
-            session.Setup(s => s.Scheme).Returns("http");
-            session.Setup(s => s.ServerName).Returns(host);
+            session.Setup(s => s.ServerName).Returns("127.0.0.1");
             session.Setup(s => s.SignOn.Header.Name).Returns("X-SignOn");
             session.Setup(s => s.SignOn.Header.Value).Returns("session");
             Open("ACC1");
