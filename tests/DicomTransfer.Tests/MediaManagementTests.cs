@@ -30,7 +30,7 @@ namespace PlugIns.Tests
             return agent.Reply(Topic + handler + "_ACK");
         }
 
-        [Fact]
+        [MediaFact]
         public async System.Threading.Tasks.Task ActivationListensAndReportsOnlineAndStopUndoesIt()
         {
             var agent = Start(out var plugIn);
@@ -42,7 +42,7 @@ namespace PlugIns.Tests
             Assert.Contains("\"Online\":false", agent.Statuses.Last());
         }
 
-        [Theory]
+        [MediaTheory]
         [InlineData("Create", "{}", "Preparing to process the media fileset has failed." + SeeLog)]
         [InlineData("AddItem", "{}", "Adding an item to the media fileset failed." + SeeLog)]
         [InlineData("Commit", "", "Error committing items to media." + SeeLog)]
@@ -56,7 +56,7 @@ namespace PlugIns.Tests
             Assert.Equal(reply, Ask(Start(out _), handler, request));
         }
 
-        [Fact]
+        [MediaFact]
         public void SetTokenStoresATokenAndRefusesABlankOne()
         {
             var agent = Start(out _);
@@ -65,13 +65,13 @@ namespace PlugIns.Tests
             Assert.Equal("0", Ask(blank, "SetToken", "   "));
         }
 
-        [Fact]
+        [MediaFact]
         public void FailedSetCultureNamesTheCulture()
         {
             Assert.Equal("Setting the culture to \"fr-FR\" failed.", Ask(Start(out _), "SetCulture", "fr-FR"));
         }
 
-        [Fact]
+        [MediaFact]
         public void BadFilesetPropertiesRequestIsStillAcknowledged()
         {
             Assert.Equal("Selected options are not valid.", Ask(Start(out _), "SetFilesetProperties", "not json"));
