@@ -24,7 +24,6 @@ namespace PlugIns.Tests
             start.EnvironmentVariables["MONO_DEBUG"] = "no-gdb-backtrace";
             using (var child = Process.Start(start))
             {
-                child.ErrorDataReceived += (sender, e) => { };
                 child.BeginErrorReadLine();
                 var output = child.StandardOutput.ReadToEnd();
                 child.WaitForExit();
